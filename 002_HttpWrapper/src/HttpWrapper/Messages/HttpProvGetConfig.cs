@@ -1,0 +1,27 @@
+using System;
+using System.Net.Http;
+
+namespace Pritatro.Common.Communication
+{
+    public class HttpProvGetConfig : HttpMessageBase
+    {
+        private byte[] ConfigFileData;
+
+        public HttpProvGetConfig(string fileTag)
+            : base(HttpMethod.Get, HttpWrapperConstants.ProvConfig)
+        {
+            RequestMessage.Headers.Accept.Clear();
+            RequestMessage.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(HttpWrapperContentTypes.OctetStream));
+            string tempRelativePath = Uri.EscapeDataString(fileTag);
+            var paramPart = "?FileTag=" + tempRelativePath;
+            var fullParamPart = RequestMessage.RequestUri.OriginalString + paramPart;
+            RequestMessage.RequestUri = new Uri(fullParamPart, UriKind.RelativeOrAbsolute);
+        }
+
+        public override void HandleResponse(HttpResponseMessage response)
+        {
+            base.HandleResponse(response);
+            ConfigFileData = response.Content.ReadAsByteArrayAsync().Result;
+        }
+    }
+}

@@ -1,0 +1,67 @@
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Collections.Generic;
+
+using Pritatro.Common.CustomException;
+
+namespace Pritatro.Common.Communication
+{
+    public class HttpProvUploadConfig : HttpMessageBase
+    {
+        public HttpProvUploadConfig(Dictionary<string, Stream> configFiles)
+            : base(HttpMethod.Post, HttpWrapperConstants.ProvConfig)
+        {
+            var content = new MultipartFormDataContent();
+            foreach (var item in configFiles)
+            {
+                string fileName = item.Key;
+                Stream fileContents = item.Value;
+                var fileContent = new StreamContent(fileContents);
+                fileContent.Headers.ContentType = new MediaTypeHeaderValue(HttpWrapperContentTypes.OctetStream);
+                string quotedFileName = "\"" + fileName + "\"";
+                content.Add(fileContent, quotedFileName, quotedFileName);
+            }
+            RequestMessage.Content = content;
+        }
+
+        protected override void HandleResponseStatusCode(HttpResponseMessage response)
+        {
+            HttpStatusCode statusCode = response.StatusCode;
+
+            switch ((int)statusCode)
+            {
+                case 419:
+                    throw new CommonException(CommonErrorCode.ErrorProvRejected, "Configuration failed. Config service rejected invalid files.");
+                case 421:
+                    throw new CommonException(CommonErrorCode.ErrorProvBusy, "Configuration failed. Config service is busy.");
+
+                case 461:
+                    throw new CommonException(CommonErrorCode.ErrorProvTcLicenseOperationFailure, "TC license Operation failed.");
+                case 462:
+                    throw new CommonException(CommonErrorCode.ErrorProvTcUpdateFailure, "TC config update failed.");
+                case 463:
+                    throw new CommonException(CommonErrorCode.ErrorProvTcConnectionFailure, "Connect to TC failure.");
+
+                case 471:
+                    throw new CommonException(CommonErrorCode.ErrorProvMySpeakLicenseOperationFailure, "MNIS license operation failed.");
+                case 472:
+                    throw new CommonException(CommonErrorCode.ErrorProvMySpeakUpdateFailure, "MNIS config update failed.");
+
+                case 481:
+                    throw new CommonException(CommonErrorCode.ErrorProvUemLicenseOperationFailure, "UEM license operation failed.");
+                case 482:
+                    throw new CommonException(CommonErrorCode.ErrorProvUemUpdateFailure, "UEM config update failed (FUTURE).");
+
+                case 491:
+                    throw new CommonException(CommonErrorCode.ErrorProvIpChangeFailure, "IP address change failed.");
+                case 492:
+                    throw new CommonException(CommonErrorCode.ErrorProvNtpChangeFailure, "NTP address change failure.");
+                default:
+                    base.HandleResponseStatusCode(response);
+                    break;
+            }
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System.Runtime.Serialization;
+
+namespace Pritatro.Common.Communication
+{
+    public enum FactorResetReasonCode
+    {
+        AdminFactoryReset = 10
+    }
+
+    [DataContract]
+    public class FactoryReset
+    {
+        [DataMember]
+        public ReasonClass factoryReset { get; set; }
+
+        public FactoryReset(ReasonClass reason)
+        {
+            factoryReset = reason;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Common.Communication.Simulator
+{
+    class VirtualCommunicationPipe
+    {
+    }
+}

@@ -1,0 +1,105 @@
+using System;
+using System.Text;
+using System.Net.Sockets;
+using System.IO;
+
+namespace SSLMangrComp.Packets
+{
+    public class UnreliableSubscriptionPacket : SubscriptionPacket
+    {
+        public UnreliableSubscriptionPacket(UInt16 dialogID, int Expiry, EntitiesTypes entitiesType, string entitieValues, string events)
+        {
+            m_messageID = (byte)MessageType.SubscribeUnreliable;
+            m_dialogID = dialogID;
+            m_expiry = Expiry;
+            m_entitiesType = entitiesType;
+            m_entitiesValue = entitieValues;
+            m_eventsValue = events;
+        }
+
+        public override byte[] getData()
+        {
+            MemoryStream dataBuffer = new MemoryStream();
+            
+            dataBuffer.WriteByte(m_messageID);
+            dataBuffer.Write(BitConverter.GetBytes(m_dialogID), 0, 2);
+            if (m_expiry >= 0 )
+                EncodeTLV(dataBuffer, (byte)TlvTags.Expiry, BitConverter.GetBytes(m_expiry));
+            EncodeTLV(dataBuffer, (byte)m_entitiesType, m_entitiesValue);
+            EncodeTLV(dataBuffer, (byte)TlvTags.Event, m_eventsValue);
+  
+            return dataBuffer.ToArray();
+        }
+
+        public override string getPacketDescription()
+        {
+            switch (m_subscriptionType)
+            {
+                case SubscribtionType.Subscription:
+                    return "Unreliable Subscription Message";
+                case SubscribtionType.RefreshSubscription:
+                    return "Unreliable Refresh Subscription Message";
+                case SubscribtionType.CancelSubscription:
+                    return "Unreliable Cancel Subscription Message";
+                case SubscribtionType.OneTimeSubscription:
+                    return "Unreliable One-Time Subscription Message";
+                default:
+                    return "Unknown";
+            }
+        }
+
+        public override String[,] GetAllParameters()
+        {
+            String[,] Parameters = new string[6, 2];
+            Parameters[0, 0] = "Message ID";
+            Parameters[0, 1] = this.m_messageID.ToString();
+            Parameters[1, 0] = "Dialog ID";
+            Parameters[1, 1] = this.m_dialogID.ToString();
+            Parameters[2, 0] = "Expiry (seconds)";
+            Parameters[2, 1] = this.m_expiry.ToString();
+            Parameters[3, 0] = "Entities type";
+            switch(this.m_entitiesType)
+            {
+                case EntitiesTypes.DeviceID:
+                    Parameters[3, 1] = "Device ID";
+                    break;
+                case EntitiesTypes.DeviceName:
+                    Parameters[3, 1] = "Device Name";
+                    break;
+                case EntitiesTypes.UserName:
+                    Parameters[3, 1] = "User Name";
+                    break;
+                case EntitiesTypes.IPv4:
+                    Parameters[3, 1] = "IPv4 Address";
+                    break;
+                case EntitiesTypes.TalkGroupID:
+                    Parameters[3, 1] = "TalkGroup ID";
+                    break;
+            }
+            Parameters[4, 0] = "Entities Values";
+            Parameters[4, 1] = this.m_entitiesValue;
+            Parameters[5, 0] = "Events";
+            Parameters[5, 1] = this.m_eventsValue;
+            
+            return Parameters;
+        }
+
+        public override SubscriptionPacket CreateRefreshSubscription(int newExpiry)
+        {
+            UnreliableSubscriptionPacket refreshedPacket = new UnreliableSubscriptionPacket(m_dialogID, newExpiry, m_entitiesType, m_entitiesValue, m_eventsValue);
+            refreshedPacket.Type = Type;
+            refreshedPacket.m_subscriptionType = SubscribtionType.RefreshSubscription;
+
+            return refreshedPacket;
+        }
+
+        public override SubscriptionPacket CreateCancelSubscription()
+        {
+            UnreliableSubscriptionPacket cancelpacket = new UnreliableSubscriptionPacket(m_dialogID, 0, m_entitiesType, m_entitiesValue, m_eventsValue);
+            cancelpacket.Type = Type;
+            cancelpacket.m_subscriptionType = SubscribtionType.CancelSubscription;
+
+            return cancelpacket;
+        }
+    }
+}

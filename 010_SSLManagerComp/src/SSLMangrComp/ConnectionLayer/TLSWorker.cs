@@ -1,0 +1,253 @@
+using System;
+using System.Net.Sockets;
+
+
+using OpenSSL.X509;
+using OpenSSL.Crypto;
+using OpenSSL.Core;
+using OpenSSL;
+
+using SSLMangrComp.Const;
+
+using SSLMangrComp.Packets;
+using IACustomException;
+using ToolsManager;
+
+namespace SSLMangrComp.ConnectionLayer
+{
+    /// <summary>
+    /// The TLS connector to open a connection with the Security Manager
+    /// </summary>
+    internal class TLSWorker : IServerWorker
+    {
+        private const uint WorkerErrorCategory = 300;
+        private const byte NotifySubscriptionType = 2;
+
+        private SecureServerConfiguration serverConfiguration;
+        private X509Certificate cert;
+        private X509Chain caChain;
+        private DH dh;
+        private TcpClient tcpClient;
+        private bool signalClose;
+
+        /// <summary>
+        /// Event for packet received
+        /// </summary>
+        public event PacketRecivedHandle ReadPacketReceived;
+        /// <summary>
+        /// Event for error received
+        /// </summary>
+        public event ErrorReceivedHandle ErrorReceived;
+
+        public byte[] errNotifyPacket = { (byte)28,   //packet length
+                                          (byte)0,    //reserved
+                                          (byte)4,    //Header length
+                                          (byte)1,    //Version
+                                          (byte)0,    //Flags
+	                                      (byte)3,    //SubscriptionCode
+	                                      (byte)1,    //Reserved
+	                                      (byte)2,    //PacketType
+	                                      (byte)1,    //RecordType1
+	                                      (byte)4,    //Record1Length
+	                                      (byte)0, (byte)174, (byte)209, (byte)127,//Heartbeat Msg
+	                                      (byte)10,   //Count 10 Records
+	                                      (byte)6,    //RecordType2 = 6
+	                                      (byte)49, (byte)0,
+	                                      (byte)49, (byte)0,
+	                                      (byte)49, (byte)0, //Some Arbituary GUID
+	                                      (byte)2,    //RecordType3 = 2
+	                                      (byte)2,    //Record3Length = 2
+	                                      (byte)48,(byte)0, //Count 0 records
+	                                      (byte)14,   //RecordType4 = 14
+	                                      (byte)2,    //Record4Length = 2
+	                                      (byte)48,(byte)0  //Count 0 RTI address
+                                    }; //Using Tester the custom error packet would look like this
+
+        public TLSWorker(SecureServerConfiguration serverConfig, X509Certificate certificate, X509Chain certificateChain, DH dhparams, TcpClient client)
+        {
+
+            serverConfiguration = serverConfig;
+            cert = certificate;
+            caChain = certificateChain;
+            dh = dhparams;
+            tcpClient = client;
+        }
+
+        public void Read()
+        {
+            ErrorReport err = new ErrorReport();
+            string className = this.GetType().ToString();
+            className += ":Read";
+            byte[] buf = new byte[1024]; //This is the buffer for reading 
+            MessageBuffer buffer = new MessageBuffer(2048);
+            int count = 10000;
+
+            /*Set up a sslstream from a tcp client,
+             check if client is properly authenticated
+             only then do we accept the sslstream, otherwise abort.
+             */
+            SslStream sslStream = new SslStream(tcpClient.GetStream(), false, new RemoteCertificateValidationHandler(TLSServerWatcher.ValidateRemoteCert),
+                                                new LocalCertificateSelectionHandler(TLSServerWatcher.clientCertificateSelectionCallback));
+            if (!AuthenticateClient(sslStream))
+            {
+                /*Unsuccessfull authentication, send notify with errorCategoryCode
+                 flag the client to retry later */
+                    SSLMangrComp.Packets.Notify pkt = new Notify(errNotifyPacket, NotifySubscriptionType);
+                    pkt.MessageID = 0xFF;
+                    pkt.IsPacketRecived = true;
+                    ReadPacketReceived(pkt);
+                    return;
+            }
+            try
+            {
+                if (IsAuthenticated(sslStream))
+                {
+                    count = 10000;
+                    while (count > 0 && signalClose == false)
+                    {
+                        try
+                        {
+                            count = sslStream.Read(buf, 0, buf.Length);
+                        }
+                        catch (Exception e)
+                        {
+                            count = 0;
+                            continue;
+                        }
+                        if (count <= 0)
+                            break;
+                        //General packet reassembly problem that requires collection of small partial packets to reconstruct the entire packet
+                        buffer.Add(buf, count);
+                        byte[] message = null;
+                        while ((message = buffer.GetReliableNotifyMessage()) != null)
+                        {
+                            // Called only in Notify Message
+                            if (ReadPacketReceived != null)
+                            {
+                                PacketBase packet = PacketFactory.GetPacket(message, NotifySubscriptionType);
+                                /*To be reset by the event handler in the watcher (fire and forget)*/
+                                packet.IsPacketRecived = true;
+                                ReadPacketReceived(packet);
+                            }
+                        }
+                    }
+                    sslStream.Close();
+                    tcpClient.Close(); //If we only close the client then the stream will be closed by the garbage collector at some stage
+                }
+            }
+            catch (IACommonException e)
+            {
+                err.ErrCat = WorkerErrorCategory;
+                err.ErrorID = (uint)IACommonErrorCode.TLS_INVALID_PROTOCOL;
+                if (ErrorReceived != null)
+                {
+                    ErrorReceived(err);
+                }
+                tcpClient.Close();
+                
+            }
+            catch (Exception e)
+            {
+                /*Format the exception in Error Report and raise a event calling a registered callback*/
+                err.ErrCat = WorkerErrorCategory;
+                err.ErrorID = (uint)IACommonErrorCode.TLS_INVALID_PROTOCOL;
+                if (ErrorReceived != null)
+                {
+                    ErrorReceived(err);
+                }
+                tcpClient.Close();
+            }
+        }
+
+
+        public void Close()
+        {
+            if (tcpClient != null)
+            {
+                if (tcpClient.Connected && (tcpClient.Available > 0))
+                {
+                    signalClose = true;                 
+                }
+                else if (tcpClient.Connected)
+                {
+                    tcpClient.GetStream().Close();
+                }
+
+            }
+        }
+
+
+        private bool AuthenticateClient(SslStream sslStream)
+        {
+            string className = this.GetType().ToString();
+            className += ":Listen";
+            /*initialize the ssl stream in safe mode by checking peerCert before accepting*/
+
+            try
+            {
+
+                if (serverConfiguration != null)
+                {
+                    if (serverConfiguration.CipherSuites != String.Empty)
+                    {
+                        sslStream.SetCipherList(serverConfiguration.CipherSuites);
+                    }
+                    //attach the client and server certificate to the authentication
+                    if (caChain != null && cert != null)
+                    {
+                        //Require the client to not free the chain otherwise external user will stall here
+                        sslStream.AuthenticateAsServer(cert, true, caChain, SslProtocols.Tls, SslStrength.High, false, dh);
+                    }
+                }
+
+                return true;
+            }
+            catch (IACommonException e) { tcpClient.Close(); return false; }
+            catch (Exception e) { tcpClient.Close(); return false; }
+        }
+        private bool IsAuthenticated(SslStream sslStream)
+        {
+            ErrorReport errReport = new ErrorReport();
+            string className = this.GetType().ToString();
+            className += ":Listen";
+            /*check all the security parameters that were negotiated*/
+            if (serverConfiguration != null)
+            {
+                if (!sslStream.IsMutuallyAuthenticated)
+                {
+
+                    errReport.ErrorID = (uint)IACommonErrorCode.TLS_NON_MUTUAL_AUTHENTICATION;
+                    errReport.ErrCat = WorkerErrorCategory;
+                    if (ErrorReceived != null)
+                    {
+                        ErrorReceived(errReport);
+                    }
+                    return false;
+                }
+                if (sslStream.SslProtocol != SslProtocols.Tls)
+                {
+                    errReport.ErrorID = (uint)IACommonErrorCode.TLS_INVALID_PROTOCOL;
+                    errReport.ErrCat = WorkerErrorCategory;
+                    if (ErrorReceived != null)
+                    {
+                        ErrorReceived(errReport);
+                    }
+                    return false;
+                }
+                if (sslStream.CipherStrength < 256)
+                {
+                    errReport.ErrCat = WorkerErrorCategory;
+                    errReport.ErrorID = (uint)IACommonErrorCode.TLS_WEAK_SETTINGS;
+                    if (ErrorReceived != null)
+                    {
+                        ErrorReceived(errReport);
+                    }
+                    return false;
+                }
+
+                
+            }
+            return true;
+        }
+    }
+}
