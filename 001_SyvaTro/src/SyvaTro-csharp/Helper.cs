@@ -19,14 +19,14 @@ namespace SyvaTro
     /// <summary>
     /// This class generates random values for Encryption
     /// </summary>
-    class TornevanRNGenerator
+    class AcpRNGenerator
     {
         #region Private Declarations
         private int m_SNetRandomValue;
         #endregion
 
         #region Constructor
-        internal TornevanRNGenerator()
+        internal AcpRNGenerator()
         {
             DateTime dt = System.DateTime.Now;
             long time = dt.Ticks;

@@ -108,7 +108,6 @@ namespace Pritatro.Common.Communication.TetraSecurity
                 this.bufferIn = new MemoryStream(byteInput);
                 this.bufferOut = new MemoryStream();
                 ////allocate memory, if memory not enough, automatically grow.
-                this.bufferOut.SetLength(this.bufferIn.Length);
 
                 /*Get all the data to be written*/
                 this.cryptoStream = new CryptoStream(this.bufferOut, cryptoService.CreateDecryptor(), CryptoStreamMode.Write);
@@ -224,7 +223,6 @@ namespace Pritatro.Common.Communication.TetraSecurity
                 this.bufferIn = new MemoryStream(byteInput);
                 this.bufferOut = new MemoryStream();
                 ////allocate memory, if memory not enough, automatically grow.
-                this.bufferOut.SetLength(this.bufferIn.Length);
 
                 /*Get all the data to be written*/
                 this.cryptoStream = new CryptoStream(this.bufferOut, cryptoService.CreateDecryptor(), CryptoStreamMode.Write);

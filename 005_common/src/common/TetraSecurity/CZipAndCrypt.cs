@@ -433,7 +433,7 @@ namespace Pritatro.Common.Communication.TetraSecurity
 
             int checkCryptedLength = (filePlainLength + HeaderBytesLen) / PlainTexBlockSize * CryptMoreThanPlainSize;
 
-            if (filePlainLength + HeaderBytesLen + checkCryptedLength < fileLength &&
+            if (filePlainLength + HeaderBytesLen + checkCryptedLength <= fileLength &&
                         filePlainLength + HeaderBytesLen + checkCryptedLength + CryptMoreThanPlainSize >= fileLength)
             {
                 return true;

@@ -121,6 +121,7 @@ Description("Specifies the count of updates done before the exception.")]
             this.message = _message;
             this.stackTrace = trace;
             this.alExceptions = new ArrayList();
+            this.Source = uErrorId + "|" + _source;
         }
 
         [SuppressMessage("Microsoft.Design", "CA1032:ImplementStandardExceptionConstructors",
@@ -263,6 +264,7 @@ Description("Specifies the count of updates done before the exception.")]
         {
             CSecureException csecex = new CSecureException(ex.Message, ex);
             csecex.Source = ex.Source;
+            csecex.ErrorID = GetErrorID(ex);
             throw (csecex);
         }
         public static bool IsInternalID(uint ErrorID)

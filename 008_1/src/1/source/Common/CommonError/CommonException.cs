@@ -31,6 +31,7 @@ namespace Pritatro.Common.CustomException
                                 StreamingContext context)
             : base(info, context)
         {
+            this.errorCode = (CommonErrorCode)info.GetValue("ErrorID1", typeof(CommonErrorCode));
 
         }
 

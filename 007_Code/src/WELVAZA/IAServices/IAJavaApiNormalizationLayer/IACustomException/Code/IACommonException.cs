@@ -27,7 +27,9 @@ namespace IACustomException
 
         IACommonException(SerializationInfo info, StreamingContext context)
             : base(info, context)
-        { }
+        {
+            this.errorCode = (IACommonErrorCode)info.GetValue("ErrorID1", typeof(IACommonErrorCode));
+        }
 
         public IACommonException(IACommonErrorCode errorID, System.Exception systemException)
             : base(systemException.Message, systemException)

@@ -6,7 +6,7 @@ namespace SyvaTro
     /// This Class provides the implementation of a scaled-down
     /// version encryption algorithm
     /// </summary>
-    public class TornevanSmartNetAlgorithm
+    public class AcpSmartNetAlgorithm
     {
         #region Private Declarations
 
@@ -21,7 +21,7 @@ namespace SyvaTro
         private byte m_key2;
         private byte m_key3;
         private byte chr;
-        private TornevanRNGenerator tornevanRng;
+        private AcpRNGenerator tornevanRng;
         #endregion
 
         #region Internal Methods
@@ -72,7 +72,7 @@ namespace SyvaTro
             if (is_first_char)
             {
 
-                this.tornevanRng = new TornevanRNGenerator();
+                this.tornevanRng = new AcpRNGenerator();
                 for (count = 0; count < 9; count++)
                 {
                     encrypt_buffer[count] = (byte)this.tornevanRng.NextSNetRandomValue;
@@ -186,7 +186,7 @@ namespace SyvaTro
                 this.m_key3 = 0;
                 this.working_key = 0;
                 this.chr = 0;
-                this.tornevanRng = new TornevanRNGenerator();
+                this.tornevanRng = new AcpRNGenerator();
             }
 
             if (this.char_pos < 9)

@@ -6,13 +6,13 @@ namespace SyvaTro
     /// <summary>
     /// Interface for Encryption and Decryption Classes
     /// </summary>
-    public interface ITornevanEncryptDecrypt
+    public interface IAcpEncryptDecrypt
     {
         byte[] Encrypt(byte[] plainData);
         byte[] Decrypt(byte[] encryptedData);
     }
 
-    public interface ITornevanCryptoStream
+    public interface IAcpCryptoStream
     {
         Stream GetWriter(Stream stream);
         Stream GetReader(Stream stream);
@@ -21,7 +21,7 @@ namespace SyvaTro
     /// <summary>
     /// Interface which is implemented to provide encryption and decryption of XML documents
     /// </summary>
-    public interface ITornevanXMLEncryptDecrypt
+    public interface IAcpXMLEncryptDecrypt
     {
         void EncryptXMLFile(string inputFileName, string outputFileName);
         void EncryptXMLDoc(XmlDocument Doc, string outputFileName);
