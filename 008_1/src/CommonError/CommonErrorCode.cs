@@ -30,6 +30,7 @@ namespace Pritatro.Common.CustomException
         [EnumMember]        KeyNotFoundException = 12,
         [EnumMember]        OperationIsCancelled = 13,
         [EnumMember]        FileIOAccessError = 14,
+        [EnumMember]        NormalCompletion = 15,
 
         // Communication Service Error Code Range: 50         ~          99
         [EnumMember] CommunicationServiceNotAvailabe = 50,

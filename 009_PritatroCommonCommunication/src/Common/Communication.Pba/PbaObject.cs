@@ -179,7 +179,7 @@ namespace Pritatro.Common.Communication.Pba
         #region Codeplug
         public void SetCodeplug(IshItemCollection ishItemCollection)
         {
-            UtilityMethods.CheckIfParameterIsNull(ishItemCollection, CommonErrorCode.InvalidParameter);
+            UtilityMethods.CheckIfParameterIsNull(ishItemCollection, CommonErrorCode.InvalidArgument);
             CodeplugData.Initialize(ishItemCollection);
         }
 
@@ -203,7 +203,7 @@ namespace Pritatro.Common.Communication.Pba
 
         public void SetCodeplug(List<KeyValuePair<ushort, byte[]>> fdiBlockList)
         {
-            UtilityMethods.CheckIfParameterIsNull(fdiBlockList, CommonErrorCode.InvalidParameter);
+            UtilityMethods.CheckIfParameterIsNull(fdiBlockList, CommonErrorCode.InvalidArgument);
             CodeplugData.Initialize(fdiBlockList);
         }
 
@@ -229,7 +229,7 @@ namespace Pritatro.Common.Communication.Pba
 
         public void SetCodeplug(byte[] cpImage)
         {
-            UtilityMethods.CheckIfParameterIsNull(cpImage, CommonErrorCode.InvalidParameter);
+            UtilityMethods.CheckIfParameterIsNull(cpImage, CommonErrorCode.InvalidArgument);
             CodeplugData.Initialize(cpImage);
         }
 
@@ -258,7 +258,7 @@ namespace Pritatro.Common.Communication.Pba
         /// <param name="packs">array of language packs</param>
         public void SetLpInfo(List<PackHeader> packs)
         {
-            UtilityMethods.CheckIfParameterIsNull(packs, CommonErrorCode.InvalidParameter);
+            UtilityMethods.CheckIfParameterIsNull(packs, CommonErrorCode.InvalidArgument);
 
             if (LanguagePackData == null)
                 LanguagePackData = new LanguagePackData();
@@ -290,7 +290,8 @@ namespace Pritatro.Common.Communication.Pba
                 if (languagePack != null)
                 {
                     tetraLanguagePackInfo = new PackHeader();
-                    tetraLanguagePackInfo.compareID = (uint)Convert.ToInt32(languagePack.PackID, System.Globalization.CultureInfo.InvariantCulture);
+                    tetraLanguagePackInfo.packid = languagePack.PackID;
+                    tetraLanguagePackInfo.compareID = languagePack.CompareID;
                     tetraLanguagePackInfo.type = languagePack.PackType;
                     tetraLanguagePackInfo.imageName = languagePack.PackFilePath;
                     tetraLanguagePackInfoArray.Add(tetraLanguagePackInfo);
@@ -306,7 +307,7 @@ namespace Pritatro.Common.Communication.Pba
         /// <param name="packs"></param>
         public void SetLpInfo(List<PcrLanguagePackInfo> packs)
         {
-            UtilityMethods.CheckIfParameterIsNull(packs, CommonErrorCode.InvalidParameter);
+            UtilityMethods.CheckIfParameterIsNull(packs, CommonErrorCode.InvalidArgument);
 
             if (LanguagePackData == null)
                 LanguagePackData = new LanguagePackData();
@@ -321,7 +322,7 @@ namespace Pritatro.Common.Communication.Pba
 
         public void SetTTSLpInfo(List<TTSLanguagePackInfo> packs)
         {
-            UtilityMethods.CheckIfParameterIsNull(packs, CommonErrorCode.InvalidParameter);
+            UtilityMethods.CheckIfParameterIsNull(packs, CommonErrorCode.InvalidArgument);
 
             if (TTSLanguagePackData == null)
                 TTSLanguagePackData = new LanguagePackData();
@@ -380,7 +381,7 @@ namespace Pritatro.Common.Communication.Pba
         #region LLP
         public void SetLlp(byte[] llpData)
         {
-            UtilityMethods.CheckIfParameterIsNull(llpData, CommonErrorCode.InvalidParameter);
+            UtilityMethods.CheckIfParameterIsNull(llpData, CommonErrorCode.InvalidArgument);
             LocalLangaugePack.Initialize(llpData);
         }
 
@@ -537,7 +538,7 @@ namespace Pritatro.Common.Communication.Pba
         public void GenerateDifferetialCodeplug(PbaObject basePba)
         {
             if (basePba == null || basePba.CodeplugData == null || this.CodeplugData == null)
-                throw new CommonException(CommonErrorCode.InvalidParameter);
+                throw new CommonException(CommonErrorCode.InvalidArgument);
 
             IshItemCollection dwnloadCodeplugCollection = this.GetCodeplugInIshItemCollection();
             IshItemCollection baseCodeplugCollection = basePba.GetCodeplugInIshItemCollection();

@@ -1,0 +1,41 @@
+using System.IO;
+using SyvaTro;
+
+namespace Pritatro.Common.CommonLib
+{
+    /// <summary>
+    /// At-rest encryption of PBA and job files, on SyvaTro's AcpCryptoStream.
+    /// </summary>
+    public class EnDecryptStreamHelper
+    {
+        public static readonly EnDecryptStreamHelper Instance = new EnDecryptStreamHelper();
+
+        private EnDecryptStreamHelper()
+        {
+        }
+
+        public Stream CreateCryptoFlStream(string path, FileAccess access)
+        {
+            bool forRead = access == FileAccess.Read;
+            return CreateCryptoFlStream(new FileStream(path, forRead ? FileMode.Open : FileMode.Create, access), forRead);
+        }
+
+        /// <summary>
+        /// A decrypting stream over <paramref name="stream"/> when <paramref name="forRead"/>, else an encrypting CryptoStream.
+        /// </summary>
+        public Stream CreateCryptoFlStream(Stream stream, bool forRead)
+        {
+            AcpCryptoStream crypto = new AcpCryptoStream();
+            return forRead ? crypto.GetReader(stream) : crypto.GetWriter(stream);
+        }
+
+        public byte[] GetBytesFromStream(Stream stream)
+        {
+            using (MemoryStream memory = new MemoryStream())
+            {
+                stream.CopyTo(memory);
+                return memory.ToArray();
+            }
+        }
+    }
+}
