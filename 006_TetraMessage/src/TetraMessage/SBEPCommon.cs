@@ -4,6 +4,17 @@ namespace Pritatro.Common.Communication
 {
     public static class SBEPCommon
     {
+        /// <summary>OperationFlag bit for 4-byte addresses (SBEPOpFlag.SBEP_A4S2).</summary>
+        public const uint RequestExtendedAddress = 0x1;
+
+        /// <summary>First byte the boot code answers a raw status request with.</summary>
+        public enum BootRevision : byte
+        {
+            Boot_R2_50 = 0x50,
+            Boot_R1_00 = 0x60,
+            Boot_Stm = 0xF5
+        }
+
         public static TetraMsgOpResult ReverseBytesAndCopy(byte[] dstBuffer, int dstIndex, byte[] srcBuffer, int srcIndex, int reverseLength)
         {
             TetraMsgOpResult result = TetraMsgOpResult.UNEXPECTED_EXCEPTION_ERROR;
@@ -32,8 +43,8 @@ namespace Pritatro.Common.Communication
             if (check)
             {
                 // data need to be revsered
-                Array.Reverse(srcBuffer, srcIndex, reverseLength);
                 Array.Copy(srcBuffer, srcIndex, dstBuffer, dstIndex, reverseLength);
+                Array.Reverse(dstBuffer, dstIndex, reverseLength);
                 result = TetraMsgOpResult.SUCCESS;
             }
 

@@ -92,12 +92,9 @@ namespace Pritatro.Common.Communication
             TetraMsgOpResult result = TetraMsgOpResult.TETRA_MSG_ERRC_OTHER;
 
             //   Adjust the end address by substracting 1
-            if (_myEndAddress > _myBeginAddress)
-            {
-                _myEndAddress--;
-            }
+            uint lastAddress = _myEndAddress > _myBeginAddress ? _myEndAddress - 1 : _myEndAddress;
             //   Execute the write message
-            byte[] buffer = new byte[8];
+            byte[] buffer = new byte[9];
             buffer[0] = 0x08;
 
             byte[] temp = BitConverter.GetBytes(_myBeginAddress);
@@ -109,8 +106,8 @@ namespace Pritatro.Common.Communication
 
             if (bSuccess)
             {
-                temp = BitConverter.GetBytes(_myEndAddress);
-                result = SBEPCommon.ReverseBytesAndCopy(buffer, 4, temp, 0, 4);
+                temp = BitConverter.GetBytes(lastAddress);
+                result = SBEPCommon.ReverseBytesAndCopy(buffer, 5, temp, 0, 4);
                 if (result != TetraMsgOpResult.TETRA_MSG_SUCCESS)
                 {
                     bSuccess = false;
@@ -120,8 +117,7 @@ namespace Pritatro.Common.Communication
             if (bSuccess)
             {
                 //  return write buffer
-                MyCommandBuffer = new byte[7];
-                Array.Copy(buffer, MyCommandBuffer, 7);
+                MyCommandBuffer = buffer;
             }
             OperationResult = result;
             return result;

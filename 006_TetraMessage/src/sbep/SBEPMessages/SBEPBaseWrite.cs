@@ -45,7 +45,7 @@ namespace Pritatro.Common.Communication
             if (loop)
             {
                 op = this.Executor.SendRequest(true, this.MyCommandBuffer, this.hasReply, out this._myReplyMessageBuffer);
-                if (op != TetraMsgOpResult.Success)
+                if (op != TetraMsgOpResult.Success || !this.hasReply)
                 {
                     loop = false;
                 }
@@ -216,7 +216,7 @@ namespace Pritatro.Common.Communication
                             else if (uOpCode == (ushort)Mpm.TetraConsts.OpCode.WriteErrorEx ||
                                 uOpCode == (ushort)Mpm.TetraConsts.OpCode.WriteError)
                             {
-                                op = TetraMsgOpResult.ReceivedEraseErrorMessage;
+                                op = TetraMsgOpResult.ReceivedWriteErrorMessage;
                                 // this is negative response, we don't want to check it.
                                 loop = false;
                             }

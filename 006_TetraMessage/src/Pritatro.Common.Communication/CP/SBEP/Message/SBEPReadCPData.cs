@@ -30,6 +30,7 @@ namespace Pritatro.Common.Communication
 
         public SBEPReadCPData(ICommunicationPipe transPipe)
         {
+            InternalStartAddress = READ_CP_DATA_ADDRESS;
             TransportPipe = transPipe;
         }
 

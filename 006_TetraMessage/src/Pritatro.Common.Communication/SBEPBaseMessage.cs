@@ -1,0 +1,69 @@
+using Pritatro.Common.Communication.CommunicationPipe;
+using Pritatro.Common.Communication.TetraUtility;
+using Pritatro.Common.LogUtility;
+
+namespace Pritatro.Common.Communication
+{
+    /// <summary>
+    /// Base of the SBEP messages: the command and reply buffers, and the executor that carries them over the pipe.
+    /// </summary>
+    public abstract class SBEPBaseMessage
+    {
+        private readonly SbepMessageExecutor _executor = new SbepMessageExecutor();
+        private ICommunicationPipe _transportPipe;
+
+        protected byte[] _myReplyMessageBuffer;
+
+        protected SBEPBaseMessage()
+        {
+            hasReply = true;
+            AddCheckSum = true;
+            OperationFlag = 0;
+            OperationResult = TetraMsgOpResult.Undefined;
+        }
+
+        public ICommunicationPipe TransportPipe
+        {
+            get { return _transportPipe; }
+            set
+            {
+                _transportPipe = value;
+                _executor.CommPipe = value;
+            }
+        }
+
+        public SbepMessageExecutor Executor
+        {
+            get { return _executor; }
+        }
+
+        public byte[] MyCommandBuffer { get; set; }
+
+        public bool hasReply { get; set; }
+
+        /// <summary>
+        /// SBEPCommon.RequestExtendedAddress (0x1) for 4-byte addresses; 0x2 to read all data from the address.
+        /// </summary>
+        public uint OperationFlag { get; set; }
+
+        public bool AddCheckSum { get; set; }
+
+        public TetraMsgOpResult OperationResult { get; protected set; }
+
+        protected byte[] InternalDataToWrite { get; set; }
+
+        public abstract void ExecuteMessage();
+
+        protected abstract TetraMsgOpResult BaseBuildCommandMessage();
+
+        protected virtual TetraMsgOpResult ParseReplyMessage(byte[] buffer, ushort uOpCode)
+        {
+            return TetraMsgOpResult.Success;
+        }
+
+        protected void LogStatusInformation(string who)
+        {
+            LogManager.GetLogger(TetraCommConstants.COMM_LOGGER_NAME).Error("{0} failed: {1}", who, OperationResult);
+        }
+    }
+}

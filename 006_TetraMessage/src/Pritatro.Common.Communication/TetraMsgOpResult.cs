@@ -1,0 +1,58 @@
+namespace Pritatro.Common.Communication
+{
+    /// <summary>
+    /// Result of a radio message operation, shared by the SBEP, RP and AT protocols.
+    /// </summary>
+    public enum TetraMsgOpResult
+    {
+        Success = 0,
+        SUCCESS = Success,
+        OK = Success,
+        OP_SUCCESS = Success,
+        TETRA_MSG_SUCCESS = Success,
+        TETRA_MSG_RP_SUCCESS = Success,
+        SBEP_RETURN_OK = Success,
+        Undefined,
+        UNEXPECTED_EXCEPTION_ERROR,
+        NULL_REFERENCE_ERROR,
+        NETWORK_DATA_FORMAT_ERROR,
+        CORRUPT_DATA,
+        BUFFER_SIZE_MISMATCH,
+        ERROR_GENERAL_FAILURE,
+        INPUT_BUFFER_IS_NULL,
+        INVALID_INPUT_PARAMETERS,
+        MSGID_MISMATCH,
+        FailedToOpenPort,
+        FailedToReceiveReply,
+        InvalidParameterTypeOrRange,
+        ReceivedEraseErrorMessage,
+        ReceivedInvalidReplyMessage,
+        ReceivedMessageInProgress,
+        ReceivedNAKMessage,
+        ReceivedWriteErrorMessage,
+        ReplyMessageOutOfSpace,
+        UnexpectedCommPipeError,
+        RP_CH_NO_SN_OR_DIE_ID,
+        RP_RADIO_REJECTED,
+        TETRA_MSG_ERRC_ARG1,
+        TETRA_MSG_ERRC_OTHER,
+        TETRA_MSG_INCORRECT_REPLY,
+        TETRA_MSG_INVALID_DIE_ID,
+        TETRA_MSG_INVALID_PARAMETER,
+        TETRA_MSG_INVALID_TEI,
+        SBEP_BAD_MESSAGE_BUFFER,
+        SBEP_BAD_UINT16_VALUE,
+        SBEP_COMM_INTERFACE_NULL,
+        SBEP_COMM_INTERFACE_READ_FAILED,
+        SBEP_COMM_INTERFACE_WRITE_FAILED,
+        SBEP_COMM_PIPE_NULL,
+        SBEP_COMM_TIMEOUT,
+        SBEP_CORRUPT_CHECKSUM,
+        SBEP_ERROR_DEVICE_BUSY,
+        SBEP_INCOMPLETE_WRITE,
+        SBEP_INVALID_RESPONSE,
+        SBEP_NAK,
+        SBEP_NO_REPLY,
+        ERROR_MAX
+    }
+}
