@@ -6,8 +6,6 @@ using System.Net;
 using Pritatro.Common.Communication.CommonUtil;
 using Pritatro.Common.Communication.Pba;
 using Pritatro.Common.CustomException;
-using Pritatro.Common.Diagnostic;
-using Pritatro.Common.Diagnostic.UploadFile;
 
 
 namespace Pritatro.Common.Communication
@@ -71,7 +69,7 @@ namespace Pritatro.Common.Communication
             }
             catch (CommonException e)
             {
-                throw new CommonException(CommonErrorCode.PBBDeviceInventoryFailed, e.Message);
+                throw new CommonException(CommonErrorCode.CommunicationPipeReadDeviceInventoryFailed, e.Message);
             }
 
             try
@@ -95,7 +93,7 @@ namespace Pritatro.Common.Communication
             }
             catch (CommonException e)
             {
-                throw new CommonException(CommonErrorCode.ApplicationListFailed, e.Message);
+                throw new CommonException(CommonErrorCode.CommunicationPipeReadAppInventoryFailed, e.Message);
             }
 
             try
@@ -113,7 +111,7 @@ namespace Pritatro.Common.Communication
             }
             catch (CommonException e)
             {
-                throw new CommonException(CommonErrorCode.LicenseInventoryFailed, e.Message);
+                throw new CommonException(CommonErrorCode.CommunicationPipeReadLicenseInventoryFailed, e.Message);
             }
 
             try
@@ -162,7 +160,7 @@ namespace Pritatro.Common.Communication
             }
             catch (CommonException e)
             {
-                throw new CommonException(CommonErrorCode.UELogFailedToDownload, e.Message);
+                throw new CommonException(CommonErrorCode.CommunicationPipeReadUELogFailed, e.Message);
             }
             returnPba.PbbReadData = readData;
             return returnPba;
@@ -184,7 +182,7 @@ namespace Pritatro.Common.Communication
                 }
                 catch (Exception ex)
                 {
-                    throw new CommonException(CommonErrorCode.FailedToReset, ex.Message);
+                    throw new CommonException(CommonErrorCode.CommunicationPipeFactoryResetFailed, ex.Message);
                 }
                 try
                 {
@@ -233,7 +231,7 @@ namespace Pritatro.Common.Communication
             }
             catch (Exception ex)
             {
-                throw new CommonException(CommonErrorCode.PBBPackageProvisioningFailed, ex.Message);
+                throw new CommonException(CommonErrorCode.CommunicationPipePackageProvisioningFailed, ex.Message);
             }
             #endregion
 
@@ -271,7 +269,7 @@ namespace Pritatro.Common.Communication
             }
             catch (Exception ex)
             {
-                throw new CommonException(CommonErrorCode.PBBConfigurationFailed, ex.Message);
+                throw new CommonException(CommonErrorCode.CommunicationPipeConfigurationFailed, ex.Message);
             }
             #endregion
 
@@ -302,7 +300,7 @@ namespace Pritatro.Common.Communication
             }
             catch (Exception ex)
             {
-                throw new CommonException(CommonErrorCode.PBBHomeSetFailed, ex.Message);
+                throw new CommonException(CommonErrorCode.CommunicationPipeHomeSetFailed, ex.Message);
             }
             #endregion
 
@@ -340,7 +338,7 @@ namespace Pritatro.Common.Communication
             }
             catch (Exception ex)
             {
-                throw new CommonException(CommonErrorCode.PBBHomeSetFailed, ex.Message);
+                throw new CommonException(CommonErrorCode.CommunicationPipeSimpleTouchFailed, ex.Message);
             }
             #endregion
 
@@ -363,7 +361,7 @@ namespace Pritatro.Common.Communication
                     }
                     catch (Exception e)
                     {
-                        throw new CommonException(CommonErrorCode.PBBUninstallFailed, string.Format("Failed to uninstall app:{0}\n{1}", fileItem.Name, e.Message));
+                        throw new CommonException(CommonErrorCode.CommunicationPipeRemoveAppFailed, string.Format("Failed to uninstall app:{0}\n{1}", fileItem.Name, e.Message));
                     }
                 }
             }
@@ -394,7 +392,7 @@ namespace Pritatro.Common.Communication
                     }
                     catch (Exception e)
                     {
-                        throw new CommonException(CommonErrorCode.PBBInstallFailed, e.Message);
+                        throw new CommonException(CommonErrorCode.CommunicationPipeInstallAppFailed, e.Message);
                     }
                     
                 }
@@ -416,7 +414,7 @@ namespace Pritatro.Common.Communication
                     }
                     catch (Exception e)
                     {
-                        throw new CommonException(CommonErrorCode.UninstallAllCertFailed, e.Message);
+                        throw new CommonException(CommonErrorCode.CommunicationPipeUninstallAllCertificateFailed, e.Message);
                     }
             }
             #endregion
@@ -446,7 +444,7 @@ namespace Pritatro.Common.Communication
                     }
                     catch (Exception e)
                     {
-                        throw new CommonException(CommonErrorCode.InstallCertFailed, e.Message);
+                        throw new CommonException(CommonErrorCode.CommunicationPipeInstallCertificateFailed, e.Message);
                     }
                 }
             }
@@ -466,7 +464,7 @@ namespace Pritatro.Common.Communication
                 }
                 catch (Exception e)
                 {
-                    throw new CommonException(CommonErrorCode.DisableAllCertFailed, e.Message);
+                    throw new CommonException(CommonErrorCode.CommunicationPipeDisableAllSysCertificateFailed, e.Message);
                 }
             }
             #endregion
@@ -485,7 +483,7 @@ namespace Pritatro.Common.Communication
                 }
                 catch (Exception e)
                 {
-                    throw new CommonException(CommonErrorCode.EnableAllCertFailed, e.Message);
+                    throw new CommonException(CommonErrorCode.CommunicationPipeEnableAllSysCertificateFailed, e.Message);
                 }
             }
             #endregion
@@ -536,7 +534,7 @@ namespace Pritatro.Common.Communication
                 }
                 catch (Exception e)
                 {
-                    throw new CommonException(CommonErrorCode.PBBLicenseFailed, e.Message);
+                    throw new CommonException(CommonErrorCode.CommunicationPipeUpdateLicenseFailed, e.Message);
                 }
             }
             #endregion
@@ -563,7 +561,7 @@ namespace Pritatro.Common.Communication
                 }
                 catch (Exception e)
                 {
-                    throw new CommonException(CommonErrorCode.PBBUpdateFirmwareFailed, e.Message);
+                    throw new CommonException(CommonErrorCode.CommunicationPipeUpdateFirmwareFailed, e.Message);
                 }
             }
             #endregion
@@ -595,7 +593,7 @@ namespace Pritatro.Common.Communication
             }
             catch (Exception ex)
             {
-                throw new CommonException(CommonErrorCode.PBBPackageProvisioningFailed, ex.Message);
+                throw new CommonException(CommonErrorCode.CommunicationPipePackageProvisioningFailed, ex.Message);
             }
             #endregion
 

@@ -31,6 +31,8 @@ namespace Pritatro.Common.CustomException
         [EnumMember]        OperationIsCancelled = 13,
         [EnumMember]        FileIOAccessError = 14,
         [EnumMember]        NormalCompletion = 15,
+        [EnumMember]        ErrorConnectionFailure = 16,
+        [EnumMember]        ReadXDIFailed = 17,
 
         // Communication Service Error Code Range: 50         ~          99
         [EnumMember] CommunicationServiceNotAvailabe = 50,

@@ -50,7 +50,7 @@ namespace Pritatro.Common.Communication
         {
             if (!response.IsSuccessStatusCode)
             {
-                throw new CommonException(CommonErrorCode.ErrorNetworkHttpStatus, String.Concat("Unexpected HTTP response status code: ", (int)response.StatusCode));
+                throw new CommonException(CommonErrorCode.HttpReplyUnexpectedStatus, String.Concat("Unexpected HTTP response status code: ", (int)response.StatusCode));
             }
         }
     }

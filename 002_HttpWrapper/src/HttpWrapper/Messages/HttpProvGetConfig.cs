@@ -5,7 +5,7 @@ namespace Pritatro.Common.Communication
 {
     public class HttpProvGetConfig : HttpMessageBase
     {
-        private byte[] ConfigFileData;
+        public byte[] ConfigFileData;
 
         public HttpProvGetConfig(string fileTag)
             : base(HttpMethod.Get, HttpWrapperConstants.ProvConfig)

@@ -33,31 +33,31 @@ namespace Pritatro.Common.Communication
             switch ((int)statusCode)
             {
                 case 419:
-                    throw new CommonException(CommonErrorCode.ErrorProvRejected, "Configuration failed. Config service rejected invalid files.");
+                    throw new CommonException(CommonErrorCode.HttpProvConfigFileRejected, "Configuration failed. Config service rejected invalid files.");
                 case 421:
-                    throw new CommonException(CommonErrorCode.ErrorProvBusy, "Configuration failed. Config service is busy.");
+                    throw new CommonException(CommonErrorCode.HttpProvConfigServiceBusy, "Configuration failed. Config service is busy.");
 
                 case 461:
-                    throw new CommonException(CommonErrorCode.ErrorProvTcLicenseOperationFailure, "TC license Operation failed.");
+                    throw new CommonException(CommonErrorCode.Http_LICENSE_TC_FAILURE, "TC license Operation failed.");
                 case 462:
-                    throw new CommonException(CommonErrorCode.ErrorProvTcUpdateFailure, "TC config update failed.");
+                    throw new CommonException(CommonErrorCode.Http_CONFIG_TC_FAILURE, "TC config update failed.");
                 case 463:
-                    throw new CommonException(CommonErrorCode.ErrorProvTcConnectionFailure, "Connect to TC failure.");
+                    throw new CommonException(CommonErrorCode.Http_CONNECT_TC_FAILURE, "Connect to TC failure.");
 
                 case 471:
-                    throw new CommonException(CommonErrorCode.ErrorProvMySpeakLicenseOperationFailure, "MNIS license operation failed.");
+                    throw new CommonException(CommonErrorCode.Http_LICENSE_MNIS_FAILURE, "MNIS license operation failed.");
                 case 472:
-                    throw new CommonException(CommonErrorCode.ErrorProvMySpeakUpdateFailure, "MNIS config update failed.");
+                    throw new CommonException(CommonErrorCode.Http_CONFIG_MNIS_FAILURE, "MNIS config update failed.");
 
                 case 481:
-                    throw new CommonException(CommonErrorCode.ErrorProvUemLicenseOperationFailure, "UEM license operation failed.");
+                    throw new CommonException(CommonErrorCode.Http_LICENSE_UEM_FAILURE, "UEM license operation failed.");
                 case 482:
-                    throw new CommonException(CommonErrorCode.ErrorProvUemUpdateFailure, "UEM config update failed (FUTURE).");
+                    throw new CommonException(CommonErrorCode.Http_CONFIG_UEM_FAILURE, "UEM config update failed (FUTURE).");
 
                 case 491:
-                    throw new CommonException(CommonErrorCode.ErrorProvIpChangeFailure, "IP address change failed.");
+                    throw new CommonException(CommonErrorCode.Http_IP_CHANGE_FAILURE, "IP address change failed.");
                 case 492:
-                    throw new CommonException(CommonErrorCode.ErrorProvNtpChangeFailure, "NTP address change failure.");
+                    throw new CommonException(CommonErrorCode.Http_NTP_CHANGE_FAILURE, "NTP address change failure.");
                 default:
                     base.HandleResponseStatusCode(response);
                     break;
