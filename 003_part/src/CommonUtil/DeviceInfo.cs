@@ -4,11 +4,14 @@ namespace Pritatro.Common.Communication.CommonUtil
 {
     public enum ProductFamily
     {
-        Bluetooth
+        Bluetooth,
+        Pac,
+        Pcr496
     }
 
     public enum RadioState
     {
+        IDLE,
         PBB
     }
 
@@ -22,6 +25,10 @@ namespace Pritatro.Common.Communication.CommonUtil
         public string SerialNumber { get; set; }
 
         public RadioState RadioState { get; set; }
+
+        public string RadioID { get; set; }
+
+        public ConnectionInfo ConnectionInfo { get; set; }
     }
 
     [Serializable]

@@ -7,7 +7,11 @@ namespace Pritatro.Common.Communication.CommonUtil
 
     public enum RadioOperation
     {
-        NONE
+        NONE,
+        READ,
+        PREFETCH,
+        WRITE,
+        POST_WRITE
     }
 
     public enum DeviceMode

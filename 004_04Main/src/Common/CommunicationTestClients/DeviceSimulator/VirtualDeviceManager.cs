@@ -11,6 +11,10 @@ namespace Common.Communication.Simulator
     /// </summary>
     public class VirtualDeviceManager
     {
+        public const string PID_ASTRO = "99999";
+        public const string PID_PCR = "99998";
+        public const string PID_PBB = "_PBB_VirtualDevice";
+
         /// <summary>
         /// Store the buffered device information
         /// </summary>
@@ -46,11 +50,11 @@ namespace Common.Communication.Simulator
             if (System.Reflection.Assembly.GetEntryAssembly() == null)
             {
                 //unit test running folder here is a temp one
-                filePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\VirtualRadios" + "\\DeviceTypeList.xml";
+                filePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "VirtualRadios", "DeviceTypeList.xml");
             }
             else
             {
-                filePath = VRDefinitions.VirtualDeviceFolder + "\\DeviceTypeList.xml";
+                filePath = System.IO.Path.Combine(VRDefinitions.VirtualDeviceFolder, "DeviceTypeList.xml");
             }
 
             return filePath;

@@ -26,11 +26,11 @@ namespace Common.Communication.Simulator
             if (System.Reflection.Assembly.GetEntryAssembly() == null)
             {
                 //unit test running folder here is a temp one
-                filePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\VirtualRadios" + "\\DeviceTypeList.xml";
+                filePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "VirtualRadios", "DeviceTypeList.xml");
             }
             else
             {
-                filePath = VRDefinitions.VirtualDeviceFolder + "\\DeviceTypeList.xml";
+                filePath = System.IO.Path.Combine(VRDefinitions.VirtualDeviceFolder, "DeviceTypeList.xml");
             }
 
             return filePath;
@@ -97,7 +97,7 @@ namespace Common.Communication.Simulator
                 {
                     foreach (LESystemDevicesInfo le in _LEDevices.LESysDeviceList)
                     {
-                        if (ReferenceEquals(leInfo, le.LESystem))
+                        if (LeInfoMatched(leInfo, le.LESystem))
                         {
                             virtualLeFound = true;
                             Task.Factory.StartNew(() => OnCloseLE(le));

@@ -10,7 +10,7 @@ namespace Common.Communication.Simulator
         /// <summary>
         /// .EXE folder
         /// </summary>
-        public static readonly string BaseFolder = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
+        public static readonly string BaseFolder = System.IO.Path.GetDirectoryName((System.Reflection.Assembly.GetEntryAssembly() ?? System.Reflection.Assembly.GetExecutingAssembly()).Location);
 
         public static string VirtualDeviceFolder = System.IO.Path.Combine(BaseFolder, VirtualDeviceFolderName);
 

@@ -62,11 +62,11 @@ namespace Common.Communication.Simulator
             {
                 // executed in command line, e.g. PCRCmd.A
                 string basePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                strFilePath = basePath + "\\VirtualRadios\\LESystemList.xml";
+                strFilePath = System.IO.Path.Combine(basePath, "VirtualRadios", "LESystemList.xml");
             }
             else
             {
-                strFilePath = VRDefinitions.VirtualDeviceFolder + "\\LESystemList.xml";
+                strFilePath = System.IO.Path.Combine(VRDefinitions.VirtualDeviceFolder, "LESystemList.xml");
             }
             return strFilePath;
         }

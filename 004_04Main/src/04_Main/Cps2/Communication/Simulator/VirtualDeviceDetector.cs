@@ -54,7 +54,7 @@ namespace Common.Communication.Simulator
             {
                 TraceLogger.Instance.WriteError("Get virtual folder failed, error message:", e);
                 string basePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                dirPath = basePath + "\\VirtualRadios";
+                dirPath = System.IO.Path.Combine(basePath, "VirtualRadios");
             }
             return dirPath;
         }
@@ -211,7 +211,8 @@ namespace Common.Communication.Simulator
                 {
                     radioProfile.PID = "_PBB_VirtualDevice";
                     radioProfile.RadioType = RadioType.MOTOTRBO_DISPLAY_RADIO;
-                    radioInfo.SerialNumber = Encoding.ASCII.GetString(Convert.FromBase64String(radioInfo.SerialNumber));
+                    if (!forceAttach) // re-attached radios were decoded when first scanned
+                        radioInfo.SerialNumber = Encoding.ASCII.GetString(Convert.FromBase64String(radioInfo.SerialNumber));
                 }
                 else
                 {
@@ -280,7 +281,12 @@ namespace Common.Communication.Simulator
         /// <param name="serialNumber">Serial number</param>
         public void DetachDevice(ConnectionType connType, string serialNumber)
         {
-            //Do nothing
+            List<KeyValuePair<DeviceInfo, PbaObject>> radioList = VirtualDeviceManager.Instance.GetBufferedDevices(connType, serialNumber);
+
+            if (radioList.Count > 0)
+            {
+                DetachDevice(new VirtualRadioProfile() { Device = radioList[0], RadioID = radioList[0].Key.RadioID });
+            }
         }
 
         public bool DetachDevice(Pritatro.Common.Communication.IRadioProfile radioProf)

@@ -192,7 +192,7 @@ namespace Common.Communication.Simulator
                 catch (InvalidCastException e)
                 {
                     // the following exception will not be raised since this is an internal method interface and value was tested above
-                    throw new CommonException(CommonErrorCode.InputParameterError, e);
+                    throw new CommonException(CommonErrorCode.InvalidArgument, e);
                 }
 
                 var returnMessage = new PbaObject();
