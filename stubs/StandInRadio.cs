@@ -1,11 +1,13 @@
 // Stand-in for a Tetra radio on a serial link, for the tests: it opens a pseudo-terminal pair, gives the
-// slave's path as the port name for TetraCommPipe, and answers the SBEP flash protocol from its own memory
-// image and identity values. It is not the radio's firmware; it keeps just the state the protocol reports.
+// slave's path as the port name for TetraCommPipe, and answers the SBEP flash protocol, AT commands, RP
+// messages and the RCE boot-loader download from its own memory image, identity and state. It is not the
+// radio's firmware; it keeps just the state the protocols report.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 
 namespace Pritatro.Common.Tests.StandIns
@@ -90,11 +92,23 @@ namespace Pritatro.Common.Tests.StandIns
             }
         }
 
-        // One SBEP request: code(2) [len] ... CS; low nibble of byte 0 = bytes after byte 1 (0xF: a 16-bit length follows).
+        // The first byte tells the protocol: 0xFx SBEP, 0x00 RP, 'A' an AT command, "aA" auto-baud, 0x55/0xAA an RCE header.
         bool TakeFrame()
         {
+            if (_pending.Count == 0) return false;
+            byte first = _pending[0];
+            if (first == 0x00) return TakeRp();
+            if (first == 'A') return TakeAt();
+            if (first == 'a') return TakeAutoBaud();
+            if (first == 0x55 || first == 0xAA) return TakeRce();
+            if ((first & 0xF0) != 0xF0) { _pending.RemoveAt(0); return true; }
+            return TakeSbep();
+        }
+
+        // One SBEP request: code(2) [len] ... CS; low nibble of byte 0 = bytes after byte 1 (0xF: a 16-bit length follows).
+        bool TakeSbep()
+        {
             if (_pending.Count < 2) return false;
-            if ((_pending[0] & 0xF0) != 0xF0) { _pending.RemoveAt(0); return true; }
             int size = _pending[0] & 0x0F;
             int header = 2;
             if (size == 0x0F)
@@ -268,6 +282,167 @@ namespace Pritatro.Common.Tests.StandIns
                 case 0x27: CorruptFlag = true; return true;
                 default: return false;
             }
+        }
+
+        // --- AT state ---
+        public string Manufacturer = "Pritatro", ModelType = "VT5366", AtTEI = "041AB926D5FE061", ISSI = "9999994300", GSSI = "9999990003";
+        public string RadioVersion = "1.24.33.13", ControlHeadVersion = "4.24.03", OPTA = "B82", CpuId = "0050E";
+        public string DmsText = "LINE1\r\nLINE2", AccessCode = "1234";
+        public int FClass, RPState = -1;
+
+        // AT command up to CR; verbose replies end with the final result OK, ERROR or +CME ERROR: 16 (incorrect password)
+        bool TakeAt()
+        {
+            int end = _pending.IndexOf(0x0D);
+            if (end < 0) return false;
+            string command = Encoding.ASCII.GetString(_pending.GetRange(0, end).ToArray());
+            _pending.RemoveRange(0, end + 1);
+            string reply = At(command);
+            Send(Encoding.ASCII.GetBytes(reply));
+            return true;
+        }
+
+        string At(string command)
+        {
+            const string ok = "\r\nOK\r\n", badCode = "\r\n+CME ERROR: 16\r\n";
+            string argument = command.Substring(command.IndexOf('=') + 1);
+            if (command == "ATI")
+                return string.Format("Manufacturer: {0}\r\nModel Type: {1}\r\nTEI: {2}\r\nBirth-OPTA: {3}\r\nISSI: {4}\r\nGSSI: {5}\r\n" +
+                    "Radio_Ver: {6}\r\nCPU_HW_ID: {7}\r\nCtrl_Ver: {8}\r\nOK\r\n", Manufacturer, ModelType, AtTEI, OPTA, ISSI, GSSI, RadioVersion, CpuId, ControlHeadVersion);
+            if (command.StartsWith("AT+MCDMSEXT="))
+                return argument != AccessCode ? badCode : "\r\n" + DmsText + "\r\n" + ok;
+            if (command.StartsWith("AT+MCDMSERS="))
+            {
+                if (argument != AccessCode) return badCode;
+                DmsText = "";
+                return ok;
+            }
+            if (command.StartsWith("AT+MCDMSCHCOD="))
+            {
+                string[] codes = argument.Split(',');
+                if (codes[0] != AccessCode) return badCode;
+                AccessCode = codes[1];
+                return ok;
+            }
+            if (command.StartsWith("AT+FCLASS=")) { FClass = int.Parse(argument); return ok; }
+            if (command.StartsWith("AT+MCRPS=")) { RPState = int.Parse(argument); return ok; }
+            return "\r\nERROR\r\n";
+        }
+
+        // --- RP state ---
+        public bool Mobile, ProtocolII;
+        public bool PortableCPChanged, MobileControlHeadCPChanged, MobileTransCPChanged;
+        public ushort PortableFw = 0x0102, MobileControlHeadFw = 0x0304, MobileTransFw = 0x0506;
+        public List<byte[]> FlashPackets = new List<byte[]>();
+        /// <summary>The radio's id: 15 hex digits of TEI (scheme MR5.5); null sends an invalid (all 0xFF) id.</summary>
+        public string RpTEI = "123456789ABCDEF";
+        /// <summary>Control-head serial number (16 hex digits below the scheme bits) and die ids; null: none.</summary>
+        public string ControlHeadSN = "0000000000C0FFEE";
+        public byte[] PortableDieID = Enumerable.Range(0, 16).Select(i => (byte)(0xD0 + i)).ToArray();
+        public string MobileDieID = "00000000DEADBEEF";
+        public byte TerminalStatus;
+        public bool VersionReportAcknowledged;
+
+        static byte[] Id(string hex, ulong scheme)
+        {
+            return hex == null ? Enumerable.Repeat((byte)0xFF, 8).ToArray() : BitConverter.GetBytes(Convert.ToUInt64(hex, 16) | scheme).Reverse().ToArray();
+        }
+
+        static byte[] Rp(byte messageId, params byte[][] parts)
+        {
+            var body = new List<byte> { messageId };
+            foreach (var part in parts) body.AddRange(part);
+            return new byte[] { 0, (byte)(body.Count >> 8), (byte)body.Count }.Concat(body).ToArray();
+        }
+
+        /// <summary>Sends a status indication of the radio's id and terminal status, as the radio does on its own.</summary>
+        public void IndicateStatus()
+        {
+            Send(StatusIndication());
+        }
+
+        byte[] StatusIndication()
+        {
+            return Rp(0x00, Id(RpTEI, 0), new[] { TerminalStatus });
+        }
+
+        bool TakeRp()
+        {
+            if (_pending.Count < 3) return false;
+            int length = (_pending[1] << 8) | _pending[2];
+            if (_pending.Count < 3 + length) return false;
+            byte[] message = _pending.GetRange(3, length).ToArray();
+            _pending.RemoveRange(0, 3 + length);
+            byte[] id = Id(RpTEI, 0);
+            switch (message[0])
+            {
+                case 0x01: // version report request
+                    var fields = new List<byte> { (byte)((ProtocolII ? 2 : 0) + (Mobile ? 1 : 0)) };
+                    Func<bool, byte[]> flag = changed => ProtocolII ? new byte[] { (byte)(changed ? 1 : 0), 0 } : new byte[] { (byte)(changed ? 1 : 0) };
+                    if (Mobile)
+                    {
+                        fields.AddRange(flag(MobileTransCPChanged));
+                        fields.AddRange(flag(MobileControlHeadCPChanged));
+                        fields.AddRange(Be(MobileTransFw, 2));
+                        fields.AddRange(Be(MobileControlHeadFw, 2));
+                    }
+                    else
+                    {
+                        fields.AddRange(flag(PortableCPChanged));
+                        fields.AddRange(Be(PortableFw, 2));
+                    }
+                    fields.Add((byte)FlashPackets.Count);
+                    foreach (byte[] packet in FlashPackets) fields.AddRange(packet);
+                    Send(Rp(0x02, id, fields.ToArray()));
+                    break;
+                case 0x04: VersionReportAcknowledged = true; break;
+                case 0x06: // terminal id request
+                    byte ids = (byte)(Mobile ? (ControlHeadSN != null || MobileDieID != null ? 2 : 0) : (PortableDieID != null ? 1 : 0));
+                    byte[] terminal = { (byte)(ids * 2 + (Mobile ? 1 : 0)) };
+                    if (Mobile)
+                        Send(Rp(0x07, id, terminal, new byte[16], Id(ControlHeadSN, 0x4000000000000000), Id(MobileDieID, 0x8000000000000000)));
+                    else
+                        Send(Rp(0x07, id, terminal, PortableDieID ?? new byte[16]));
+                    break;
+                case 0x03: // reset: the radio answers with its status in the new mode, but not when going to RP mode
+                    TerminalStatus = message[1];
+                    if (message[1] != 3) Send(StatusIndication());
+                    break;
+            }
+            return true;
+        }
+
+        // --- RCE boot-loader download ---
+        public uint RceAddress;
+        public byte[] RceImage;
+
+        bool TakeAutoBaud()
+        {
+            if (_pending.Count < 2) return false;
+            if (_pending[1] == 'A') Send(new[] { (byte)'Z' });
+            _pending.RemoveRange(0, 2);
+            return true;
+        }
+
+        // header 55 55 55 AA | address(4) | length(2) | 00 00, or AA 55 55 AA with a 4-byte length; then the body and a checksum
+        bool TakeRce()
+        {
+            bool longFormat = _pending[0] == 0xAA;
+            int headerLength = longFormat ? 14 : 12;
+            if (_pending.Count < headerLength) return false;
+            byte[] header = _pending.GetRange(0, headerLength).ToArray();
+            uint length = Get(header, 8, longFormat ? 4 : 2);
+            if (_pending.Count < headerLength + length + 1) return false;
+            byte[] body = _pending.GetRange(headerLength, (int)length + 1).ToArray();
+            _pending.RemoveRange(0, headerLength + (int)length + 1);
+            byte sum = 0;
+            for (int i = 4; i < headerLength; i++) sum += header[i];
+            for (int i = 0; i < length; i++) sum += body[i];
+            if ((byte)(0xFF - sum) != body[length]) return true; // a bad checksum gets no acknowledge
+            RceAddress = Get(header, 4, 4);
+            RceImage = body.Take((int)length).ToArray();
+            Send(new byte[] { Ack });
+            return true;
         }
 
         public void Dispose()

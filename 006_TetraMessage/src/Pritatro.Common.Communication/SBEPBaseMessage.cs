@@ -7,19 +7,15 @@ namespace Pritatro.Common.Communication
     /// <summary>
     /// Base of the SBEP messages: the command and reply buffers, and the executor that carries them over the pipe.
     /// </summary>
-    public abstract class SBEPBaseMessage
+    public abstract class SBEPBaseMessage : TetraBaseMessage
     {
         private readonly SbepMessageExecutor _executor = new SbepMessageExecutor();
         private ICommunicationPipe _transportPipe;
 
-        protected byte[] _myReplyMessageBuffer;
-
         protected SBEPBaseMessage()
         {
-            hasReply = true;
             AddCheckSum = true;
             OperationFlag = 0;
-            OperationResult = TetraMsgOpResult.Undefined;
         }
 
         public ICommunicationPipe TransportPipe
@@ -37,10 +33,6 @@ namespace Pritatro.Common.Communication
             get { return _executor; }
         }
 
-        public byte[] MyCommandBuffer { get; set; }
-
-        public bool hasReply { get; set; }
-
         /// <summary>
         /// SBEPCommon.RequestExtendedAddress (0x1) for 4-byte addresses; 0x2 to read all data from the address.
         /// </summary>
@@ -48,11 +40,7 @@ namespace Pritatro.Common.Communication
 
         public bool AddCheckSum { get; set; }
 
-        public TetraMsgOpResult OperationResult { get; protected set; }
-
         protected byte[] InternalDataToWrite { get; set; }
-
-        public abstract void ExecuteMessage();
 
         protected abstract TetraMsgOpResult BaseBuildCommandMessage();
 

@@ -67,4 +67,15 @@ namespace Pritatro.Common.LogUtility
             }
         }
     }
+
+    /// <summary>
+    /// Notes about the traffic on a port.
+    /// </summary>
+    public static class TransportLogger
+    {
+        public static void WriteInfo(string portName, string message)
+        {
+            Trace.TraceInformation("{0}: {1}", portName, message);
+        }
+    }
 }

@@ -754,7 +754,7 @@ namespace Pritatro.Common.Communication
                     {
                         byte[] byFlashPack = new byte[flashPacketSize];
 
-                        Array.Copy(data, nStartIndex, byFlashPack, 0, flashPacketSize);
+                        Array.Copy(data, nStartIndex + 1, byFlashPack, 0, flashPacketSize);
                         flashPacket = byFlashPack;
                     }
 
