@@ -70,7 +70,7 @@ namespace SSLMangrComp.ConnectionLayer
                 if (!sslStream.IsMutuallyAuthenticated)
                 {
                     ShutdownClient();
-                    IACommonException ex1 = new IACommonException(IACommonErrorCode.SSL_CLIENT_MUTUAL_AUTH_FAIL);
+                    IACommonException ex1 = new IACommonException(IACommonErrorCode.SSL_PE_MutualAuthenticationFail);
                     ex1.Source = sourceMethod;
                     throw ex1;
                 }
@@ -79,7 +79,7 @@ namespace SSLMangrComp.ConnectionLayer
                 if (sslStream.SslProtocol != SslProtocols.Tls)
                 {
                     ShutdownClient();
-                    IACommonException ex1 = new IACommonException(IACommonErrorCode.SSL_INVALID_SSL_PROTOCOL);
+                    IACommonException ex1 = new IACommonException(IACommonErrorCode.SSL_PE_TLSProtocolFailed);
                     ex1.Source = sourceMethod;
                     throw ex1;
                 }
@@ -88,7 +88,7 @@ namespace SSLMangrComp.ConnectionLayer
                 if (sslStream.CipherStrength < 256)
                 {
                     ShutdownClient();
-                    IACommonException ex1 = new IACommonException(IACommonErrorCode.SSL_INVALID_CIPHER_STRENGTH);
+                    IACommonException ex1 = new IACommonException(IACommonErrorCode.SSL_PE_CipherStrengthFail);
                     ex1.Source = sourceMethod;
                     throw ex1;
                 }
@@ -97,7 +97,7 @@ namespace SSLMangrComp.ConnectionLayer
                 if (sslStream.CipherAlgorithm != CipherAlgorithmType.Aes256)
                 {
                     ShutdownClient();
-                    IACommonException ex1 = new IACommonException(IACommonErrorCode.SSL_INVALID_CIPHER_ALGO);
+                    IACommonException ex1 = new IACommonException(IACommonErrorCode.SSL_PE_AESCipherFail);
                     ex1.Source = sourceMethod;
                     throw ex1;
                 }
@@ -109,7 +109,7 @@ namespace SSLMangrComp.ConnectionLayer
             catch (Exception ex)
             {
                 ShutdownClient();
-                throw new IACommonException(IACommonErrorCode.SSL_CLIENT_SHUTDOWN_REQD, ex);
+                throw new IACommonException(IACommonErrorCode.SSL_TLSClientInternalFailure, ex);
             }
         }
 
@@ -140,7 +140,7 @@ namespace SSLMangrComp.ConnectionLayer
                 string sourceMethod = this.GetType().ToString();
                 sourceMethod += ":WriteData";
 
-                IACommonException ex1 = new IACommonException(IACommonErrorCode.SSL_CLIENT_NOT_CONNECTED);
+                IACommonException ex1 = new IACommonException(IACommonErrorCode.SSL_LE_Disconnected);
                 ex1.Source = sourceMethod;
                 throw ex1;
             }
@@ -163,7 +163,7 @@ namespace SSLMangrComp.ConnectionLayer
                     {
                         validated = false;
                         IACustomException.IACommonException ex1 = new IACustomException.IACommonException(
-                            IACustomException.IACommonErrorCode.SSL_CERT_REVOKED_ERR);
+                            IACustomException.IACommonErrorCode.SSL_CE_CertificateNotYetActive);
                         ex1.Source = sourceMethod;
                         throw ex1;
                     }
@@ -172,7 +172,7 @@ namespace SSLMangrComp.ConnectionLayer
                     {
                         validated = false;
                         IACustomException.IACommonException ex1 = new IACustomException.IACommonException(
-                            IACustomException.IACommonErrorCode.SSL_CERT_EXP_ERR);
+                            IACustomException.IACommonErrorCode.SSL_CE_CertificateExpired);
                         ex1.Source = sourceMethod;
                         throw ex1;
                     }
@@ -182,7 +182,7 @@ namespace SSLMangrComp.ConnectionLayer
                         if(!validated)
                         {
                             IACustomException.IACommonException ex1 = new IACustomException.IACommonException(
-                            IACustomException.IACommonErrorCode.SSL_CERT_REQ_NOT_VAL_AGAINST_CA_pem);
+                            IACustomException.IACommonErrorCode.SSL_CE_CertificateNotSigned);
                             ex1.Source = sourceMethod;
                             throw ex1;
                         }

@@ -66,6 +66,7 @@ namespace SSLMangrComp.Packets
                                 int length = data[counter + 1];
                                 Entities = Encoding.Unicode.GetString(data, counter + 2, length);
                                 entitiesSet = true;
+                                counter = counter + data[counter + 1] + 2;
                             }
                             else
                             {

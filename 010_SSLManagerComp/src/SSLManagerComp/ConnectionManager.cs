@@ -310,7 +310,7 @@ namespace SSLMangrComp
             catch (Exception)
             {
                 exit = true;
-                throw new IACustomException.IACommonException(IACustomException.IACommonErrorCode.GENERIC_PRESENCEMGR_EXCEP);
+                throw new IACustomException.IACommonException(IACustomException.IACommonErrorCode.SSL_Unknown);
             }
             if (!exit)
             {
@@ -318,7 +318,7 @@ namespace SSLMangrComp
                 try
                 {
                     PacketReceived += new PacketRecivedHandle(ConnectionManager_PacketReceived);
-                    HandleError += new ConnectionManager.ErrorReceivedHandle(ErrorReceived);
+                    HandleError += new ConnectionManager.ErrorReceivedHandle(ConnectionManager_ErrorReceived);
 
                     if (mMode == SubscriptionType.Subscribe)
                     {
@@ -351,11 +351,11 @@ namespace SSLMangrComp
                     }
                     else if (ex is TimeoutException)
                     {
-                        throw new IACommonException(IACommonErrorCode.CONN_TIMED_OUT, ex);
+                        throw new IACommonException(IACommonErrorCode.SSL_LE_PNServerNotResponding, ex);
                     }
                     else if (m_ER.ReportCategory == (UInt32)ErrorCategory.NO_ERROR)
                     {
-                        throw new IACommonException(IACommonErrorCode.CONN_FAILED, ex);
+                        throw new IACommonException(IACommonErrorCode.SSL_UnhandledLinkMgrException, ex);
                     }
                 }
             }

@@ -81,15 +81,15 @@ namespace SSLMangrComp
             }
             catch (ArgumentException x)
             {
-                throw new IACommonException(IACustomException.IACommonErrorCode.SSLManagerComp_ipAddressIsNull, x);
+                throw new IACommonException(IACustomException.IACommonErrorCode.SSL_LE_UDPArgumentException, x);
             }
             catch (SocketException x)
             {
-                throw new IACommonException(IACustomException.IACommonErrorCode.SSLManagerComp_InvalidRemoteEndPoint, x);
+                throw new IACommonException(IACustomException.IACommonErrorCode.SSL_LE_UnableToOpenSocket, x);
             }
             catch (Exception x)
             {
-                throw new IACommonException(IACustomException.IACommonErrorCode.SSLManagerComp_ConnectionFailed, x);
+                throw new IACommonException(IACustomException.IACommonErrorCode.SSL_UnhandledLinkMgrException, x);
             }
         }
 
@@ -140,7 +140,7 @@ namespace SSLMangrComp
             }
             catch (ArgumentException)
             {
-                IACommonException existingException = new IACommonException(IACommonErrorCode.SSLManagerComp_ipAddressIsNull);
+                IACommonException existingException = new IACommonException(IACommonErrorCode.SSL_LE_UDPArgumentException);
 
                 existingException.Source = MethodName;
 
@@ -148,7 +148,7 @@ namespace SSLMangrComp
             }
             catch (SocketException)
             {
-                IACommonException existingException = new IACommonException(IACommonErrorCode.SSLManagerComp_InvalidRemoteEndPoint);
+                IACommonException existingException = new IACommonException(IACommonErrorCode.SSL_LE_UnableToOpenSocket);
 
                 existingException.Source = MethodName;
 
@@ -156,7 +156,7 @@ namespace SSLMangrComp
             }
             catch (Exception)
             {
-                IACommonException existingException = new IACommonException(IACommonErrorCode.SSLManagerComp_ConnectionFailed);
+                IACommonException existingException = new IACommonException(IACommonErrorCode.SSL_UnhandledLinkMgrException);
 
                 existingException.Source = MethodName;
 
@@ -176,7 +176,7 @@ namespace SSLMangrComp
             }
             catch (ArgumentException)
             {
-                IACommonException existingException = new IACommonException(IACommonErrorCode.SSLManagerComp_ipAddressIsNull);
+                IACommonException existingException = new IACommonException(IACommonErrorCode.SSL_LE_UDPArgumentException);
 
                 existingException.Source = MethodName;
 
@@ -184,7 +184,7 @@ namespace SSLMangrComp
             }
             catch (SocketException)
             {
-                IACommonException existingException = new IACommonException(IACommonErrorCode.SSLManagerComp_InvalidRemoteEndPoint);
+                IACommonException existingException = new IACommonException(IACommonErrorCode.SSL_LE_UnableToOpenSocket);
 
                 existingException.Source = MethodName;
 
@@ -212,7 +212,7 @@ namespace SSLMangrComp
                 }
                 catch (Exception)
                 {
-                    IACommonException existingException = new IACommonException(IACommonErrorCode.SSLManagerComp_ConnectionFailed);
+                    IACommonException existingException = new IACommonException(IACommonErrorCode.SSL_UnhandledLinkMgrException);
 
                     existingException.Source = MethodName;
 
@@ -244,7 +244,7 @@ namespace SSLMangrComp
         private void StartConnection(SubscriptionType LMMode, SecureServerConfiguration secureServerConfig)
         {
             if (secureServerConfig != null)
-                m_TLSServerListener.StartListner(inboundIPAddress, secureServerConfig, LMMode);
+                m_TLSServerListener.StartListner(inboundIPAddress, secureServerConfig, SubscriptionType.SL_SERVER);
 
             m_securePortNumber = this.m_TLSServerListener.getPortNumber();
         }

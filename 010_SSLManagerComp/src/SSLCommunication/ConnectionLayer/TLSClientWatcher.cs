@@ -5,9 +5,7 @@ using System.Net;
 using OpenSSL;
 using System.Security.Cryptography;
 
-using SSLMangrComp.Const;
 using IACustomException;
-using ToolsManager;
 using OpenSSL.Core;
 using OpenSSL.X509;
 using System.Runtime.Remoting.Messaging;
@@ -76,25 +74,25 @@ namespace SSLMangrComp.ConnectionLayer
                 if (!_sslStream.IsMutuallyAuthenticated)
                 {
                     ShutdownClient();
-                    IACommonException e = new IACommonException(IACommonErrorCode.TLS_NON_MUTUAL_AUTHENTICATION);
+                    IACommonException e = new IACommonException(IACommonErrorCode.SSL_PE_MutualAuthenticationFail);
                     throw e;
                 }
                 if (_sslStream.SslProtocol != SslProtocols.Tls)
                 {
                     ShutdownClient();
-                    IACommonException e = new IACommonException(IACommonErrorCode.TLS_INVALID_PROTOCOL);
+                    IACommonException e = new IACommonException(IACommonErrorCode.SSL_PE_TLSProtocolFailed);
                     throw e;
                 }
                 if (_sslStream.CipherStrength < 256)
                 {
                     ShutdownClient();
-                    IACommonException e = new IACommonException(IACommonErrorCode.TLS_WEAK_SETTINGS);
+                    IACommonException e = new IACommonException(IACommonErrorCode.SSL_PE_CipherStrengthFail);
                     throw e;
                 }
                 if (_sslStream.CipherAlgorithm != CipherAlgorithmType.Aes256)
                 {
                     ShutdownClient();
-                    IACommonException e = new IACommonException(IACommonErrorCode.TLS_INVALID_CIPHER);
+                    IACommonException e = new IACommonException(IACommonErrorCode.SSL_PE_AESCipherFail);
                     throw e;
                 }
                
@@ -106,7 +104,7 @@ namespace SSLMangrComp.ConnectionLayer
             catch (Exception e)
             {
                 ShutdownClient();
-                throw new IACommonException(IACommonErrorCode.SOCKET_EXCEPTON, e);
+                throw new IACommonException(IACommonErrorCode.SSL_LE_UnableToOpenSocket, e);
             }
         }
 
@@ -141,12 +139,12 @@ namespace SSLMangrComp.ConnectionLayer
                 }
                 catch (Exception e)
                 {
-                    throw new IACommonException(IACommonErrorCode.TLS_INVALID_CLIENT_NOTIFY, e);
+                    throw new IACommonException(IACommonErrorCode.SSL_LE_Disconnected, e);
                 }
             }
             else
             {
-                throw new IACommonException(IACommonErrorCode.TLS_INVALID_CLIENT_NOTIFY);
+                throw new IACommonException(IACommonErrorCode.SSL_LE_Disconnected);
             }
         }
 
@@ -168,18 +166,18 @@ namespace SSLMangrComp.ConnectionLayer
                 case VerifyResult.X509_V_ERR_CERT_NOT_YET_VALID:
                 case VerifyResult.X509_V_ERR_ERROR_IN_CERT_NOT_BEFORE_FIELD:
                     certCheckResult = false;
-                    IACommonException notValid = new IACommonException(IACommonErrorCode.SERVER_CERT_NOT_VALID);
+                    IACommonException notValid = new IACommonException(IACommonErrorCode.SSL_CE_CertificateNotYetActive);
                     throw notValid;
                 case VerifyResult.X509_V_ERR_CERT_HAS_EXPIRED:
                 case VerifyResult.X509_V_ERR_ERROR_IN_CERT_NOT_AFTER_FIELD:
                     certCheckResult = false;
-                    IACommonException invalidCRL = new IACommonException(IACommonErrorCode.INVALID_CRL);
+                    IACommonException invalidCRL = new IACommonException(IACommonErrorCode.SSL_CE_CertificateExpired);
                     throw invalidCRL;
                 case VerifyResult.X509_V_ERR_DEPTH_ZERO_SELF_SIGNED_CERT:
                     certCheckResult = CheckCert(cert, chain);
                     if (!certCheckResult)
                     {
-                        IACommonException cre = new IACommonException(IACommonErrorCode.CA_PK_INVALID);
+                        IACommonException cre = new IACommonException(IACommonErrorCode.SSL_CE_CertificateNotSigned);
                         throw cre;
                     }
                     break;

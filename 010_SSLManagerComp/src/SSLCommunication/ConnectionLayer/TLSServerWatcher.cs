@@ -9,9 +9,6 @@ using OpenSSL;
 
 using System.Threading;
 using SSLMangrComp.Packets;
-using SSLMangrComp.Const;
-using SSLMangrComp.Util;
-using ToolsManager;
 using IACustomException;
 
 
@@ -103,8 +100,8 @@ namespace SSLMangrComp.ConnectionLayer
                     }
                 }
                 //problem with reading data
-                err.ErrCat = (uint)IAErrorCategory.TLS_SERVER_CATEGORY;
-                err.ErrorID = (uint)IACommonErrorCode.TLS_SERVER_ERROR;
+                err.ErrCat = (uint)ErrorCategory.LINK;
+                err.ErrorID = (uint)IACommonErrorCode.SSL_LE_LinkShutdownFail;
                 if (ErrorReceived != null)
                 {
                     ErrorReceived(err);
@@ -210,7 +207,7 @@ namespace SSLMangrComp.ConnectionLayer
                 case VerifyResult.X509_V_ERR_CERT_NOT_YET_VALID:
                 case VerifyResult.X509_V_ERR_ERROR_IN_CERT_NOT_BEFORE_FIELD:
                     errReport.ErrCat = CertificateErrorCategory;
-                    errReport.ErrorID = (uint)(IACommonErrorCode.SERVER_CERT_NOT_VALID);
+                    errReport.ErrorID = (uint)(IACommonErrorCode.SSL_CE_CertificateNotYetActive);
                     if (tls.ErrorReceived != null)
                     {
                         tls.ErrorReceived(errReport);
@@ -220,7 +217,7 @@ namespace SSLMangrComp.ConnectionLayer
                 case VerifyResult.X509_V_ERR_CERT_HAS_EXPIRED:
                 case VerifyResult.X509_V_ERR_ERROR_IN_CERT_NOT_AFTER_FIELD:
                     errReport.ErrCat = CertificateErrorCategory;
-                    errReport.ErrorID = (uint)(IACommonErrorCode.INVALID_CRL);
+                    errReport.ErrorID = (uint)(IACommonErrorCode.SSL_CE_CertificateExpired);
                     if (tls.ErrorReceived != null)
                     {
                         tls.ErrorReceived(errReport);
@@ -232,7 +229,7 @@ namespace SSLMangrComp.ConnectionLayer
                     if (!certCheckResult)
                     {
                         errReport.ErrCat = CertificateErrorCategory;
-                        errReport.ErrorID = (uint)(IACommonErrorCode.CA_PK_INVALID);
+                        errReport.ErrorID = (uint)(IACommonErrorCode.SSL_CE_CertificateNotSigned);
                         if (tls.ErrorReceived != null)
                         {
                             tls.ErrorReceived(errReport);

@@ -1,7 +1,5 @@
 using IACustomException;
-using SSLMangrComp.Const;
 using SSLMangrComp.Packets;
-using ToolsManager;
 
 using System;
 using System.Net;
@@ -52,11 +50,11 @@ namespace SSLMangrComp.ConnectionLayer
             }
             catch (ArgumentException e)
             {
-                throw new IACommonException(IACommonErrorCode.ARGUMENT_EXCEPTION, e);
+                throw new IACommonException(IACommonErrorCode.SSL_LE_UDPArgumentException, e);
             }
             catch (SocketException e)
             {
-                throw new IACommonException(IACommonErrorCode.SOCKET_EXCEPTON, e);
+                throw new IACommonException(IACommonErrorCode.SSL_LE_UnableToOpenSocket, e);
             }
         }
 
@@ -68,7 +66,7 @@ namespace SSLMangrComp.ConnectionLayer
             }
             catch (Exception e)
             {
-                throw new IACommonException(IACommonErrorCode.TLS_INVALID_CLIENT_NOTIFY, e);
+                throw new IACommonException(IACommonErrorCode.SSL_LE_Disconnected, e);
             }
         }
 		 public int getPortNumber()

@@ -23,6 +23,7 @@ namespace SSLMangrComp.ConnectionLayer
         private bool stop = false;
         private Thread lsnrThread;
         private TimeSpan m_TimeOutSpan;
+        private DateTime start_time;
         private PresenceInfo_CallBack m_pCB = null;
         private ReportOnError_CallBack m_eCB;
 
@@ -118,7 +119,6 @@ namespace SSLMangrComp.ConnectionLayer
 
             AutoResetEvent resetEvent = new AutoResetEvent(false);
 
-            DateTime start_time = DateTime.Now;
             udp = new System.Net.Sockets.UdpClient(myPort);
 
             IPEndPoint ep = new IPEndPoint(IPAddress.Any, 0);
@@ -143,7 +143,7 @@ namespace SSLMangrComp.ConnectionLayer
                     {
                         // raise error
                         IACommonException ex = new IACommonException(
-                            IACommonErrorCode.SSL_LISTNER_ERR);
+                            IACommonErrorCode.SSL_PE_PackageTimeout);
 
                         ex.Source = message; //Name of function - where error occurred
 
@@ -257,6 +257,7 @@ namespace SSLMangrComp.ConnectionLayer
             try
             {
                 // Send parameter
+                start_time = DateTime.Now;
                 udp.Send(dataToWrite, dataToWrite.Length, ip.ToString(), port);
             }
             catch

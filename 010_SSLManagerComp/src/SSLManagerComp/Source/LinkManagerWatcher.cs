@@ -78,22 +78,22 @@ namespace SSLMangrComp
             }
             catch (ArgumentException)
             {
-                errorReport.ErrCat = (uint)IACommoneErrorCategory.ApplicationError;
-                errorReport.ErrorID = (uint)IACommonErrorCode.ArgumentException;
+                errorReport.ErrCat = (uint)ErrorCategory.APPLICATION;
+                errorReport.ErrorID = (uint)IACommonErrorCode.SSL_LE_UDPArgumentException;
                 if (ErrorReceived != null)
                     ErrorReceived(errorReport);
             }
             catch (SocketException)
             {
-                errorReport.ErrCat = (uint)IACommoneErrorCategory.ApplicationError;
-                errorReport.ErrorID = (uint)IACommonErrorCode.SoketException;
+                errorReport.ErrCat = (uint)ErrorCategory.APPLICATION;
+                errorReport.ErrorID = (uint)IACommonErrorCode.SSL_LE_UnableToOpenSocket;
                 if (ErrorReceived != null)
                     ErrorReceived(errorReport);
             }
             catch (Exception)
             {
-                errorReport.ErrCat = (uint)IACommoneErrorCategory.ApplicationError;
-                errorReport.ErrorID = (uint)IACommonErrorCode.ManagerNoResponseOnRequest;
+                errorReport.ErrCat = (uint)ErrorCategory.APPLICATION;
+                errorReport.ErrorID = (uint)IACommonErrorCode.SSL_LE_PNServerNotResponding;
                 if (ErrorReceived != null)
                     ErrorReceived(errorReport);
             }
@@ -178,11 +178,11 @@ namespace SSLMangrComp
                 }
                 catch (ArgumentException ae)
                 {
-                    throw new IACommonException(IACommonErrorCode.ArgumentException, ae);
+                    throw new IACommonException(IACommonErrorCode.SSL_LE_UDPArgumentException, ae);
                 }
                 catch (SocketException se)
                 {
-                    throw new IACommonException(IACommonErrorCode.SoketException, se);
+                    throw new IACommonException(IACommonErrorCode.SSL_LE_UnableToOpenSocket, se);
                 }
             }
             finally

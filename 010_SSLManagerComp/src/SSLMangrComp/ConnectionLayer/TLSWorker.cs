@@ -7,11 +7,9 @@ using OpenSSL.Crypto;
 using OpenSSL.Core;
 using OpenSSL;
 
-using SSLMangrComp.Const;
 
 using SSLMangrComp.Packets;
 using IACustomException;
-using ToolsManager;
 
 namespace SSLMangrComp.ConnectionLayer
 {
@@ -138,7 +136,7 @@ namespace SSLMangrComp.ConnectionLayer
             catch (IACommonException e)
             {
                 err.ErrCat = WorkerErrorCategory;
-                err.ErrorID = (uint)IACommonErrorCode.TLS_INVALID_PROTOCOL;
+                err.ErrorID = (uint)IACommonErrorCode.SSL_PE_TLSProtocolFailed;
                 if (ErrorReceived != null)
                 {
                     ErrorReceived(err);
@@ -150,7 +148,7 @@ namespace SSLMangrComp.ConnectionLayer
             {
                 /*Format the exception in Error Report and raise a event calling a registered callback*/
                 err.ErrCat = WorkerErrorCategory;
-                err.ErrorID = (uint)IACommonErrorCode.TLS_INVALID_PROTOCOL;
+                err.ErrorID = (uint)IACommonErrorCode.SSL_PE_TLSProtocolFailed;
                 if (ErrorReceived != null)
                 {
                     ErrorReceived(err);
@@ -216,7 +214,7 @@ namespace SSLMangrComp.ConnectionLayer
                 if (!sslStream.IsMutuallyAuthenticated)
                 {
 
-                    errReport.ErrorID = (uint)IACommonErrorCode.TLS_NON_MUTUAL_AUTHENTICATION;
+                    errReport.ErrorID = (uint)IACommonErrorCode.SSL_PE_MutualAuthenticationFail;
                     errReport.ErrCat = WorkerErrorCategory;
                     if (ErrorReceived != null)
                     {
@@ -226,7 +224,7 @@ namespace SSLMangrComp.ConnectionLayer
                 }
                 if (sslStream.SslProtocol != SslProtocols.Tls)
                 {
-                    errReport.ErrorID = (uint)IACommonErrorCode.TLS_INVALID_PROTOCOL;
+                    errReport.ErrorID = (uint)IACommonErrorCode.SSL_PE_TLSProtocolFailed;
                     errReport.ErrCat = WorkerErrorCategory;
                     if (ErrorReceived != null)
                     {
@@ -237,7 +235,7 @@ namespace SSLMangrComp.ConnectionLayer
                 if (sslStream.CipherStrength < 256)
                 {
                     errReport.ErrCat = WorkerErrorCategory;
-                    errReport.ErrorID = (uint)IACommonErrorCode.TLS_WEAK_SETTINGS;
+                    errReport.ErrorID = (uint)IACommonErrorCode.SSL_PE_CipherStrengthFail;
                     if (ErrorReceived != null)
                     {
                         ErrorReceived(errReport);
