@@ -2,27 +2,12 @@ using System;
 using System.Linq;
 using Pritatro.Common.Communication;
 using Pritatro.Common.Communication.CommonUtil;
-using Pritatro.Common.Communication.CommunicationPipe;
-using Pritatro.Common.Tests.StandIns;
 using Xunit;
 
 namespace Pritatro.Common.Tests
 {
-    public class RpAtTests : IDisposable
+    public class RpAtTests : RadioTests
     {
-        readonly StandInRadio radio = new StandInRadio();
-        readonly TetraCommPipe pipe;
-
-        public RpAtTests()
-        {
-            pipe = new TetraCommPipe { PortName = radio.PortName, ReadTimeout = 1000 };
-        }
-
-        public void Dispose()
-        {
-            pipe.ClosePort();
-            radio.Dispose();
-        }
 
         static T Run<T>(T message) where T : TetraBaseMessage
         {

@@ -8,12 +8,13 @@ using Xunit;
 
 namespace Pritatro.Common.Tests
 {
-    public class SbepTests : IDisposable
+    // A stand-in radio on a pseudo-terminal, reached through the library's serial pipe.
+    public abstract class RadioTests : IDisposable
     {
-        readonly StandInRadio radio = new StandInRadio();
-        readonly TetraCommPipe pipe;
+        protected readonly StandInRadio radio = new StandInRadio();
+        protected readonly TetraCommPipe pipe;
 
-        public SbepTests()
+        protected RadioTests()
         {
             pipe = new TetraCommPipe { PortName = radio.PortName, ReadTimeout = 1000 };
         }
@@ -23,6 +24,10 @@ namespace Pritatro.Common.Tests
             pipe.ClosePort();
             radio.Dispose();
         }
+    }
+
+    public class SbepTests : RadioTests
+    {
 
         static T Run<T>(T message, bool extended = false) where T : SBEPBaseMessage
         {

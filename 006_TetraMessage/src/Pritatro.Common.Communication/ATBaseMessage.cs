@@ -1,35 +1,12 @@
 using System.Text;
-using Pritatro.Common.Communication.CommunicationPipe;
 
 namespace Pritatro.Common.Communication
 {
     /// <summary>
     /// Base of the AT command messages.
     /// </summary>
-    public abstract class ATBaseMessage : TetraBaseMessage
+    public abstract class ATBaseMessage : TetraPipeMessage<ATExecutor>
     {
-        private readonly ATExecutor _executor = new ATExecutor();
-
-        protected ATBaseMessage()
-        {
-            HasCommand = true;
-        }
-
-        public ICommunicationPipe TransportPipe
-        {
-            get { return _executor.TransportPipe; }
-            set { _executor.TransportPipe = value as TetraCommPipe; }
-        }
-
-        public ATExecutor Executor
-        {
-            get { return _executor; }
-        }
-
-        public bool HasCommand { get; set; }
-
-        protected abstract TetraMsgOpResult BuildCommandMessageInternal();
-
         protected abstract TetraMsgOpResult ParseReplyMessage(byte[] buffer);
 
         /// <summary>The reply as text, with CR and LF written as &lt;CR&gt; and &lt;LF&gt;.</summary>

@@ -1,35 +1,13 @@
 using System;
-using Pritatro.Common.Communication.CommunicationPipe;
 
 namespace Pritatro.Common.Communication
 {
     /// <summary>
     /// Base of the RP messages, with the decoders of the 8-byte radio id whose top bits give its scheme (RPIDMask).
     /// </summary>
-    public abstract class RPBaseMessage : TetraBaseMessage
+    public abstract class RPBaseMessage : TetraPipeMessage<RPExecutor>
     {
         private const int IdLength = 8;
-        private readonly RPExecutor _executor = new RPExecutor();
-
-        protected RPBaseMessage()
-        {
-            HasCommand = true;
-        }
-
-        public ICommunicationPipe TransportPipe
-        {
-            get { return _executor.TransportPipe; }
-            set { _executor.TransportPipe = value as TetraCommPipe; }
-        }
-
-        public RPExecutor Executor
-        {
-            get { return _executor; }
-        }
-
-        public bool HasCommand { get; set; }
-
-        protected abstract TetraMsgOpResult BuildCommandMessageInternal();
 
         protected virtual TetraMsgOpResult ParseReplyMessage(byte[] buffer)
         {
