@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using SSLMangrComp.Packets;
 
 namespace SSLMangrComp
@@ -72,7 +71,6 @@ namespace SSLMangrComp
     public sealed class PresenceInfo
     {
         private static readonly PresenceInfo PIInstance = new PresenceInfo();
-        private PresenceNotification m_Notification = new PresenceNotification();
         private PresenceInfo_CallBack m_Callback;
 
         private PresenceInfo()
@@ -117,7 +115,6 @@ namespace SSLMangrComp
                 pn.DeviceId = subscription.EntityValue;
                 pn.PresenceState = PresenceState.NOT_CONNECTED;
             }
-            m_Notification = pn;
             return pn;
         }
 
@@ -132,9 +129,10 @@ namespace SSLMangrComp
                 m_Callback(ref presenceNotification);
         }
 
+        /// <summary>Forgets the registered callback until the next notification registers one.</summary>
         public void ResetPresenceNotification()
         {
-            m_Notification = new PresenceNotification();
+            m_Callback = null;
         }
     }
 }
