@@ -53,6 +53,8 @@ namespace Pritatro.Common.Tests.StandIns
         public readonly Dictionary<string, bool> Present = new Dictionary<string, bool>();
         public readonly Dictionary<string, string> Addresses = new Dictionary<string, string>();
         public readonly List<string> Cancelled = new List<string>();
+        /// <summary>The ports subscribers asked to be notified on.</summary>
+        public readonly HashSet<int> CallbackPorts = new HashSet<int>();
         public int Subscriptions;
         /// <summary>The server takes subscriptions but does not answer.</summary>
         public bool Silent;
@@ -176,7 +178,11 @@ namespace Pritatro.Common.Tests.StandIns
                     lock (Cancelled) Cancelled.Add(subscription.Entity);
                     return null;
                 }
-                if (subscription.TcpPort != 0) _watchers.Add(subscription);
+                if (subscription.TcpPort != 0)
+                {
+                    _watchers.Add(subscription);
+                    CallbackPorts.Add(subscription.TcpPort);
+                }
             }
             return subscription;
         }

@@ -100,12 +100,8 @@ namespace Pritatro.Common.Tests
             watcher.closePN();
             WaitFor(() => server.Cancelled.Count == 2);
             Assert.Equal(0, server.ActiveWatchers);
-            watcher.closePN();
-            lock (found) found.Clear();
-            server.Present["2002"] = false;
-            server.SetPresent("2002", false);
-            Thread.Sleep(500);
-            Assert.DoesNotContain(found, pn => pn.PresenceState == PresenceState.UNAVAILABLE);
+            watcher.closePN(); // with nothing left to cancel, it stops the listener
+            Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient().Connect(IPAddress.Loopback, server.CallbackPorts.Single()));
         }
 
         [Fact]
