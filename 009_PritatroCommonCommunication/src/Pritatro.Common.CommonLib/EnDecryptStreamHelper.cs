@@ -16,8 +16,12 @@ namespace Pritatro.Common.CommonLib
 
         public Stream CreateCryptoFlStream(string path, FileAccess access)
         {
-            bool forRead = access == FileAccess.Read;
-            return CreateCryptoFlStream(new FileStream(path, forRead ? FileMode.Open : FileMode.Create, access), forRead);
+            // A read decrypts from the file's bytes, so a refused file is not left open.
+            if (access == FileAccess.Read)
+            {
+                return CreateCryptoFlStream(new MemoryStream(File.ReadAllBytes(path)), true);
+            }
+            return CreateCryptoFlStream(new FileStream(path, FileMode.Create, access), false);
         }
 
         /// <summary>
