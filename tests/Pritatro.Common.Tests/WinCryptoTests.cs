@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Security.Cryptography;
 using System.Text;
 using SyvaTro;
@@ -59,6 +60,32 @@ namespace Pritatro.Common.Tests
             Assert.False(validator.ValidateAssemblyIdentities(xunit, other));
             Assert.False(validator.ValidateAssemblyIdentities(xunit, unsigned));
             Assert.False(validator.ValidateAssemblyIdentities(unsigned, xunit));
+
+            // Three assemblies signed with a throw-away key; the third has one byte of its code changed after signing
+            var key = new StrongNameKeyPair(new RSACryptoServiceProvider(1024).ExportCspBlob(true));
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            var signed = new Assembly[3];
+            for (int i = 0; i < 3; i++)
+            {
+                var name = new AssemblyName("Signed" + i) { KeyPair = key };
+                AssemblyBuilder builder = AppDomain.CurrentDomain.DefineDynamicAssembly(name, AssemblyBuilderAccess.Save, dir);
+                TypeBuilder type = builder.DefineDynamicModule(name.Name, name.Name + ".dll").DefineType("T", TypeAttributes.Public);
+                ILGenerator il = type.DefineMethod("F", MethodAttributes.Public | MethodAttributes.Static, typeof(int), Type.EmptyTypes).GetILGenerator();
+                il.Emit(OpCodes.Ldc_I4, 0x5A5A5A5A);
+                il.Emit(OpCodes.Ret);
+                type.CreateType();
+                builder.Save(name.Name + ".dll");
+                string file = Path.Combine(dir, name.Name + ".dll");
+                byte[] bytes = File.ReadAllBytes(file);
+                if (i == 2)
+                {
+                    bytes[BitConverter.ToString(bytes).IndexOf("20-5A-5A-5A-5A") / 3 + 1] ^= 1;
+                    File.WriteAllBytes(file, bytes);
+                }
+                signed[i] = Assembly.LoadFrom(file);
+            }
+            Assert.True(validator.ValidateAssemblyIdentities(signed[0], signed[1]));
+            Assert.False(validator.ValidateAssemblyIdentities(signed[0], signed[2]));
 
             var output = new StringWriter();
             TextWriter console = Console.Out;
