@@ -28,6 +28,7 @@ namespace Pritatro.Common.Tests.StandIns
             public int TcpPort;
             public IPAddress Address;
             public bool Tls;
+            public bool Cancel;
         }
 
         readonly UdpClient _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
@@ -80,7 +81,7 @@ namespace Pritatro.Common.Tests.StandIns
                     byte[] datagram = _udp.Receive(ref source);
                     int offset = 0;
                     Subscription subscription = Parse(datagram, ref offset, source.Address, false);
-                    if (subscription == null || Silent) continue;
+                    if (subscription == null || subscription.Cancel || Silent) continue;
                     if (datagram[0] == (byte)MessageType.SubscribeUnreliable)
                     {
                         byte[] notify = Notify(subscription, MessageType.NotifyUnreliable);
@@ -139,7 +140,7 @@ namespace Pritatro.Common.Tests.StandIns
                             received.RemoveRange(0, offset);
                             data = received.ToArray();
                             offset = 0;
-                            if (!Silent) NotifyBack(subscription);
+                            if (!Silent && !subscription.Cancel) NotifyBack(subscription);
                         }
                     }
                 }
@@ -176,7 +177,8 @@ namespace Pritatro.Common.Tests.StandIns
                 if (expiry == 0)
                 {
                     lock (Cancelled) Cancelled.Add(subscription.Entity);
-                    return null;
+                    subscription.Cancel = true;
+                    return subscription;
                 }
                 if (subscription.TcpPort != 0)
                 {

@@ -81,8 +81,8 @@ namespace Pritatro.Common.Tests
             var found = new List<PresenceNotification>();
             var watcher = new ConnectionManagerWatcher { ServerInfo = info };
             watcher.RadioFound += pn => { lock (found) found.Add(pn); };
-            watcher.RegisterAsWatcher(new List<string> { "1001", "2002" });
-            WaitFor(() => found.Count >= 2);
+            watcher.RegisterAsWatcher(new List<string> { "1001", "2002", "3003" });
+            WaitFor(() => found.Count >= 3);
             lock (found)
             {
                 Assert.Contains(found, pn => pn.DeviceId == "1001" && pn.PresenceState == PresenceState.AVAILABLE);
@@ -98,7 +98,7 @@ namespace Pritatro.Common.Tests
             WaitFor(() => server.Cancelled.Contains("1001"));
             Assert.Equal(new[] { "1001" }, server.Cancelled);
             watcher.closePN();
-            WaitFor(() => server.Cancelled.Count == 2);
+            WaitFor(() => server.Cancelled.Count == 3);
             Assert.Equal(0, server.ActiveWatchers);
             watcher.closePN(); // with nothing left to cancel, it stops the listener
             Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient().Connect(IPAddress.Loopback, server.CallbackPorts.Single()));
