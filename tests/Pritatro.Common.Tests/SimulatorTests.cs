@@ -176,9 +176,24 @@ namespace Pritatro.Common.Tests
             lock (attached) attached.Clear();
             var copy = new PCRIPSystemInfo { AuthenticationKey = new byte[] { 1, 2, 3 }, RemoteHostNameOrAddress = "127.0.0.1", RemotePort = 4000, SystemAlias = "LE1" };
             Assert.True(VirtualLeManager.Instance.OpenVirtualLE(copy));
-            Assert.Equal("SN496", WaitFor(attached, 1).Single().RadioIdString);
+            IRadioProfile profile = WaitFor(attached, 1).Single();
+            Assert.Equal("SN496", profile.RadioIdString);
+
+            // a write re-attaches the radio; the re-opened LE brings it back with the written codeplug
+            IMotoDevice radio = new VirtualDeviceFactory().CreateDevice(profile);
+            radio.Init(radio.DeviceInfo, RadioOperation.WRITE, new Progress());
+            radio.OpenSession(RadioOperation.WRITE, new SessionParameter());
+            var written = new PbaObject();
+            written.SetCodeplug(new byte[] { 9 });
+            radio.WriteDevice(written, null);
+            radio.CloseSession(false);
             Assert.True(VirtualLeManager.Instance.CloseVirtualLE(copy));
-            Assert.Equal("SN496", WaitFor(detached, 1).Single().RadioIdString);
+            Assert.Equal(new[] { "SN496", "SN496" }, WaitFor(detached, 2).Select(p => p.RadioIdString));
+            lock (attached) attached.Clear();
+            Assert.True(VirtualLeManager.Instance.OpenVirtualLE(copy));
+            radio = new VirtualDeviceFactory().CreateDevice(WaitFor(attached, 1).Single());
+            radio.Init(radio.DeviceInfo, RadioOperation.READ, new Progress());
+            Assert.Equal(new byte[] { 9 }, radio.ReadDevice(null).GetCodeplugInImage());
             Assert.False(VirtualLeManager.Instance.OpenVirtualLE(new PCRIPSystemInfo { SystemAlias = "unknown" }));
         }
 

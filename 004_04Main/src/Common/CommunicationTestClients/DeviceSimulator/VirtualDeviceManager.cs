@@ -137,9 +137,10 @@ namespace Common.Communication.Simulator
                 device.Key.RadioID = _devTypeMap.DeviceTypeList[device.Key.SerialNumber].RadioID.ToString();
             }
 
-            // Buffer device info
+            // Buffer device info, in place of the entry it holds for that serial number
             if (_deviceListDic.ContainsKey(device.Key.ConnectionInfo.ConnectionType))
             {
+                _deviceListDic[device.Key.ConnectionInfo.ConnectionType].RemoveAll(buffered => string.Equals(device.Key.SerialNumber, buffered.Key.SerialNumber, StringComparison.Ordinal));
                 _deviceListDic[device.Key.ConnectionInfo.ConnectionType].Add(device);
             }
 
