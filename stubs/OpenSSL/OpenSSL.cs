@@ -1,13 +1,14 @@
 // Stand-in for OpenSSL.NET (the ManagedOpenSsl assembly), which no registry serves: only the members the
 // presence client calls, on System.Net.Security.SslStream and System.Security.Cryptography.X509Certificates.
 // The handshake and the certificate checks are real. OpenSSL's per-depth verify callback is fed from a chain
-// built against the configured CA certificates. Mono reports no negotiated cipher (algorithm None, strength
-// 128); then the stream reports the cipher that SetCipherList asked for.
+// built against the configured CA certificates. The stream is made through Mono's own TLS interface
+// (Mono.Security.Interface, loaded by name): SetCipherList's OpenSSL names (AES128-SHA, AES256-SHA256, ...,
+// ':'-separated) limit the handshake to those suites, and the cipher reported is the suite negotiated.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Security;
+using System.Reflection;
 using System.Text;
 using OpenSSL.Core;
 using OpenSSL.Crypto;
@@ -160,6 +161,7 @@ namespace OpenSSL
         private readonly RemoteCertificateValidationHandler _validate;
         private readonly LocalCertificateSelectionHandler _select;
         private System.Net.Security.SslStream _ssl;
+        private object _mono; // Mono.Security's IMonoSslStream under _ssl
         private X509Chain _caChain;
         private X509List _localCerts = new X509List();
         private string _cipherList = "";
@@ -173,7 +175,7 @@ namespace OpenSSL
             _select = localSelection;
         }
 
-        /// <summary>Kept to report the cipher when the runtime does not tell the negotiated one.</summary>
+        /// <summary>Kept for the handshake, which offers only these suites.</summary>
         public void SetCipherList(string cipherList) { _cipherList = cipherList ?? ""; }
 
         public void AuthenticateAsClient(string targetHost, X509List certificates, X509Chain caCertificates, SslProtocols enabledSslProtocols, SslStrength sslStrength, bool checkCertificateRevocation)
@@ -192,9 +194,29 @@ namespace OpenSSL
             Authenticate(ssl => ssl.AuthenticateAsServer(serverCertificate.Certificate, clientCertificateRequired, ToSystem(enabledSslProtocols), checkCertificateRevocation));
         }
 
+        private static readonly Assembly MonoSecurity = Assembly.Load("Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+
+        private static Type MonoType(string name) { return MonoSecurity.GetType("Mono.Security.Interface." + name, true); }
+
         private void Authenticate(Action<System.Net.Security.SslStream> handshake)
         {
-            _ssl = new System.Net.Security.SslStream(_inner, _leaveInnerStreamOpen, ValidateRemote, SelectLocal);
+            Type settingsType = MonoType("MonoTlsSettings"), suiteType = MonoType("CipherSuiteCode");
+            object settings = settingsType.GetMethod("CopyDefaultSettings").Invoke(null, null);
+            MethodInfo validate = GetType().GetMethod("ValidateRemote", BindingFlags.Instance | BindingFlags.NonPublic).MakeGenericMethod(MonoType("MonoSslPolicyErrors"));
+            settingsType.GetProperty("RemoteCertificateValidationCallback").SetValue(settings, Delegate.CreateDelegate(MonoType("MonoRemoteCertificateValidationCallback"), this, validate), null);
+            settingsType.GetProperty("ClientCertificateSelectionCallback").SetValue(settings, Delegate.CreateDelegate(MonoType("MonoLocalCertificateSelectionCallback"), this, "SelectLocal"), null);
+            if (_cipherList != "")
+            {
+                // OpenSSL's name of an RSA AES-CBC suite to its TLS name: AES256-SHA is TLS_RSA_WITH_AES_256_CBC_SHA
+                string[] names = _cipherList.Split(':');
+                Array suites = Array.CreateInstance(suiteType, names.Length);
+                for (int i = 0; i < names.Length; i++)
+                    suites.SetValue(Enum.Parse(suiteType, "TLS_RSA_WITH_" + names[i].Replace("AES", "AES_").Replace("-", "_CBC_")), i);
+                settingsType.GetProperty("EnabledCiphers").SetValue(settings, suites, null);
+            }
+            object provider = MonoType("MonoTlsProviderFactory").GetMethod("GetProvider", Type.EmptyTypes).Invoke(null, null);
+            _mono = provider.GetType().GetMethod("CreateSslStream").Invoke(provider, new object[] { _inner, _leaveInnerStreamOpen, settings });
+            _ssl = (System.Net.Security.SslStream)MonoType("IMonoSslStream").GetProperty("SslStream").GetValue(_mono, null);
             try
             {
                 handshake(_ssl);
@@ -211,7 +233,8 @@ namespace OpenSSL
         }
 
         // OpenSSL calls the verify callback once per chain depth, from the top of the chain down to the peer (depth 0).
-        private bool ValidateRemote(object sender, SysCertificate certificate, SysChain runtimeChain, SslPolicyErrors errors)
+        // Generic only to take Mono's own policy-error type, which the check does not use.
+        private bool ValidateRemote<TErrors>(string targetHost, SysCertificate certificate, SysChain runtimeChain, TErrors errors)
         {
             if (certificate == null)
                 return false;
@@ -255,7 +278,7 @@ namespace OpenSSL
         }
 
         // Mono gives no acceptable issuers: the local certificates' own issuers stand in for them.
-        private SysCertificate SelectLocal(object sender, string targetHost, System.Security.Cryptography.X509Certificates.X509CertificateCollection localCertificates, SysCertificate remoteCertificate, string[] acceptableIssuers)
+        private SysCertificate SelectLocal(string targetHost, System.Security.Cryptography.X509Certificates.X509CertificateCollection localCertificates, SysCertificate remoteCertificate, string[] acceptableIssuers)
         {
             if (_localCerts.Count == 0)
                 return null;
@@ -275,33 +298,17 @@ namespace OpenSSL
 
         public CipherAlgorithmType CipherAlgorithm
         {
-            get
-            {
-                switch (_ssl.CipherAlgorithm)
-                {
-                    case System.Security.Authentication.CipherAlgorithmType.Aes256: return CipherAlgorithmType.Aes256;
-                    case System.Security.Authentication.CipherAlgorithmType.Aes128: return CipherAlgorithmType.Aes128;
-                    case System.Security.Authentication.CipherAlgorithmType.None: return AskedCipher;
-                    default: return CipherAlgorithmType.None;
-                }
-            }
+            get { return CipherStrength == 256 ? CipherAlgorithmType.Aes256 : CipherStrength == 128 ? CipherAlgorithmType.Aes128 : CipherAlgorithmType.None; }
         }
 
+        /// <summary>The AES key size of the negotiated suite (Mono's SslStream reports none), 0 for another cipher.</summary>
         public int CipherStrength
         {
             get
             {
-                if (_ssl.CipherAlgorithm != System.Security.Authentication.CipherAlgorithmType.None)
-                    return _ssl.CipherStrength;
-                return AskedCipher == CipherAlgorithmType.Aes256 ? 256 : AskedCipher == CipherAlgorithmType.Aes128 ? 128 : 0;
-            }
-        }
-
-        private CipherAlgorithmType AskedCipher
-        {
-            get
-            {
-                return _cipherList.Contains("AES256") ? CipherAlgorithmType.Aes256 : _cipherList.Contains("AES128") ? CipherAlgorithmType.Aes128 : CipherAlgorithmType.None;
+                object info = MonoType("IMonoSslStream").GetMethod("GetConnectionInfo").Invoke(_mono, null);
+                string suite = info.GetType().GetProperty("CipherSuiteCode").GetValue(info, null).ToString();
+                return suite.Contains("_AES_256_") ? 256 : suite.Contains("_AES_128_") ? 128 : 0;
             }
         }
 

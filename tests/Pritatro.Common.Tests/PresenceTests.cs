@@ -208,6 +208,8 @@ namespace Pritatro.Common.Tests
             watcher.StartListener();
             watcher.ClientConnect();
             watcher.ClientClose();
+            watcher.serverInfo.TLSClientConfig.CipherSuites = "AES128-SHA:AES256-SHA"; // the server takes the first: too weak
+            Assert.Equal(IACommonErrorCode.SSL_PE_CipherStrengthFail, Assert.Throws<IACommonException>(() => watcher.ClientConnect()).ErrorCode);
             watcher.shutDownListen();
 
             foreach (var bad in new[] { Tuple.Create(TestCertificates.ForeignServer, IACommonErrorCode.SSL_LE_UnableToOpenSocket), Tuple.Create(TestCertificates.ExpiredServer, IACommonErrorCode.SSL_CE_CertificateExpired) })
