@@ -19,11 +19,15 @@ namespace Pritatro.Common.Communication
         {
             valid = false;
             if (buffer == null || buffer.Length < offset + IdLength)
+            {
                 return TetraMsgOpResult.INPUT_BUFFER_IS_NULL;
+            }
             for (int i = offset; i < offset + IdLength; i++)
             {
                 if (buffer[i] != 0xFF)
+                {
                     valid = true;
+                }
             }
             return TetraMsgOpResult.TETRA_MSG_RP_SUCCESS;
         }
@@ -55,10 +59,14 @@ namespace Pritatro.Common.Communication
         {
             id = null;
             if (buffer == null || buffer.Length < offset + IdLength)
+            {
                 return TetraMsgOpResult.INPUT_BUFFER_IS_NULL;
+            }
             ulong value = 0;
             for (int i = offset; i < offset + IdLength; i++)
+            {
                 value = (value << 8) | buffer[i];
+            }
             id = (value & mask).ToString(format);
             return TetraMsgOpResult.TETRA_MSG_RP_SUCCESS;
         }

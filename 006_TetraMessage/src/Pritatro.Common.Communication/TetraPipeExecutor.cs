@@ -23,22 +23,30 @@ namespace Pritatro.Common.Communication
         public void ClosePort()
         {
             if (TransportPipe != null)
+            {
                 TransportPipe.ClosePort();
+            }
         }
 
         public TetraMsgOpResult SendRequest(bool hasCommand, byte[] command, bool hasReply, out byte[] reply)
         {
             reply = null;
             if (TransportPipe == null)
+            {
                 return TetraMsgOpResult.NULL_REFERENCE_ERROR;
+            }
             if (!TransportPipe.OpenPort())
+            {
                 return TetraMsgOpResult.FailedToOpenPort;
+            }
 
             if (hasCommand)
             {
                 TransportPipe.PurgeInputBuffer();
                 if (TransportPipe.SendData(command, 0, command.Length) != command.Length)
+                {
                     return TetraMsgOpResult.SBEP_COMM_INTERFACE_WRITE_FAILED;
+                }
             }
             return hasReply ? ReceiveReply(out reply) : TetraMsgOpResult.OK;
         }
@@ -63,13 +71,19 @@ namespace Pritatro.Common.Communication
             reply = null;
             byte[] header = new byte[3];
             if (!Receive(header))
+            {
                 return TetraMsgOpResult.FailedToReceiveReply;
+            }
             if (header[0] != RPConstants.RP_MESSAGE_TYPE)
+            {
                 return TetraMsgOpResult.TETRA_MSG_INCORRECT_REPLY;
+            }
 
             byte[] body = new byte[(header[1] << 8) | header[2]];
             if (!Receive(body))
+            {
                 return TetraMsgOpResult.FailedToReceiveReply;
+            }
             reply = new byte[header.Length + body.Length];
             header.CopyTo(reply, 0);
             body.CopyTo(reply, header.Length);
@@ -109,10 +123,14 @@ namespace Pritatro.Common.Communication
             while (received.Count < (UseLargeBuffer ? LargeBufferSize : BufferSize))
             {
                 if (!Receive(next))
+                {
                     return TetraMsgOpResult.FailedToReceiveReply;
+                }
                 received.Add(next[0]);
                 if (next[0] != 0x0A)
+                {
                     continue;
+                }
 
                 string line = Encoding.ASCII.GetString(received.ToArray(), lineStart, received.Count - lineStart).Trim();
                 lineStart = received.Count;

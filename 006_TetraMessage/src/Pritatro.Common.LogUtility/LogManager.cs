@@ -15,7 +15,9 @@ namespace Pritatro.Common.LogUtility
         public static void SetTimeStampLabel(string label)
         {
             if (_labels == null)
+            {
                 _labels = new Dictionary<string, Stopwatch>();
+            }
             _labels[label] = Stopwatch.StartNew();
         }
 

@@ -17,12 +17,16 @@ namespace Pritatro.Common.CommonLib
         public static bool IsPbaPlus_enhanced(byte[] buffer)
         {
             if (buffer == null || buffer.Length < PbaPlusIndicator.Length)
+            {
                 return false;
+            }
 
             for (int i = 0; i < PbaPlusIndicator.Length; i++)
             {
                 if (buffer[i] != PbaPlusIndicator[i])
+                {
                     return false;
+                }
             }
             return true;
         }
@@ -30,7 +34,9 @@ namespace Pritatro.Common.CommonLib
         public static List<byte[]> Decode(byte[] buffer)
         {
             if (!IsPbaPlus_enhanced(buffer))
+            {
                 throw new InvalidDataException("Not a PBA+ container.");
+            }
 
             List<byte[]> parts = new List<byte[]>();
             int position = PbaPlusIndicator.Length;

@@ -96,7 +96,9 @@ namespace SSLMangrComp
                 for (int i = 0; i < parameters.GetLength(0); i++)
                 {
                     if (parameters[i, 0] == "Attribute(" + AttributeTypes.IPv4Subnet + ")")
+                    {
                         pn.IPAddr = parameters[i, 1];
+                    }
                 }
                 if (notify.Event == "Present")
                 {
@@ -126,7 +128,9 @@ namespace SSLMangrComp
         public void CallPresenceInfoCallback(ref PresenceNotification presenceNotification)
         {
             if (m_Callback != null)
+            {
                 m_Callback(ref presenceNotification);
+            }
         }
 
         /// <summary>Forgets the registered callback until the next notification registers one.</summary>

@@ -66,7 +66,9 @@ namespace Pritatro.Common.Communication.DeviceDiscovery
         {
             IMotoDevice radio;
             if (PIDList == null || !PIDList.Contains(profile.PID) || !CreateRadio(out radio, profile))
+            {
                 return null;
+            }
             return radio;
         }
 

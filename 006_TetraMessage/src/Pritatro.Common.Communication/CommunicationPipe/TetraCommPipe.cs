@@ -51,7 +51,9 @@ namespace Pritatro.Common.Communication.CommunicationPipe
             try
             {
                 if (!_port.IsOpen)
+                {
                     _port.Open();
+                }
                 return true;
             }
             catch (Exception)
@@ -63,7 +65,9 @@ namespace Pritatro.Common.Communication.CommunicationPipe
         public void ClosePort()
         {
             if (_port.IsOpen)
+            {
                 _port.Close();
+            }
         }
 
         public int SendData(byte[] buffer, int offset, int count)
@@ -94,7 +98,9 @@ namespace Pritatro.Common.Communication.CommunicationPipe
                 {
                     long remaining = ReadTimeout - watch.ElapsedMilliseconds;
                     if (remaining <= 0)
+                    {
                         return 0;
+                    }
                     _port.ReadTimeout = (int)remaining;
                     received += _port.Read(buffer, offset + received, count - received);
                 }
@@ -113,13 +119,17 @@ namespace Pritatro.Common.Communication.CommunicationPipe
         public void PurgeInputBuffer()
         {
             if (_port.IsOpen)
+            {
                 _port.DiscardInBuffer();
+            }
         }
 
         public void PurgeOutputBuffer()
         {
             if (_port.IsOpen)
+            {
                 _port.DiscardOutBuffer();
+            }
         }
     }
 }

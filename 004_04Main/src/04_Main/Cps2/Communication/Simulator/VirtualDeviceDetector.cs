@@ -212,7 +212,9 @@ namespace Common.Communication.Simulator
                     radioProfile.PID = "_PBB_VirtualDevice";
                     radioProfile.RadioType = RadioType.MOTOTRBO_DISPLAY_RADIO;
                     if (!forceAttach) // re-attached radios were decoded when first scanned
+                    {
                         radioInfo.SerialNumber = Encoding.ASCII.GetString(Convert.FromBase64String(radioInfo.SerialNumber));
+                    }
                 }
                 else
                 {
