@@ -49,9 +49,12 @@ namespace Pritatro.Common.Communication
             return TetraMsgOpResult.Success;
         }
 
+        /// <summary>
+        /// Logs the reply that failed to parse; its callers log before they set OperationResult.
+        /// </summary>
         protected void LogStatusInformation(string who)
         {
-            LogManager.GetLogger(TetraCommConstants.COMM_LOGGER_NAME).Error("{0} failed: {1}", who, OperationResult);
+            LogManager.GetLogger(TetraCommConstants.COMM_LOGGER_NAME).Error("{0} failed on reply: {1}", who, _myReplyMessageBuffer == null ? "none" : System.BitConverter.ToString(_myReplyMessageBuffer));
         }
     }
 }
