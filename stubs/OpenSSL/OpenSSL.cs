@@ -298,7 +298,11 @@ namespace OpenSSL
 
         public CipherAlgorithmType CipherAlgorithm
         {
-            get { return CipherStrength == 256 ? CipherAlgorithmType.Aes256 : CipherStrength == 128 ? CipherAlgorithmType.Aes128 : CipherAlgorithmType.None; }
+            get
+            {
+                int strength = CipherStrength;
+                return strength == 256 ? CipherAlgorithmType.Aes256 : strength == 128 ? CipherAlgorithmType.Aes128 : CipherAlgorithmType.None;
+            }
         }
 
         /// <summary>The AES key size of the negotiated suite (Mono's SslStream reports none), 0 for another cipher.</summary>
