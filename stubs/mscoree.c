@@ -1,6 +1,7 @@
 /* Stand-in for the .NET Framework's strong-name verifier (mscoree.dll StrongNameSignatureVerificationEx)
    on Linux: hands the check on to Mono's strong-name tool, `sn -q -vf FILE` (`-v` when not forced), run as a
-   child process with the path as its argument; true only when it exits 0, that is when the signature verifies. */
+   child process with the path as its argument; true only when it exits 0, that is when the signature verifies.
+   The flags and the answer are one-byte BOOLEANs, as in the real function. */
 #include <spawn.h>
 #include <stdint.h>
 #include <fcntl.h>
@@ -8,7 +9,7 @@
 
 extern char **environ;
 
-int StrongNameSignatureVerificationEx(const uint16_t *path, int force, int *was_verified)
+unsigned char StrongNameSignatureVerificationEx(const uint16_t *path, unsigned char force, unsigned char *was_verified)
 {
     char name[4096];
     size_t n = 0;

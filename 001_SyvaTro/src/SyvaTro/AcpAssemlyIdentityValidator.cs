@@ -165,9 +165,10 @@ namespace SyvaTro
         /// Refer mscoree.dll.
         /// </summary>
         [DllImport("mscoree.dll", CharSet=CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.U1)]
         private static extern bool StrongNameSignatureVerificationEx(
                                                 string wszFilePath,
-                                                bool fForceVerification,
-                                                ref bool pfWasVerified);
+                                                [MarshalAs(UnmanagedType.U1)] bool fForceVerification,
+                                                [MarshalAs(UnmanagedType.U1)] ref bool pfWasVerified);
     }
 }

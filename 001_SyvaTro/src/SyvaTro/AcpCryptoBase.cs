@@ -69,6 +69,7 @@ namespace SyvaTro
             int saltLen = AcpRNGenerator.GetSaltLength(lenBuf);
 
             byte[] salt = new byte[saltLen];
+            Array.Copy(lenBuf, salt, lenBuf.Length);
             stream.Read(salt, 4, salt.Length-4);
             return salt;
         }

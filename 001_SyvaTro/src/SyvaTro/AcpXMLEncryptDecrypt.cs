@@ -19,9 +19,10 @@ namespace SyvaTro
         public void EncryptXMLFile(string inputFileName, string outputFileName)
         {
             //read the file
+            FileStream fileStream = null, cryptStream = null;
             try
             {
-                FileStream fileStream = new FileStream(inputFileName, FileMode.Open, FileAccess.Read);
+                fileStream = new FileStream(inputFileName, FileMode.Open, FileAccess.Read);
 
                 if (IsXMLValid(fileStream))
                 {
@@ -29,7 +30,7 @@ namespace SyvaTro
                     byte[] inDataBytes = new byte[fileStream.Length];
                     fileStream.Read(inDataBytes, 0, inDataBytes.Length);
 
-                    FileStream cryptStream = new FileStream(outputFileName, FileMode.Create);
+                    cryptStream = new FileStream(outputFileName, FileMode.Create);
 
                     // Write Header.
                     AcpCryptoHeader cryptoHeader  = new AcpCryptoHeader();
@@ -53,6 +54,17 @@ namespace SyvaTro
             catch (Exception ex)
             {
                 throw new Exception("AcpXMLEncryptDecrypt.EncryptXMLFile - Exception: " + ex.Message);
+            }
+            finally
+            {
+                if (fileStream != null)
+                {
+                    fileStream.Close();
+                }
+                if (cryptStream != null)
+                {
+                    cryptStream.Close();
+                }
             }
         }
 
@@ -108,9 +120,10 @@ namespace SyvaTro
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
 
+            FileStream fileStream = null;
             try
             {
-                FileStream fileStream = new FileStream(inputFileName, FileMode.Open, FileAccess.Read);
+                fileStream = new FileStream(inputFileName, FileMode.Open, FileAccess.Read);
                 byte[] encryptedData = ExtractHeader(fileStream);
                 AcpCryptoHeader cryptoHeader = new AcpCryptoHeader(encryptedData);
                 SymmetricAlgorithm symAlgo = (SymmetricAlgorithm) cryptoHeader.Key;
@@ -125,6 +138,13 @@ namespace SyvaTro
             catch(Exception ex)
             {
                 throw new Exception("AcpXMLEncryptDecrypt.DecryptXMLFile - Exception: " + ex.Message);
+            }
+            finally
+            {
+                if (fileStream != null)
+                {
+                    fileStream.Close();
+                }
             }
             return xmlDoc;
         }

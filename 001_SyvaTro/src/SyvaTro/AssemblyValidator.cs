@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using SyvaTro;
 
@@ -10,7 +11,17 @@ namespace AcpUtility
     {
         public static bool IsCallerAuthorized()
         {
-            return new AcpAssemblyIdentityValidator().ValidateAssemblyIdentities(Assembly.GetExecutingAssembly(), Assembly.GetCallingAssembly());
+            // The caller is the first method on the stack outside SyvaTro: SyvaTro's own static constructors call this.
+            Assembly self = Assembly.GetExecutingAssembly();
+            foreach (StackFrame frame in new StackTrace().GetFrames())
+            {
+                MethodBase method = frame.GetMethod();
+                if (method != null && method.DeclaringType != null && method.DeclaringType.Assembly != self)
+                {
+                    return new AcpAssemblyIdentityValidator().ValidateAssemblyIdentities(self, method.DeclaringType.Assembly);
+                }
+            }
+            return false;
         }
     }
 }
