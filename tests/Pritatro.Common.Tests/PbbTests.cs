@@ -108,7 +108,10 @@ namespace Pritatro.Common.Tests
             job.FileSetList.Add(Set("FusionRebootPackage", new FileItem(0, null, 0, null, LocalFile("reboot.pkg", "reboot"))));
             device.Certificates.Add("old.pem");
 
-            Assert.Same(job, manager.WriteDevice(job, 1, null));
+            // the files being open for reading elsewhere does not stop a job that only reads them
+            List<FileStream> readers = new[] { "prov.pkg", "maps.apk", "ca.pem", "lic.bin", "fw.bin" }.Select(f => File.OpenRead(Path.Combine(dir, f))).ToList();
+            try { Assert.Same(job, manager.WriteDevice(job, 1, null)); }
+            finally { readers.ForEach(r => r.Dispose()); }
             Assert.Equal(new[] { "provisioning-7", "configuration-2", "home-1", "touch-1", "reboot" }, device.Packages);
             Assert.True(device.RebootRequested);
             Assert.Equal(new[] { "com.pritatro.maps" }, device.Apps.Keys);

@@ -10,7 +10,7 @@ namespace Pritatro.Common.Communication
         {
             FactoryReset reset = new FactoryReset(new ReasonClass(code, msg));
 
-            HttpContent postContent = new StringContent(JSONHelper.ToString(reset), Encoding.UTF8);
+            HttpContent postContent = new StringContent(JSONHelper.ToString(reset), Encoding.UTF8, HttpWrapperContentTypes.Json);
             RequestMessage.Content = postContent;
         }
     }

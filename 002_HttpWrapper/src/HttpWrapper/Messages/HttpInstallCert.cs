@@ -14,7 +14,7 @@ namespace Pritatro.Common.Communication
             FileInfo fileInfo = new FileInfo(certFullName);
             if (fileInfo.Exists)
             {
-                Stream outStream = new FileStream(certFullName, FileMode.Open);
+                Stream outStream = new FileStream(certFullName, FileMode.Open, FileAccess.Read);
 
                 HttpContent postContent = new StreamContent(outStream);
                 postContent.Headers.ContentType = new MediaTypeHeaderValue(HttpWrapperContentTypes.OctetStream);

@@ -18,7 +18,7 @@ namespace Pritatro.Common.Communication
 
             if (File.Exists(provisioningPackageFullName))
             {
-                Stream outStream = new FileStream(provisioningPackageFullName, FileMode.Open);
+                Stream outStream = new FileStream(provisioningPackageFullName, FileMode.Open, FileAccess.Read);
 
                 HttpContent postContent = new StreamContent(outStream);
                 postContent.Headers.ContentType = new MediaTypeHeaderValue(HttpWrapperContentTypes.OctetStream);

@@ -16,7 +16,7 @@ namespace Pritatro.Common.Communication
 
             if (File.Exists(fwFullName))
             {
-                Stream outStream = new FileStream(fwFullName, FileMode.Open);
+                Stream outStream = new FileStream(fwFullName, FileMode.Open, FileAccess.Read);
 
                 HttpContent postContent = new StreamContent(outStream);
                 postContent.Headers.ContentType = new MediaTypeHeaderValue(HttpWrapperContentTypes.OctetStream);

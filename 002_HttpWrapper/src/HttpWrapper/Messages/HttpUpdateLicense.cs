@@ -13,7 +13,7 @@ namespace Pritatro.Common.Communication
         {
             if (File.Exists(licFullName))
             {
-                Stream outStream = new FileStream(licFullName, FileMode.Open);
+                Stream outStream = new FileStream(licFullName, FileMode.Open, FileAccess.Read);
 
                 HttpContent postContent = new StreamContent(outStream);
                 postContent.Headers.ContentType = new MediaTypeHeaderValue(HttpWrapperContentTypes.OctetStream);

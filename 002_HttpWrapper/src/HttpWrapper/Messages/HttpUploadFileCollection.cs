@@ -18,7 +18,7 @@ namespace Pritatro.Common.Communication
 
             if (File.Exists(manifestFileName))
             {
-                Stream outStream = new FileStream(manifestFileName, FileMode.Open);
+                Stream outStream = new FileStream(manifestFileName, FileMode.Open, FileAccess.Read);
 
                 HttpContent postContent = new StreamContent(outStream);
                 postContent.Headers.ContentType = new MediaTypeHeaderValue(HttpWrapperContentTypes.Xml);
