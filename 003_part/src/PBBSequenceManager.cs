@@ -158,7 +158,7 @@ namespace Pritatro.Common.Communication
                     }
                 }
             }
-            catch (CommonException e)
+            catch (Exception e)
             {
                 throw new CommonException(CommonErrorCode.CommunicationPipeReadUELogFailed, e.Message);
             }

@@ -136,6 +136,10 @@ namespace Pritatro.Common.Tests
             job.FileSetList[0] = Set("PBBApplicationUninstall", new FileItem { Name = "not.installed" });
             Assert.Equal(CommonErrorCode.CommunicationPipeRemoveAppFailed, Assert.Throws<CommonException>(() => manager.WriteDevice(job, 1, null)).ErrorCode);
 
+            var reference = new PbaObject();
+            reference.FileSetList.Add(Set("FileCollection", new FileItem(0, null, 0, null, Path.Combine(dir, "missing.xml"))));
+            Assert.Equal(CommonErrorCode.CommunicationPipeReadUELogFailed, Assert.Throws<CommonException>(() => manager.ReadDevice(reference, 1)).ErrorCode);
+
             var missing = Assert.Throws<CommonException>(() => new HttpInstallApp(Path.Combine(dir, "missing.apk"), "x"));
             Assert.Equal(CommonErrorCode.ErrorConnectionFailure, missing.ErrorCode);
         }
