@@ -8,7 +8,7 @@ namespace Pritatro.Common.Tests
 {
     public class ErrorModelTests
     {
-        static T RoundTrip<T>(T ex)
+        internal static T RoundTrip<T>(T ex)
         {
             var ms = new MemoryStream();
             new BinaryFormatter().Serialize(ms, ex);

@@ -12,7 +12,7 @@ namespace Pritatro.Common.Communication.TetraSecurity
     [Serializable]
     public class CSecureException : Exception
     {
-        private const string CLASS_NAME = "custom_exception.CCustomException";
+        private const string CLASS_NAME = "Pritatro.Common.Communication.TetraSecurity.CSecureException";
         #region Member Variables
         private uint errorID;
         private string message;
@@ -129,6 +129,13 @@ Description("Specifies the count of updates done before the exception.")]
         protected CSecureException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+            this.errorID = info.GetUInt32("ErrorID");
+            this.message = info.GetString("ExMessage");
+            this.stackTrace = info.GetString("ExStackTrace");
+            this.source = info.GetString("ExSource");
+            this.serialNo = info.GetString("SerialNumber");
+            this.pBarUpdates = info.GetUInt32("PBarCount");
+            this.alExceptions = (ArrayList)info.GetValue("ExceptionList", typeof(ArrayList));
         }
         #endregion
         #region Public Methods
@@ -202,7 +209,7 @@ Description("Specifies the count of updates done before the exception.")]
             }
             else
             {
-                string s = string.Empty;
+                string s = ((Int32)CSecureExceptionHRESULT.CSECURE_EXCEPTION_ERROR).ToString();
                 RemoveErrorID(ex, ref s);
                 uError = Convert.ToUInt32(s);
                 sSource = ex.Source;
@@ -211,7 +218,7 @@ Description("Specifies the count of updates done before the exception.")]
                 ArrayList arrTrace = new ArrayList();
                 for (Exception objEx = ex; objEx != null; objEx = objEx.InnerException)
                 {
-                    string stkTrace = objEx.StackTrace.ToString();
+                    string stkTrace = objEx.StackTrace;
                     arrTrace.Add(stkTrace);
                 }
                 int ictr = arrTrace.Count;
@@ -289,6 +296,13 @@ Description("Specifies the count of updates done before the exception.")]
         {
             //Call the base class method
             base.GetObjectData(info, context);
+            info.AddValue("ErrorID", errorID);
+            info.AddValue("ExMessage", message);
+            info.AddValue("ExStackTrace", stackTrace);
+            info.AddValue("ExSource", source);
+            info.AddValue("SerialNumber", serialNo);
+            info.AddValue("PBarCount", pBarUpdates);
+            info.AddValue("ExceptionList", alExceptions);
         }
         #endregion
     }
