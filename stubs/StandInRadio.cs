@@ -27,7 +27,9 @@ namespace Pritatro.Common.Tests.StandIns
             _master = posix_openpt(O_RDWR | O_NOCTTY);
             if (_master < 0 || grantpt(_master) != 0 || unlockpt(_master) != 0)
                 throw new IOException("no pseudo-terminal");
-            PortName = Marshal.PtrToStringAnsi(ptsname(_master));
+            var name = new StringBuilder(128); // ptsname_r: the tests make radios on several threads at once
+            ptsname_r(_master, name, (IntPtr)name.Capacity);
+            PortName = name.ToString();
             // kept open so the master never sees a hang-up while the port is closed, and set raw (no echo)
             _slave = open(PortName, O_RDWR | O_NOCTTY);
             var termios = new byte[256];
@@ -461,7 +463,7 @@ namespace Pritatro.Common.Tests.StandIns
         [DllImport("libc")] static extern int posix_openpt(int flags);
         [DllImport("libc")] static extern int grantpt(int fd);
         [DllImport("libc")] static extern int unlockpt(int fd);
-        [DllImport("libc")] static extern IntPtr ptsname(int fd);
+        [DllImport("libc")] static extern int ptsname_r(int fd, StringBuilder buffer, IntPtr length);
         [DllImport("libc")] static extern int open(string path, int flags);
         [DllImport("libc")] static extern int close(int fd);
         [DllImport("libc")] static extern IntPtr read(int fd, byte[] buffer, IntPtr count);
