@@ -103,7 +103,7 @@ namespace Pritatro.Common.Communication
                     _radioInfo.ModelType = match.Groups[1].ToString();
                 }
 
-                match = Regex.Match(dataStr, "TEI: ([0-9A-Fa-f]{15})<CR><LF>");
+                match = Regex.Match(dataStr, "TEI: ([0-9A-Fa-f]{14,15})<CR><LF>");
                 if (match.Success && match.Groups.Count == 2)
                 {
                     _radioInfo.TEI = match.Groups[1].ToString();

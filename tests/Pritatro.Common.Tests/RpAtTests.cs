@@ -23,6 +23,9 @@ namespace Pritatro.Common.Tests
             RadioManuInfo radioInfo = info.RadioInfo;
             Assert.Equal(new[] { "Pritatro", "VT5366", "041AB926D5FE061", "9999994300", "9999990003", "1.24.33.13", "4.24.03", "B82", "0050E" },
                 new[] { radioInfo.Manufacturer, radioInfo.ModelType, radioInfo.TEI, radioInfo.ISSI, radioInfo.GSSI, radioInfo.swVer, radioInfo.chVer, radioInfo.OPTA, radioInfo.cpuID });
+
+            radio.AtTEI = "041AB926D5FE06"; // 14 digits, as the reply is documented
+            Assert.Equal("041AB926D5FE06", Run(new ATGetRadioInfo(pipe)).RadioInfo.TEI);
         }
 
         [Fact]

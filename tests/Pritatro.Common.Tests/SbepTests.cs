@@ -53,8 +53,15 @@ namespace Pritatro.Common.Tests
             radio.Send(new byte[] { 0x12, 0x34 });
             Assert.Equal(TetraMsgOpResult.SBEP_NAK, executor.SendRequest(false, null, true, out reply));
             Assert.Equal(TetraMsgOpResult.SBEP_COMM_PIPE_NULL, new SbepMessageExecutor().SendRequest(true, new byte[1], true, out reply));
+            var received = new byte[3];
+            pipe.PurgeInputBuffer(); // the cases above leave a byte unread
+            radio.Send(new byte[] { 0xF1, 0x00, 0x0E });
+            Assert.Equal(TetraMsgOpResult.SBEP_RETURN_OK, executor.SendAndReceiveMessage(false, null, true, received));
+            Assert.Equal(new byte[] { 0xF1, 0x00, 0x0E }, received);
 
             radio.Silent = true;
+            // a receive-only request that times out: the recovery re-opens the port and has no command to send again
+            Assert.Equal(TetraMsgOpResult.SBEP_COMM_TIMEOUT, executor.SendRequest(false, null, true, out reply));
             pipe.ReadTimeout = TetraCommConstants.SHORT_WAIT_TIME_OUT;
             Assert.Equal(TetraMsgOpResult.SBEP_NO_REPLY, Run(new SBEPConfiguration(pipe)).OperationResult);
             pipe.Reliable = true;

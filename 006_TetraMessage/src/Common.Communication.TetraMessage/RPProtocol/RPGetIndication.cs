@@ -59,6 +59,7 @@ namespace Pritatro.Common.Communication
             finally
             {
                 Executor.ReadTimeout = tempTimeOut;
+                Executor.TransportPipe.SupressTriggerUSBAnalyzer = false;
             }
 
             if (result != TetraMsgOpResult.TETRA_MSG_RP_SUCCESS)
@@ -84,8 +85,6 @@ namespace Pritatro.Common.Communication
             }
             
             OperationResult = result;
-
-            Executor.TransportPipe.SupressTriggerUSBAnalyzer = false;
 
             LogManager.GetLogger(TetraCommConstants.RP_PERFORMANCE_LOGGER_NAME).Performance("RPProtocol.GetIndication");
         }

@@ -26,7 +26,7 @@ namespace Pritatro.Common.Communication
             {
                 loop = false;
             }
-            if (!Executor.OpenPort())
+            if (loop && !Executor.OpenPort())
             {
                 loop = false;
                 op = TetraMsgOpResult.FailedToOpenPort;

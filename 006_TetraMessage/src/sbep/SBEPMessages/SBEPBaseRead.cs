@@ -217,7 +217,7 @@ namespace Pritatro.Common.Communication
                     {
                         lfuBytesDataOffset = 7;
                     }
-                    if (this._myReplyMessageBuffer.Length < this._myActualReadLength)
+                    if (this._myReplyMessageBuffer.Length < lfuBytesDataOffset + this._myActualReadLength)
                     {
                         loop = false;
                         op = TetraMsgOpResult.ReplyMessageOutOfSpace;

@@ -54,6 +54,7 @@ namespace Pritatro.Common.Communication
             set
             {
                 _resetMode = value;
+                hasReply = value != (byte)RPResetMode.RP_RESET_MODE_RP;
             }
             get
             {

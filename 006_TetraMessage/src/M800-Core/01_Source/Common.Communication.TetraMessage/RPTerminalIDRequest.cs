@@ -139,7 +139,7 @@ namespace Pritatro.Common.Communication
                     }
                     else
                     {
-                        enumResult = TetraMsgOpResult.BUFFER_SIZE_MISMATCH;
+                        enumResult = TetraMsgOpResult.MSGID_MISMATCH;
                     }
                 }
                             

@@ -83,7 +83,13 @@ namespace Pritatro.Common.Communication
 
         public TetraMsgOpResult SendAndReceiveMessage(bool bHaveCommand, byte[] sendMsgBuffer, bool bHaveReply, byte[] receiveMsgBuffer)
         {
-            return SendRequest(bHaveCommand, sendMsgBuffer, bHaveReply, out receiveMsgBuffer);
+            byte[] reply;
+            TetraMsgOpResult result = SendRequest(bHaveCommand, sendMsgBuffer, bHaveReply, out reply);
+            if (reply != null && receiveMsgBuffer != null)
+            {
+                Array.Copy(reply, receiveMsgBuffer, Math.Min(reply.Length, receiveMsgBuffer.Length));
+            }
+            return result;
         }
         public void SendAndReceiveMessage(IMessage msg)
         {
@@ -208,7 +214,7 @@ namespace Pritatro.Common.Communication
 
                     LogManager.GetLogger(TetraCommConstants.COMM_LOGGER_NAME).Error("!!!!!! Re-send last command to radio...");
 
-                    TetraMsgOpResult sendResult = SendMessage(msgBuffer, msgBuffer.Length);
+                    TetraMsgOpResult sendResult = SendMessage(msgBuffer, msgBuffer == null ? 0 : msgBuffer.Length);
 
                     if (sendResult == TetraMsgOpResult.SBEP_RETURN_OK)
                     {
@@ -386,7 +392,7 @@ namespace Pritatro.Common.Communication
                 {
                     operationOkay = false;
 
-                    if (numBytes == 0)
+                    if (numBytes >= 0)
                     {
                         retVal = TetraMsgOpResult.SBEP_COMM_TIMEOUT;
                     }
@@ -427,8 +433,8 @@ namespace Pritatro.Common.Communication
                     {
                         operationOkay = false;
 
-                        // got 0 bytes, usually means comm timeout
-                        if (numBytes == 0)
+                        // got none or only part of the bytes, usually means comm timeout
+                        if (numBytes >= 0)
                         {
                             retVal = TetraMsgOpResult.SBEP_COMM_TIMEOUT;
                             
@@ -471,8 +477,8 @@ namespace Pritatro.Common.Communication
             {
                 operationOkay = false;
 
-                //timeout
-                if (numBytes == 0)
+                //timeout, or only part of the data came
+                if (numBytes >= 0)
                 {
                     retVal = TetraMsgOpResult.SBEP_COMM_TIMEOUT;
                 }
@@ -511,7 +517,7 @@ namespace Pritatro.Common.Communication
         {
             string readCommand = "!!!!!!! The SBEP Command is: ";
 
-            for (int i = 0; i < msgBuffer.Length; i++ )
+            for (int i = 0; msgBuffer != null && i < msgBuffer.Length; i++ )
             {
                 readCommand += " ";
                 readCommand += msgBuffer[i].ToString("X2");
