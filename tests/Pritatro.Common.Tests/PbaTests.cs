@@ -135,6 +135,7 @@ namespace Pritatro.Common.Tests
         public void PackedRadioDataCountersMergeAndFilter()
         {
             PackedRadioData data = Sample().CodeplugData;
+            data.SetAllChangeDiscoveryIsModified(true); // no counters set yet
             data.SetTypeCounters(new List<TypeLevelChangeDiscovery> { new TypeLevelChangeDiscovery(1, 10, 5), new TypeLevelChangeDiscovery(2, 20, 6) });
             data.SetIDCounters(new List<ItemLevelChangeDiscovery> { new ItemLevelChangeDiscovery { IshPartition = 1, IshType = 10, IshID = 1 } });
             data.SetAllChangeDiscoveryIsModified(true);

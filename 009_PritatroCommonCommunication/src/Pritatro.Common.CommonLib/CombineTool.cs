@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 
@@ -56,7 +58,24 @@ namespace Pritatro.Common.CommonLib
         {
             using (MemoryStream stream = new MemoryStream(buffer))
             {
-                return new BinaryFormatter().Deserialize(stream);
+                return new BinaryFormatter { Binder = new OwnTypesBinder() }.Deserialize(stream);
+            }
+        }
+
+        /// <summary>
+        /// Lets a container's part name only this library's own types (the DeviceInfo family and its enums).
+        /// </summary>
+        private sealed class OwnTypesBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Assembly own = typeof(CombineTool).Assembly;
+                Type type = new AssemblyName(assemblyName).Name == own.GetName().Name ? own.GetType(typeName) : null;
+                if (type == null)
+                {
+                    throw new SerializationException("The container names a type that is not allowed: " + typeName);
+                }
+                return type;
             }
         }
     }

@@ -285,7 +285,7 @@ namespace Pritatro.Common.Communication.Pba
             if (LanguagePackData == null)
                 LanguagePackData = new LanguagePackData();
 
-            foreach (TetraLanguagePackInfo languagePack in LanguagePackData.LanguagePacks)
+            foreach (TetraLanguagePackInfo languagePack in LanguagePackData.LanguagePacks.OfType<TetraLanguagePackInfo>())
             {
                 if (languagePack != null)
                 {

@@ -206,14 +206,20 @@ namespace Pritatro.Common.Communication.Pba
         }
         public void SetAllChangeDiscoveryIsModified(bool isModified)
         {
-            foreach (var typeCounter in TypeCounters)
+            if (TypeCounters != null)
             {
-                typeCounter.IsModified = isModified;
+                foreach (var typeCounter in TypeCounters)
+                {
+                    typeCounter.IsModified = isModified;
+                }
             }
 
-            foreach (var idCounter in IDCounters)
+            if (IDCounters != null)
             {
-                idCounter.IsModified = isModified;
+                foreach (var idCounter in IDCounters)
+                {
+                    idCounter.IsModified = isModified;
+                }
             }
         }
 
