@@ -138,10 +138,13 @@ namespace Common.Communication.Simulator
             }
 
             // Buffer device info, in place of the entry it holds for that serial number
-            if (_deviceListDic.ContainsKey(device.Key.ConnectionInfo.ConnectionType))
+            lock (_criSec)
             {
-                _deviceListDic[device.Key.ConnectionInfo.ConnectionType].RemoveAll(buffered => string.Equals(device.Key.SerialNumber, buffered.Key.SerialNumber, StringComparison.Ordinal));
-                _deviceListDic[device.Key.ConnectionInfo.ConnectionType].Add(device);
+                if (_deviceListDic.ContainsKey(device.Key.ConnectionInfo.ConnectionType))
+                {
+                    _deviceListDic[device.Key.ConnectionInfo.ConnectionType].RemoveAll(buffered => string.Equals(device.Key.SerialNumber, buffered.Key.SerialNumber, StringComparison.Ordinal));
+                    _deviceListDic[device.Key.ConnectionInfo.ConnectionType].Add(device);
+                }
             }
 
             return;

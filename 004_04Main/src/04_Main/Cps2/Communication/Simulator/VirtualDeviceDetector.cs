@@ -79,7 +79,7 @@ namespace Common.Communication.Simulator
                 }
                 InitEnv();
                 System.Func<List<DeviceInfo>> scanTask = new System.Func<List<DeviceInfo>>( () => { return ScanVirtualDevices(); } );
-                System.Threading.Tasks.Task.Run(scanTask);
+                System.Threading.Tasks.Task.Run(scanTask).ContinueWith(scan => TraceLogger.Instance.WriteError("Virtual radio scan failed, message {0}", scan.Exception), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception e)
             {
@@ -160,7 +160,7 @@ namespace Common.Communication.Simulator
             if (value != null && value.Length > 0)
             {
                 byte[] bcpHeader = new byte[4];
-                System.Array.Copy(value, bcpHeader, 4);
+                System.Array.Copy(value, bcpHeader, Math.Min(4, value.Length));
                 if (CombineTool.IsPbaPlus_enhanced(value))
                 {
                     var output = CombineTool.Decode(value);
