@@ -32,6 +32,7 @@ namespace Pritatro.Common.CustomException
             : base(info, context)
         {
             this.errorCode = (CommonErrorCode)info.GetValue("ErrorID1", typeof(CommonErrorCode));
+            this.commonExceptionData = (CommonExceptionData)info.GetValue("ExceptionData", typeof(CommonExceptionData));
 
         }
 
@@ -57,6 +58,7 @@ namespace Pritatro.Common.CustomException
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             info.AddValue("ErrorID1", errorCode);
+            info.AddValue("ExceptionData", commonExceptionData);
 
             base.GetObjectData(info, context);
         }
