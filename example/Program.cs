@@ -45,7 +45,12 @@ class Program
             attached.Set();
         };
         detector.Start();
-        attached.WaitOne(TimeSpan.FromSeconds(10));
+        if (!attached.WaitOne(TimeSpan.FromSeconds(10)) || radio == null)
+        {
+            Console.Error.WriteLine("No virtual radio attached");
+            Environment.ExitCode = 1;
+            return;
+        }
         radio.Init(radio.DeviceInfo, RadioOperation.READ, new ConsoleProgress());
 
         // 3. Read, write a changed block, read back.
