@@ -3,6 +3,7 @@
 // each subscription with a Notify built from that table: to the UDP source for an unreliable one, and over a
 // TCP (UDP subscription) or TLS (TLS subscription) connection back to the subscriber's TcpPort for a reliable
 // one; it notifies the watchers again when a radio's presence changes. Expiry 0 cancels a subscription.
+// The TLS connections back present CallbackCertificate when one is set, else the server's own certificate.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -59,6 +60,7 @@ namespace Pritatro.Common.Tests.StandIns
         public int Subscriptions;
         /// <summary>The server takes subscriptions but does not answer.</summary>
         public bool Silent;
+        public X509Certificate2 CallbackCertificate;
 
         public int ActiveWatchers { get { lock (_watchers) return _watchers.Count; } }
 
@@ -225,8 +227,9 @@ namespace Pritatro.Common.Tests.StandIns
                     Stream stream = client.GetStream();
                     if (subscription.Tls)
                     {
-                        var ssl = new SslStream(stream, false, TrustedPeer, (s, host, local, remote, issuers) => _certificate);
-                        ssl.AuthenticateAsClient("127.0.0.1", new X509CertificateCollection { _certificate }, SslProtocols.Tls, false);
+                        X509Certificate2 certificate = CallbackCertificate ?? _certificate;
+                        var ssl = new SslStream(stream, false, TrustedPeer, (s, host, local, remote, issuers) => certificate);
+                        ssl.AuthenticateAsClient("127.0.0.1", new X509CertificateCollection { certificate }, SslProtocols.Tls, false);
                         stream = ssl;
                     }
                     stream.Write(framed, 0, framed.Length);

@@ -13,8 +13,9 @@ namespace SSLMangrComp.ConnectionLayer
 
     internal class TLSClientConnector : IClientConnector
     {
-        private static TcpClient client = null;
+        private TcpClient client = null;
         private SslStream sslStream = null;
+        private X509Chain trustedChain = null;
 
         #region /*Constructor*/
         public TLSClientConnector()
@@ -64,7 +65,8 @@ namespace SSLMangrComp.ConnectionLayer
                     new RemoteCertificateValidationHandler(ValidateRemoteCert),
                     new LocalCertificateSelectionHandler(clientCertificateSelectionCallback));
                 sslStream.SetCipherList(clientConfig.CipherSuites);
-                sslStream.AuthenticateAsClient(pnIPAddress.ToString(), localCertificates, new X509Chain(trustedCA.PEM),
+                trustedChain = trustedCA == null ? null : new X509Chain(trustedCA.PEM);
+                sslStream.AuthenticateAsClient(pnIPAddress.ToString(), localCertificates, trustedChain,
                           SslProtocols.Tls, SslStrength.All, false);
                 
                 if (!sslStream.IsMutuallyAuthenticated)
@@ -104,6 +106,7 @@ namespace SSLMangrComp.ConnectionLayer
             }
             catch (IACommonException ex)
             {
+                ShutdownClient();
                 throw ex;
             }
             catch (Exception ex)
@@ -178,7 +181,7 @@ namespace SSLMangrComp.ConnectionLayer
                     }
                 case VerifyResult.X509_V_ERR_DEPTH_ZERO_SELF_SIGNED_CERT:
                     {
-                        validated = CheckCert(cert, chain);
+                        validated = CheckCert(cert, trustedChain);
                         if(!validated)
                         {
                             IACustomException.IACommonException ex1 = new IACustomException.IACommonException(
@@ -190,18 +193,7 @@ namespace SSLMangrComp.ConnectionLayer
                     }                                        
                 case VerifyResult.X509_V_ERR_SELF_SIGNED_CERT_IN_CHAIN:
                     {
-                        validated = CheckCert(cert, chain);
-                        if (validated == false)
-                        {
-                            if (depth == 0)
-                            {
-                                validated = false;
-                            }
-                            else
-                            {
-                                validated = true;
-                            }
-                        }
+                        validated = CheckCert(cert, trustedChain);
                         
                         break;
                     }
@@ -210,18 +202,7 @@ namespace SSLMangrComp.ConnectionLayer
                 case VerifyResult.X509_V_ERR_UNABLE_TO_VERIFY_LEAF_SIGNATURE:
                 case VerifyResult.X509_V_ERR_CERT_UNTRUSTED:
                     {
-                        validated = CheckCert(cert, chain);
-                        if (validated == false)
-                        {
-                            if (depth == 0)
-                            {
-                                validated = false;
-                            }
-                            else
-                            {
-                                validated = true;
-                            }
-                        }
+                        validated = CheckCert(cert, trustedChain);
                     }
                     break;
             }
@@ -249,7 +230,6 @@ namespace SSLMangrComp.ConnectionLayer
                         selectedCert = cert;
                         break;
                     }
-                    cert.Dispose();
                 }
                 certName.Dispose();
             }

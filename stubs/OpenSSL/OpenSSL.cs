@@ -1,7 +1,7 @@
 // Stand-in for OpenSSL.NET (the ManagedOpenSsl assembly), which no registry serves: only the members the
 // presence client calls, on System.Net.Security.SslStream and System.Security.Cryptography.X509Certificates.
 // The handshake and the certificate checks are real. OpenSSL's per-depth verify callback is fed from a chain
-// built against the configured CA certificates. The stream is made through Mono's own TLS interface
+// built from the certificates the peer sent and the configured CA certificates. The stream is made through Mono's own TLS interface
 // (Mono.Security.Interface, loaded by name): SetCipherList's OpenSSL names (AES128-SHA, AES256-SHA256, ...,
 // ':'-separated) limit the handshake to those suites, and the cipher reported is the suite negotiated.
 using System;
@@ -243,6 +243,8 @@ namespace OpenSSL
             chain.ChainPolicy.VerificationFlags = System.Security.Cryptography.X509Certificates.X509VerificationFlags.AllFlags;
             foreach (X509Certificate ca in _caChain ?? new X509Chain(""))
                 chain.ChainPolicy.ExtraStore.Add(ca.Certificate);
+            if (runtimeChain != null)
+                chain.ChainPolicy.ExtraStore.AddRange(runtimeChain.ChainPolicy.ExtraStore); // as OpenSSL, the peer's own chain
             chain.Build(new SysCertificate2(certificate));
 
             int count = chain.ChainElements.Count;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -74,6 +75,14 @@ namespace Pritatro.Common.Tests
 
             server.Silent = true;
             Assert.Equal((int)PresenceState.MAX_PS, Query(Info(SubscriptionType.Unreliable, "1001", server.UdpPort), out notification));
+
+            // a manager that timed out answers the next time
+            var manager = new ConnectionManager(Info(SubscriptionType.Unreliable, "1001", server.UdpPort), false);
+            var error = new ErrorReport();
+            Assert.Equal((int)PresenceState.MAX_PS, manager.InitiateConnection(ref notification, ref error));
+            server.Silent = false;
+            Assert.Equal((int)PresenceState.AVAILABLE, manager.InitiateConnection(ref notification, ref error));
+            manager.StopListener();
         }
 
         void Watch(PNConnectionInfo info)
@@ -101,7 +110,7 @@ namespace Pritatro.Common.Tests
             WaitFor(() => server.Cancelled.Count == 3);
             Assert.Equal(0, server.ActiveWatchers);
             watcher.closePN(); // with nothing left to cancel, it stops the listener
-            Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient().Connect(IPAddress.Loopback, server.CallbackPorts.Single()));
+            Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, server.CallbackPorts.Single()));
         }
 
         [Fact]
@@ -154,6 +163,37 @@ namespace Pritatro.Common.Tests
             Assert.Equal(2, packets.Count(p => p.getPacketDescription() == "Reliable Cancel Subscription Message"));
             Assert.Equal(new[] { "1001", "2002" }, server.Cancelled);
             Assert.Empty(watcher.ActiveSubscriptionList);
+
+            // two watchers at once: each keeps its own listener and its own connection
+            packets.Clear();
+            var first = new LinkManagerWatcher { serverInfo = Info(SubscriptionType.BestEffort, "1001", server.TlsPort) };
+            var second = new LinkManagerWatcher { serverInfo = Info(SubscriptionType.BestEffort, "2002", server.TlsPort) };
+            second.PacketSentOrRecived += p => { lock (packets) packets.Add(p); };
+            second.ErrorReceived += errors.Add;
+            first.StartListener();
+            second.StartListener();
+            first.ClientConnect();
+            second.ClientConnect();
+            first.ClientClose();
+            second.Subscribe("12");
+            WaitFor(() => packets.Count >= 2);
+            second.ClientClose();
+            first.shutDownListen();
+            second.shutDownListen();
+            Assert.Empty(errors);
+            Assert.Contains(packets, p => p.getPacketDescription() == "Reliable Notify Message");
+
+            // the unreliable listener reports a silent server's time out, and a port in use to its caller
+            server.Silent = true;
+            link.Subscribe(60, EntitiesTypes.DeviceID, "1001", "12", SubscriptionType.Unreliable, IPAddress.Loopback, server.UdpPort);
+            WaitFor(() => errors.Count > 0);
+            Assert.Equal((uint)IACommonErrorCode.SSL_PE_PackageTimeout, errors.Single().ErrorID);
+            using (var taken = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                taken.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                taken.Bind(new IPEndPoint(IPAddress.Any, 0));
+                Assert.Throws<SocketException>(() => new SSLMangrComp.ConnectionLayer.UDPCConnector().StartListner(((IPEndPoint)taken.LocalEndPoint).Port));
+            }
         }
 
         [Fact]
@@ -201,8 +241,13 @@ namespace Pritatro.Common.Tests
             Assert.Null(PacketFactory.GetPacket(new byte[] { 99, 0, 0 }, 0));
         }
 
+        static X509Certificate2 Certificate(string pkcs12)
+        {
+            return new X509Certificate2(Convert.FromBase64String(pkcs12), TestCertificates.Passphrase);
+        }
+
         [Fact]
-        public void TlsChecksRefuseForeignAndExpiredServers()
+        public void TlsChecksRefuseForeignAndExpiredPeers()
         {
             var watcher = new LinkManagerWatcher { serverInfo = Info(SubscriptionType.BestEffort, "1001", server.TlsPort) };
             watcher.StartListener();
@@ -212,17 +257,61 @@ namespace Pritatro.Common.Tests
             Assert.Equal(IACommonErrorCode.SSL_PE_CipherStrengthFail, Assert.Throws<IACommonException>(() => watcher.ClientConnect()).ErrorCode);
             watcher.shutDownListen();
 
-            foreach (var bad in new[] { Tuple.Create(TestCertificates.ForeignServer, IACommonErrorCode.SSL_LE_UnableToOpenSocket), Tuple.Create(TestCertificates.ExpiredServer, IACommonErrorCode.SSL_CE_CertificateExpired) })
+            foreach (var bad in new[] { Tuple.Create(TestCertificates.ForeignServer, IACommonErrorCode.SSL_LE_UnableToOpenSocket), Tuple.Create(TestCertificates.ExpiredServer, IACommonErrorCode.SSL_CE_CertificateExpired),
+                Tuple.Create(TestCertificates.UntrustedChain, IACommonErrorCode.SSL_LE_UnableToOpenSocket) })
             {
-                using (var other = new StandInPresenceServer(new X509Certificate2(Convert.FromBase64String(bad.Item1), TestCertificates.Passphrase), new X509Certificate2(Convert.FromBase64String(TestCertificates.CA))))
+                using (var other = new StandInPresenceServer(Certificate(bad.Item1), new X509Certificate2(Convert.FromBase64String(TestCertificates.CA))))
                 {
                     watcher.serverInfo = Info(SubscriptionType.BestEffort, "1001", other.TlsPort);
                     watcher.StartListener();
                     var error = Assert.Throws<IACommonException>(() => watcher.ClientConnect());
                     Assert.Equal(bad.Item2, error.ErrorCode);
                     watcher.shutDownListen();
+                    var link = new LinkManager();
+                    Assert.Throws<IACommonException>(() => link.Subscribe(60, EntitiesTypes.DeviceID, "1001", "12", SubscriptionType.Reliable, IPAddress.Loopback, other.TlsPort, false, watcher.serverInfo.TLSClientConfig, watcher.serverInfo.TLSServerConfig));
+                    link.shutDownListen(SubscriptionType.Reliable);
                 }
             }
+
+            // a server calling back with a certificate of an untrusted chain, or an expired one, is refused; the expiry is reported
+            var packets = new List<PacketBase>();
+            var errors = new List<ErrorReport>();
+            watcher.serverInfo = Info(SubscriptionType.BestEffort, "1001", server.TlsPort);
+            watcher.PacketSentOrRecived += p => { lock (packets) packets.Add(p); };
+            watcher.ErrorReceived += e => { lock (errors) errors.Add(e); };
+            watcher.StartListener();
+            watcher.ClientConnect();
+            foreach (string callback in new[] { TestCertificates.UntrustedChain, TestCertificates.ExpiredServer })
+            {
+                server.CallbackCertificate = Certificate(callback);
+                watcher.Subscribe("12");
+                WaitFor(() => packets.Any(p => p is Notify));
+                lock (packets)
+                {
+                    Assert.Equal(255, packets.OfType<Notify>().Single().MessageID); // the listener's own "refused" notify
+                    packets.Clear();
+                }
+            }
+            watcher.ClientClose();
+            watcher.shutDownListen();
+            Assert.Equal((uint)IACommonErrorCode.SSL_CE_CertificateExpired, errors.Single().ErrorID);
+
+            // the same for the link manager's listener
+            packets.Clear();
+            errors.Clear();
+            var reliable = new LinkManager();
+            reliable.PacketSentOrRecived += p => { lock (packets) packets.Add(p); };
+            reliable.ErrorReceived += e => { lock (errors) errors.Add(e); };
+            foreach (string callback in new[] { TestCertificates.ExpiredServer, TestCertificates.UntrustedChain })
+            {
+                server.CallbackCertificate = Certificate(callback);
+                reliable.Subscribe(60, EntitiesTypes.DeviceID, "1001", "12", SubscriptionType.Reliable, IPAddress.Loopback, server.TlsPort, false, watcher.serverInfo.TLSClientConfig, watcher.serverInfo.TLSServerConfig);
+                WaitFor(() => errors.Any(e => e.ErrorID == (uint)IACommonErrorCode.SSL_LE_LinkShutdownFail));
+                Assert.DoesNotContain(packets, p => p.getPacketDescription() == "Reliable Notify Message");
+                Assert.Equal(callback == TestCertificates.ExpiredServer, errors.Any(e => e.ErrorID == (uint)IACommonErrorCode.SSL_CE_CertificateExpired));
+                errors.Clear();
+            }
+            reliable.shutDownListen(SubscriptionType.Reliable);
         }
 
         [Fact]

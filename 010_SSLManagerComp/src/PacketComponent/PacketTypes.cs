@@ -43,23 +43,23 @@ namespace SSLMangrComp.Packets
     public enum EntitiesTypes : byte
     {
         Unknown = 0,
-        DeviceID = TlvTags.DeviceID,
-        DeviceName = TlvTags.DeviceName,
-        UserName = TlvTags.UserName,
-        TalkGroupID = TlvTags.TalkGroup_ID,
-        IPv4 = TlvTags.IPv4Subnet
+        DeviceID = (byte)TlvTags.DeviceID,
+        DeviceName = (byte)TlvTags.DeviceName,
+        UserName = (byte)TlvTags.UserName,
+        TalkGroupID = (byte)TlvTags.TalkGroup_ID,
+        IPv4 = (byte)TlvTags.IPv4Subnet
     }
 
     /// <summary>Attributes of a notify, each equal to its TLV tag.</summary>
     public enum AttributeTypes : byte
     {
-        DeviceID = TlvTags.DeviceID,
-        DeviceName = TlvTags.DeviceName,
-        UserName = TlvTags.UserName,
-        TalkGroup_ID = TlvTags.TalkGroup_ID,
-        IPv4Subnet = TlvTags.IPv4Subnet,
-        IDX_AddressOfRecord = TlvTags.IDX_AddressOfRecord,
-        ExtendedAttribute = TlvTags.ExtendedAttribute
+        DeviceID = (byte)TlvTags.DeviceID,
+        DeviceName = (byte)TlvTags.DeviceName,
+        UserName = (byte)TlvTags.UserName,
+        TalkGroup_ID = (byte)TlvTags.TalkGroup_ID,
+        IPv4Subnet = (byte)TlvTags.IPv4Subnet,
+        IDX_AddressOfRecord = (byte)TlvTags.IDX_AddressOfRecord,
+        ExtendedAttribute = (byte)TlvTags.ExtendedAttribute
     }
 
     public enum SubscriptionState : byte

@@ -15,6 +15,11 @@ namespace SSLMangrComp.Packets
             m_entitiesType = entitiesType;
             m_entitiesValue = entitieValues;
             m_eventsValue = events;
+
+            if ( Expiry > 0 )
+                m_subscriptionType = SubscribtionType.Subscription;
+            else
+                m_subscriptionType = SubscribtionType.OneTimeSubscription;
         }
 
         public override byte[] getData()

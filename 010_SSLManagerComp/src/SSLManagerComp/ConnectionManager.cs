@@ -148,7 +148,7 @@ namespace SSLMangrComp
 
         private LinkManager _linkManager;
 
-        private static AutoResetEvent signalPacket = new AutoResetEvent(false);
+        private AutoResetEvent signalPacket = new AutoResetEvent(false);
 
         private bool isDisconnectFromClient;
 
@@ -465,6 +465,7 @@ namespace SSLMangrComp
             {
                 //means we didnt get an 
                 _linkManager.shutDownListen(mMode);
+                RemoveHandles();
             }
 
 

@@ -79,6 +79,10 @@ namespace SSLMangrComp
             {
                 SendSubscription(pk, ipAddress, UDPPort);
             }
+            catch (IACommonException)
+            {
+                throw;
+            }
             catch (ArgumentException x)
             {
                 throw new IACommonException(IACustomException.IACommonErrorCode.SSL_LE_UDPArgumentException, x);

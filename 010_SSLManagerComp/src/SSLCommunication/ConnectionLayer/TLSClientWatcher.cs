@@ -17,8 +17,9 @@ namespace SSLMangrComp.ConnectionLayer
     /// </summary>
     internal class TLSClientWatcher : SSLMangrComp.Connectors.IClientWatcher
     {
-        private static TcpClient _client = null;
+        private TcpClient _client = null;
         private SslStream _sslStream = null;
+        private X509Chain _trustedChain = null;
         SecureClientConfiguration _clientConfig;
         
         public TLSClientWatcher()
@@ -68,8 +69,9 @@ namespace SSLMangrComp.ConnectionLayer
                     new RemoteCertificateValidationHandler(this.ValidateRemoteCert),
                                 new LocalCertificateSelectionHandler(clientCertificateSelectionCallback));
                 _sslStream.SetCipherList(_clientConfig.CipherSuites);
+                _trustedChain = caCert == null ? null : new X509Chain(caCert.PEM);
                 _sslStream.AuthenticateAsClient(pnIPAddress.ToString(),
-                                                cliChain, new X509Chain(caCert.PEM), SslProtocols.Tls, SslStrength.All, false);
+                                                cliChain, _trustedChain, SslProtocols.Tls, SslStrength.All, false);
 
                 if (!_sslStream.IsMutuallyAuthenticated)
                 {
@@ -99,6 +101,7 @@ namespace SSLMangrComp.ConnectionLayer
             }
             catch (IACommonException e)
             {
+                ShutdownClient();
                 throw e;
             }
             catch (Exception e)
@@ -174,7 +177,7 @@ namespace SSLMangrComp.ConnectionLayer
                     IACommonException invalidCRL = new IACommonException(IACommonErrorCode.SSL_CE_CertificateExpired);
                     throw invalidCRL;
                 case VerifyResult.X509_V_ERR_DEPTH_ZERO_SELF_SIGNED_CERT:
-                    certCheckResult = CheckCert(cert, chain);
+                    certCheckResult = CheckCert(cert, _trustedChain);
                     if (!certCheckResult)
                     {
                         IACommonException cre = new IACommonException(IACommonErrorCode.SSL_CE_CertificateNotSigned);
@@ -186,12 +189,7 @@ namespace SSLMangrComp.ConnectionLayer
                 case VerifyResult.X509_V_ERR_UNABLE_TO_VERIFY_LEAF_SIGNATURE:
                 case VerifyResult.X509_V_ERR_CERT_UNTRUSTED:
                 case VerifyResult.X509_V_ERR_SELF_SIGNED_CERT_IN_CHAIN:
-                    certCheckResult = CheckCert(cert, chain);
-                    if(certCheckResult || depth == 0)
-                    {
-                        break;
-                    }
-                    certCheckResult = true;
+                    certCheckResult = CheckCert(cert, _trustedChain);
                     break;
                 default:
                     break;
@@ -217,8 +215,6 @@ namespace SSLMangrComp.ConnectionLayer
                         rvalue = cert;
                         break;
                     }
-
-                    cert.Dispose();
                 }
 
                 name.Dispose();

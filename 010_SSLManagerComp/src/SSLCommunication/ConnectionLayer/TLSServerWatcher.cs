@@ -76,11 +76,14 @@ namespace SSLMangrComp.ConnectionLayer
                         Thread.Sleep(500);
 
                         TLSWorker newWorker = new TLSWorker(this.serverConfiguration, this.cert, this.caChain,
-                                                                    this.dh, connection);
+                                                                    this.dh, connection, ValidateRemoteCert);
                         newWorker.ReadPacketReceived += new PacketRecivedHandle(OnWorkerPacket);
                         Thread t = new Thread(newWorker.Read);
                         t.Start();
-                        readWorkers.Add(newWorker);
+                        lock (m_shutdownLock)
+                        {
+                            readWorkers.Add(newWorker);
+                        }
 
                     }
                 }
@@ -182,8 +185,6 @@ namespace SSLMangrComp.ConnectionLayer
                             rvalue = cert;
                             break;
                         }
-
-                        cert.Dispose();
                     }
 
                     name.Dispose();
@@ -193,12 +194,12 @@ namespace SSLMangrComp.ConnectionLayer
         }
 
 
-        public static Boolean ValidateRemoteCert(Object obj, X509Certificate cert, X509Chain chain, int depth,
+        public Boolean ValidateRemoteCert(Object obj, X509Certificate cert, X509Chain chain, int depth,
                                             VerifyResult result)
         {
             Boolean certCheckResult = false;
             ErrorReport errReport = new ErrorReport();
-            TLSServerWatcher tls = new TLSServerWatcher();
+            TLSServerWatcher tls = this;
             switch (result)
             {
                 case VerifyResult.X509_V_OK:
@@ -242,11 +243,6 @@ namespace SSLMangrComp.ConnectionLayer
                 case VerifyResult.X509_V_ERR_CERT_UNTRUSTED:
                 case VerifyResult.X509_V_ERR_SELF_SIGNED_CERT_IN_CHAIN:
                     certCheckResult = CheckCert(cert, chain);
-                    if (certCheckResult || depth == 0)
-                    {
-                        break;
-                    }
-                    certCheckResult = true;
                     break;
                 default:
                     break;

@@ -64,10 +64,14 @@ namespace SSLMangrComp.ConnectionLayer
                         Thread.Sleep(500);
                         tcpWorker = new TCPWorker(client);
                         tcpWorker.ReadPacketReceived += new PacketRecivedHandle(OnWorkerPacket);
+                        tcpWorker.ErrorReceived += new ErrorReceivedHandle(OnErrorReceived);
                         propThread = new Thread(new ThreadStart(tcpWorker.Read));
                         propThread.Start();
 
-                        readWorkers.Add(tcpWorker);
+                        lock (m_shutdownLock)
+                        {
+                            readWorkers.Add(tcpWorker);
+                        }
                     }
                     m_listener.Stop();
                 }

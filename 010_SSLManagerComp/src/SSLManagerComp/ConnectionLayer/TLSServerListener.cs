@@ -210,7 +210,6 @@ namespace SSLMangrComp.ConnectionLayer
                                             PacketBase pb = PacketFactory.GetPacket(stanza, 2);
                                             pb.IsPacketRecived = true;
                                             PacketRecived(pb);
-                                            break;
                                         }
                                     }
 
@@ -342,10 +341,6 @@ namespace SSLMangrComp.ConnectionLayer
                         cert = cErt;
                         break;
                     }
-                    else
-                    {
-                        cErt.Dispose();
-                    }
                 }
                 issuer.Dispose();
             }
@@ -354,13 +349,13 @@ namespace SSLMangrComp.ConnectionLayer
 
         }
 
-        private static bool ValidateRemoteCert(object obj, X509Certificate cert,
+        private bool ValidateRemoteCert(object obj, X509Certificate cert,
                                 X509Chain chain, int depth, VerifyResult result)
 
         {
             bool retVal = false;
             ErrorReport errorReport = new ErrorReport();
-            TLSServerListener obj2 = new TLSServerListener();
+            TLSServerListener obj2 = this;
 
             switch (result)
             {
@@ -376,10 +371,6 @@ namespace SSLMangrComp.ConnectionLayer
                 case VerifyResult.X509_V_ERR_CERT_UNTRUSTED:
                     {
                         retVal = CheckCert(cert, chain);
-                        if (!retVal && depth != 0)
-                        {
-                            retVal = true;
-                        }
                     }
                     break;
                 case VerifyResult.X509_V_ERR_CERT_NOT_YET_VALID:

@@ -20,7 +20,7 @@ namespace SSLMangrComp.ConnectionLayer
         private IPAddress ip;
         private int port;
         private int myPort;
-        private bool stop = false;
+        private bool stop = true;
         private Thread lsnrThread;
         private TimeSpan m_TimeOutSpan;
         private DateTime start_time;
@@ -60,6 +60,7 @@ namespace SSLMangrComp.ConnectionLayer
             if (udp != null)
             {
                 udp.Close();
+                udp = null;
             }
             lsnrThread = null;
 
@@ -73,8 +74,14 @@ namespace SSLMangrComp.ConnectionLayer
 
         public void StartListner(int portNo)
         {
+            if (udp != null && stop)
+            {
+                udp.Close(); // the client socket of an earlier Connect
+            }
+            udp = new System.Net.Sockets.UdpClient(portNo);
             stop = false;
             myPort = portNo;
+            start_time = DateTime.MaxValue; // the time out counts from the sending of the subscription
             lsnrThread = new Thread(new ThreadStart(Listen));
             lsnrThread.Start();
             lsnrThread.Name = "UDPPacketListenerThread";
@@ -119,8 +126,6 @@ namespace SSLMangrComp.ConnectionLayer
 
             AutoResetEvent resetEvent = new AutoResetEvent(false);
 
-            udp = new System.Net.Sockets.UdpClient(myPort);
-
             IPEndPoint ep = new IPEndPoint(IPAddress.Any, 0);
 
 
@@ -128,6 +133,14 @@ namespace SSLMangrComp.ConnectionLayer
             {
                 try
                 {
+                    // wait for the notification no longer than the time out span after the subscription was sent
+                    while (!udp.Client.Poll(100000, SelectMode.SelectRead))
+                    {
+                        if (m_TimeOutSpan > TimeSpan.Zero && DateTime.Now.Subtract(start_time) >= m_TimeOutSpan)
+                        {
+                            throw new IACommonException(IACommonErrorCode.SSL_PE_PackageTimeout);
+                        }
+                    }
                     byte[] data = udp.Receive(ref ep);
                     HandlePackage(data);
 

@@ -54,8 +54,8 @@ namespace SSLMangrComp.ConnectionLayer
 
         public MessageBuffer(int maxlen)
         {
-            this.maxlen = maxlen;
-            buff = new byte[maxlen];
+            this.maxlen = maxlen + 1; // one byte stays free, else a full buffer would read as empty
+            buff = new byte[this.maxlen];
         }
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace SSLMangrComp.ConnectionLayer
 
             lock (buff)
             {
-                if (maxlen - Length < length)
+                if (maxlen - Length <= length)
                 {
                     //should never happen,
                     // since all messages wil be reassembled before getting to the messagebuffer

@@ -37,7 +37,7 @@ namespace SSLMangrComp
         }
 
         IClientWatcher clientConnector;        
-        static IServerWatcher serverListener;
+        IServerWatcher serverListener;
 
         public PNConnectionInfo serverInfo { get; set; }      //connection configurations information
 

@@ -27,6 +27,7 @@ namespace SSLMangrComp.ConnectionLayer
         private DH dh;
         private TcpClient tcpClient;
         private bool signalClose;
+        private RemoteCertificateValidationHandler validateRemoteCert;
 
         /// <summary>
         /// Event for packet received
@@ -61,8 +62,9 @@ namespace SSLMangrComp.ConnectionLayer
 	                                      (byte)48,(byte)0  //Count 0 RTI address
                                     }; //Using Tester the custom error packet would look like this
 
-        public TLSWorker(SecureServerConfiguration serverConfig, X509Certificate certificate, X509Chain certificateChain, DH dhparams, TcpClient client)
+        public TLSWorker(SecureServerConfiguration serverConfig, X509Certificate certificate, X509Chain certificateChain, DH dhparams, TcpClient client, RemoteCertificateValidationHandler validateRemoteCertificate)
         {
+            validateRemoteCert = validateRemoteCertificate;
 
             serverConfiguration = serverConfig;
             cert = certificate;
@@ -84,7 +86,7 @@ namespace SSLMangrComp.ConnectionLayer
              check if client is properly authenticated
              only then do we accept the sslstream, otherwise abort.
              */
-            SslStream sslStream = new SslStream(tcpClient.GetStream(), false, new RemoteCertificateValidationHandler(TLSServerWatcher.ValidateRemoteCert),
+            SslStream sslStream = new SslStream(tcpClient.GetStream(), false, validateRemoteCert,
                                                 new LocalCertificateSelectionHandler(TLSServerWatcher.clientCertificateSelectionCallback));
             if (!AuthenticateClient(sslStream))
             {
