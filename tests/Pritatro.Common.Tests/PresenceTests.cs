@@ -81,6 +81,7 @@ namespace Pritatro.Common.Tests
             var error = new ErrorReport();
             Assert.Equal((int)PresenceState.MAX_PS, manager.InitiateConnection(ref notification, ref error));
             server.Silent = false;
+            Thread.Sleep(500); // the timed-out listener has closed
             Assert.Equal((int)PresenceState.AVAILABLE, manager.InitiateConnection(ref notification, ref error));
             manager.StopListener();
         }
@@ -168,8 +169,9 @@ namespace Pritatro.Common.Tests
             packets.Clear();
             var first = new LinkManagerWatcher { serverInfo = Info(SubscriptionType.BestEffort, "1001", server.TlsPort) };
             var second = new LinkManagerWatcher { serverInfo = Info(SubscriptionType.BestEffort, "2002", server.TlsPort) };
+            var secondErrors = new List<ErrorReport>();
             second.PacketSentOrRecived += p => { lock (packets) packets.Add(p); };
-            second.ErrorReceived += errors.Add;
+            second.ErrorReceived += secondErrors.Add;
             first.StartListener();
             second.StartListener();
             first.ClientConnect();
@@ -180,14 +182,18 @@ namespace Pritatro.Common.Tests
             second.ClientClose();
             first.shutDownListen();
             second.shutDownListen();
-            Assert.Empty(errors);
+            Assert.Empty(secondErrors);
             Assert.Contains(packets, p => p.getPacketDescription() == "Reliable Notify Message");
 
             // the unreliable listener reports a silent server's time out, and a port in use to its caller
             server.Silent = true;
-            link.Subscribe(60, EntitiesTypes.DeviceID, "1001", "12", SubscriptionType.Unreliable, IPAddress.Loopback, server.UdpPort);
-            WaitFor(() => errors.Count > 0);
-            Assert.Equal((uint)IACommonErrorCode.SSL_PE_PackageTimeout, errors.Single().ErrorID);
+            var silent = new LinkManager();
+            var timeouts = new List<ErrorReport>();
+            silent.ErrorReceived += timeouts.Add;
+            silent.SetTimeOut(2, null);
+            silent.Subscribe(60, EntitiesTypes.DeviceID, "1001", "12", SubscriptionType.Unreliable, IPAddress.Loopback, server.UdpPort);
+            WaitFor(() => timeouts.Count > 0);
+            Assert.Equal((uint)IACommonErrorCode.SSL_PE_PackageTimeout, timeouts.Single().ErrorID);
             using (var taken = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             {
                 taken.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
