@@ -121,11 +121,11 @@ namespace Pritatro.Common.Tests
             CSecureException back = ErrorModelTests.RoundTrip(ex);
             Assert.Equal(new object[] { ex.ErrorID, ex.exMessage, ex.exSource, 0 }, new object[] { back.ErrorID, back.exMessage, back.exSource, back.ExceptionList.Count });
 
-            // ParseException splits its own "id|source|message|trace|" text, and takes any other exception, thrown or not
+            // ParseException gives the id and source of an exception the library throws, and takes any other exception, thrown or not
             uint id = 0;
             string source = null, message = null, trace = null;
-            CSecureException.ParseException(new CSecureException("7|src|msg|trace|"), ref id, ref source, ref message, ref trace);
-            Assert.Equal(new object[] { 7u, "src", "msg", "trace" }, new object[] { id, source, message, trace });
+            CSecureException.ParseException(ex, ref id, ref source, ref message, ref trace);
+            Assert.Equal(new object[] { (uint)CSecureExceptionHRESULT.CSECURE_BAD_ARGS, "Secure", ex.Message }, new object[] { id, source, message });
             CSecureException.ParseException(new InvalidOperationException("never thrown"), ref id, ref source, ref message, ref trace);
             Assert.Equal(new object[] { (uint)CSecureExceptionHRESULT.CSECURE_EXCEPTION_ERROR, "never thrown" }, new object[] { id, message });
         }

@@ -12,7 +12,7 @@ namespace Pritatro.Common.Communication.TetraSecurity
     [Serializable]
     public class CSecureException : Exception
     {
-        private const string CLASS_NAME = "Pritatro.Common.Communication.TetraSecurity.CSecureException";
+        private const string CLASS_NAME = "custom_exception.CCustomException";
         #region Member Variables
         private uint errorID;
         private string message;
