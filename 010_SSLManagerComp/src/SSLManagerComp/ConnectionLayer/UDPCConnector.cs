@@ -57,10 +57,10 @@ namespace SSLMangrComp.ConnectionLayer
 
             stop = true;
 
-            if (udp != null)
+            UdpClient closing = Interlocked.Exchange(ref udp, null); // whichever thread comes first closes the socket
+            if (closing != null)
             {
-                udp.Close();
-                udp = null;
+                closing.Close();
             }
             lsnrThread = null;
 
