@@ -48,7 +48,7 @@ namespace SyvaTro
                 cryptWriter = new CryptoStream(stream, encryptor, CryptoStreamMode.Write);
 
                 // Write a randomly generated salt.
-                byte[] salt = AcpRNGenerator.GenerateSalt(7, 128);
+                byte[] salt = AcpRNGenerator.GenerateSalt(7, AcpCryptoDefs.ACP_MAX_SALT_LEN);
                 cryptWriter.Write(salt, 0, salt.Length);
             }
             catch(Exception ex)

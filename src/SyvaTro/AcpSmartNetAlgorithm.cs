@@ -10,9 +10,9 @@ namespace SyvaTro
     {
         #region Private Declarations
 
-        private const int TORNEVAN_TESCAPE = 27;
-        private const int TORNEVAN_TEOF = 26;
-        private const int TORNEVAN_START_POS = 0;
+        private const int SMARTNET_ESCAPE = 27;
+        private const int SMARTNET_EOF = 26;
+        private const int SMARTNET_START_POS = 0;
 
         private byte working_key;
         private uint char_pos;
@@ -21,7 +21,7 @@ namespace SyvaTro
         private byte m_key2;
         private byte m_key3;
         private byte chr;
-        private AcpRNGenerator tornevanRng;
+        private AcpRNGenerator rng;
         #endregion
 
         #region Internal Methods
@@ -48,7 +48,7 @@ namespace SyvaTro
             //converts this buffer to a proper sized buffer
             byte[] final_encrypt = new byte[encrypted_index];
             Array.Copy(encrypted, final_encrypt, encrypted_index);
-            final_encrypt[7] = (byte)final_encrypt.Length;
+            final_encrypt[AcpCryptoDefs.ACP_HDR_LEN_ADDR] = (byte)final_encrypt.Length;
             return final_encrypt;
         }
 
@@ -62,9 +62,6 @@ namespace SyvaTro
         /// <returns>Returns the Number of Encrypted Characters</returns>
         private int encryptChar(byte in_buf, bool is_first_char, byte[] encrypt_buffer, int nPos)
         {
-            DateTime dt = System.DateTime.Now;
-            long time = dt.Ticks;
-
             byte b;
             byte rand_chr;
             int count;
@@ -72,23 +69,23 @@ namespace SyvaTro
             if (is_first_char)
             {
 
-                this.tornevanRng = new AcpRNGenerator();
-                for (count = 0; count < 9; count++)
+                this.rng = new AcpRNGenerator();
+                for (count = 0; count < AcpCryptoDefs.ACP_START_ENCRYPT; count++)
                 {
-                    encrypt_buffer[count] = (byte)this.tornevanRng.NextSNetRandomValue;
+                    encrypt_buffer[count] = (byte)this.rng.NextSNetRandomValue;
                 }
 
-                encrypt_buffer[5] = (byte)this.tornevanRng.NextSNetRandomValue;
-                encrypt_buffer[6] = (byte)this.tornevanRng.NextSNetRandomValue;
-                encrypt_buffer[8] = (byte)this.tornevanRng.NextSNetRandomValue;
-                byte key1 = encrypt_buffer[5];
-                byte key2 = encrypt_buffer[6];
-                byte key3 = encrypt_buffer[8];
-                key1 = (byte)((key1 + key2) % 256);
-                key1 = (byte)((key1 - key3) % 256);
-                this.tornevanRng.SNetRandomValue = key1;
-                this.working_key = (byte)this.tornevanRng.NextSNetRandomValue;
-                n = 9;
+                encrypt_buffer[AcpCryptoDefs.ACP_HDR_KEY1_ADDR] = (byte)this.rng.NextSNetRandomValue;
+                encrypt_buffer[AcpCryptoDefs.ACP_HDR_KEY2_ADDR] = (byte)this.rng.NextSNetRandomValue;
+                encrypt_buffer[AcpCryptoDefs.ACP_HDR_KEY3_ADDR] = (byte)this.rng.NextSNetRandomValue;
+                byte key1 = encrypt_buffer[AcpCryptoDefs.ACP_HDR_KEY1_ADDR];
+                byte key2 = encrypt_buffer[AcpCryptoDefs.ACP_HDR_KEY2_ADDR];
+                byte key3 = encrypt_buffer[AcpCryptoDefs.ACP_HDR_KEY3_ADDR];
+                key1 = (byte)((key1 + key2) % AcpCryptoDefs.ACP_RANDOM_MODULUS);
+                key1 = (byte)((key1 - key3) % AcpCryptoDefs.ACP_RANDOM_MODULUS);
+                this.rng.SNetRandomValue = key1;
+                this.working_key = (byte)this.rng.NextSNetRandomValue;
+                n = AcpCryptoDefs.ACP_START_ENCRYPT;
             }
             else
             {
@@ -97,29 +94,29 @@ namespace SyvaTro
             byte ch = in_buf;
             b = (byte)(ch ^ this.working_key);
 
-            if ((b == TORNEVAN_TEOF) || (b == TORNEVAN_TESCAPE))
+            if ((b == SMARTNET_EOF) || (b == SMARTNET_ESCAPE))
             {
-                encrypt_buffer[n + nPos] = (byte)TORNEVAN_TESCAPE;
+                encrypt_buffer[n + nPos] = SMARTNET_ESCAPE;
                 n++;
-                if (b == TORNEVAN_TESCAPE)
+                if (b == SMARTNET_ESCAPE)
                 {
-                    byte KEY_POS = (byte)this.tornevanRng.SNetRandomValue;
+                    byte keyPos = (byte)this.rng.SNetRandomValue;
                     do
                     {
-                        b = (byte)this.tornevanRng.NextSNetRandomValue;
-                    } while ((b == unchecked((byte)-27)) || (b == TORNEVAN_TESCAPE) || (b == TORNEVAN_TEOF));
-                    this.tornevanRng.SNetRandomValue = KEY_POS;
+                        b = (byte)this.rng.NextSNetRandomValue;
+                    } while ((b == 0xE5) || (b == SMARTNET_ESCAPE) || (b == SMARTNET_EOF));
+                    this.rng.SNetRandomValue = keyPos;
                 }
                 else
                 {
-                    b = (byte)0xE5;
+                    b = 0xE5;
                 }
             }
             encrypt_buffer[n + nPos] = b;
             n++;
 
-            rand_chr = (byte)this.tornevanRng.NextSNetRandomValue;
-            this.working_key = (byte)((this.working_key + ch + rand_chr) % 256);
+            rand_chr = (byte)this.rng.NextSNetRandomValue;
+            this.working_key = (byte)((this.working_key + ch + rand_chr) % AcpCryptoDefs.ACP_RANDOM_MODULUS);
             return (n);
         }
         #endregion
@@ -179,30 +176,30 @@ namespace SyvaTro
 
             if (is_first)
             {
-                this.char_pos = (uint)TORNEVAN_START_POS;
+                this.char_pos = SMARTNET_START_POS;
                 this.was_escape = false;
                 this.m_key1 = 0;
                 this.m_key2 = 0;
                 this.m_key3 = 0;
                 this.working_key = 0;
                 this.chr = 0;
-                this.tornevanRng = new AcpRNGenerator();
+                this.rng = new AcpRNGenerator();
             }
 
-            if (this.char_pos < 9)
+            if (this.char_pos < AcpCryptoDefs.ACP_START_ENCRYPT)
             {
                 switch ((int)this.char_pos)
                 {
-                    case 5: this.m_key1 = in_buf;
+                    case AcpCryptoDefs.ACP_HDR_KEY1_ADDR: this.m_key1 = in_buf;
                         break;
-                    case 6: this.m_key2 = in_buf;
+                    case AcpCryptoDefs.ACP_HDR_KEY2_ADDR: this.m_key2 = in_buf;
                         break;
-                    case 8: this.m_key3 = in_buf;
+                    case AcpCryptoDefs.ACP_HDR_KEY3_ADDR: this.m_key3 = in_buf;
                         int key = m_key1;
-                        key = (key + m_key2) % 256;
-                        key = (key - m_key3) % 256;
-                        this.tornevanRng.SNetRandomValue = key;
-                        this.working_key = (byte)this.tornevanRng.NextSNetRandomValue;
+                        key = (key + m_key2) % AcpCryptoDefs.ACP_RANDOM_MODULUS;
+                        key = (key - m_key3) % AcpCryptoDefs.ACP_RANDOM_MODULUS;
+                        this.rng.SNetRandomValue = key;
+                        this.working_key = (byte)this.rng.NextSNetRandomValue;
                         break;
                     default: break;
                 }
@@ -212,19 +209,19 @@ namespace SyvaTro
             {
                 if (this.was_escape)
                 {
-                    end = (byte)0xE5;
+                    end = 0xE5;
                     if (in_buf == end)
                     {
-                        this.chr = (byte)TORNEVAN_TEOF;
+                        this.chr = SMARTNET_EOF;
                     }
                     else
                     {
-                        this.chr = (byte)TORNEVAN_TESCAPE;
+                        this.chr = SMARTNET_ESCAPE;
                     }
                     this.was_escape = false;
                     n++;
                 }
-                else if (in_buf == TORNEVAN_TESCAPE)
+                else if (in_buf == SMARTNET_ESCAPE)
                 {
                     this.was_escape = true;
                 }
@@ -237,8 +234,8 @@ namespace SyvaTro
                 if (n != 0)
                 {
                     this.chr ^= this.working_key;
-                    int rand_chr = this.tornevanRng.NextSNetRandomValue;
-                    this.working_key = (byte)((this.working_key + this.chr + rand_chr) % 256);
+                    int rand_chr = this.rng.NextSNetRandomValue;
+                    this.working_key = (byte)((this.working_key + this.chr + rand_chr) % AcpCryptoDefs.ACP_RANDOM_MODULUS);
                     decrypt_buffer[position] = this.chr;
                 }
             }

@@ -27,10 +27,10 @@ namespace SyvaTro
         /// <summary>
         /// Constructor. Takes encrypted data as the input.
         /// </summary>
-        /// <param name="encrytedData"></param>
-        internal AcpCryptoHeader(byte[] encrytedData)
+        /// <param name="encryptedData"></param>
+        internal AcpCryptoHeader(byte[] encryptedData)
         {
-            data = encrytedData;
+            data = encryptedData;
         }
 
         internal AcpCryptoHeader()
@@ -135,10 +135,10 @@ namespace SyvaTro
         /// <summary>
         /// Constructor. Takes encrypted data as the input.
         /// </summary>
-        /// <param name="encrytedData"></param>
-        internal AcpEncryptionHeader(byte[] encrytedData)
+        /// <param name="encryptedData"></param>
+        internal AcpEncryptionHeader(byte[] encryptedData)
         {
-            data = encrytedData;
+            data = encryptedData;
         }
 
 

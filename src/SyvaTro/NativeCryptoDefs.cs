@@ -2,6 +2,19 @@ namespace SyvaTro
 {
     using System;
 
+    #region Enums
+    [Flags]
+    public enum dwFlagAcquireContext : uint
+    {
+        VERIFY = 0xF0000000,
+    }
+
+    public enum ProviderType : uint
+    {
+        RSA_FULL = 1
+    }
+    #endregion
+
     /// <summary>
     /// Native declarations for Cryptogrphic API.
     /// </summary>

@@ -37,18 +37,17 @@ namespace SyvaTro
             LoadKeyData();
 
             // perform the indexing to generate 20 random numbers
-            int[] indexes = (Int32[])GetIndexes(passwdHint);
+            int[] indexes = GetIndexes(passwdHint);
             byte[] reqKeyData = new byte[indexes.Length];
 
             // now extract the necessary bytes for Key Generation;
             for (int i = 0; i < indexes.Length; i++)
             {
                 int addr = indexes[i] % AcpCryptoDefs.randomFactors.Length;
-                reqKeyData[i] = (byte)((m_keyData[indexes[i]]) ^ ((AcpCryptoDefs.randomFactors[addr] + indexes[i]) % 0x100));
+                reqKeyData[i] = (byte)((m_keyData[indexes[i]]) ^ ((AcpCryptoDefs.randomFactors[addr] + indexes[i]) % AcpCryptoDefs.ACP_RANDOM_MODULUS));
             }
 
-            byte[] pwdByteaa = passwdHint;
-            PasswordDeriveBytes pdb = new PasswordDeriveBytes(reqKeyData, pwdByteaa, hashType, 10);
+            PasswordDeriveBytes pdb = new PasswordDeriveBytes(reqKeyData, passwdHint, hashType, 10);
             m_symmetricKey.Key = pdb.GetBytes(32);
             m_symmetricKey.IV = GetIV(passwdHint, true);
 
@@ -71,13 +70,11 @@ namespace SyvaTro
 
             for (int i = 0; i < passwdHint.Length; i++)
             {
-                int randVal = 0;
                 rnGen.SNetRandomValue = passwdHint[positions[i % 3]];
-                randVal = rnGen.NextSNetRandomValue;
-                reqKeyData[i] = (byte)(passwdHint[i] ^ randVal);
+                reqKeyData[i] = (byte)(passwdHint[i] ^ rnGen.NextSNetRandomValue);
             }
 
-            PasswordDeriveBytes pdb = new PasswordDeriveBytes(reqKeyData, passwdHint, "SHA1", 10);
+            PasswordDeriveBytes pdb = new PasswordDeriveBytes(reqKeyData, passwdHint, hashType, 10);
             m_symmetricKey.Key = pdb.GetBytes(32);
             m_symmetricKey.IV = GetIV(reqKeyData, false);
 
@@ -96,7 +93,7 @@ namespace SyvaTro
 
             if (fromDB)
             {
-                int[] indexes = (Int32[])GetIndexes(data);
+                int[] indexes = GetIndexes(data);
 
                 for (int i = 0; i < iv.Length; i++)
                 {
@@ -137,7 +134,7 @@ namespace SyvaTro
         /// </summary>
         /// <param name="data">Data</param>
         /// <returns>Index values</returns>
-        private object GetIndexes(byte[] data)
+        private int[] GetIndexes(byte[] data)
         {
             int[] indexes = new int[20];
 
@@ -149,11 +146,11 @@ namespace SyvaTro
             {
                 min += alg[i];
             }
-            int prevIndex = min % 1024;
+            int prevIndex = min % AcpCryptoDefs.ACP_PASSWD_MODULUS;
 
             for (int i = 0; i < indexes.Length; i++)
             {
-                indexes[i] = ((prevIndex * AcpCryptoDefs.randomFactors[i]) + 25173) % 1024;
+                indexes[i] = ((prevIndex * AcpCryptoDefs.randomFactors[i]) + AcpCryptoDefs.ACP_RANDOM_GEN1) % AcpCryptoDefs.ACP_PASSWD_MODULUS;
                 prevIndex = indexes[i];
             }
             return indexes;

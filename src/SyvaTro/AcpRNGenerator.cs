@@ -3,19 +3,6 @@ using System.Security.Cryptography;
 
 namespace SyvaTro
 {
-    #region Enums
-    [Flags]
-    public enum dwFlagAcquireContext : uint
-    {
-        VERIFY = 0xF0000000,
-    }
-
-    public enum ProviderType : uint
-    {
-        RSA_FULL = 1
-    }
-    #endregion
-
     /// <summary>
     /// This class generates random values for Encryption
     /// </summary>
@@ -28,9 +15,7 @@ namespace SyvaTro
         #region Constructor
         internal AcpRNGenerator()
         {
-            DateTime dt = System.DateTime.Now;
-            long time = dt.Ticks;
-            this.m_SNetRandomValue = (int)(time % 65536);
+            this.m_SNetRandomValue = (int)(DateTime.Now.Ticks % AcpCryptoDefs.ACP_RANDOM_TIME_MODULUS);
         } 
         #endregion
 
@@ -51,7 +36,7 @@ namespace SyvaTro
         {
             get
             {
-                this.m_SNetRandomValue = (this.m_SNetRandomValue * 25173 + 13849) % 256;
+                this.m_SNetRandomValue = (this.m_SNetRandomValue * AcpCryptoDefs.ACP_RANDOM_GEN1 + AcpCryptoDefs.ACP_RANDOM_GEN2) % AcpCryptoDefs.ACP_RANDOM_MODULUS;
                 return (this.m_SNetRandomValue);
             }
         }
@@ -102,7 +87,7 @@ namespace SyvaTro
         internal static byte[] GenerateSalt(int minLen, int maxLen)
         {
             int len = 0;
-            if (minLen < 4 || maxLen < 4)
+            if (minLen < AcpCryptoDefs.ACP_MIN_SALT_LEN || maxLen < AcpCryptoDefs.ACP_MIN_SALT_LEN)
             {
                 throw new Exception("Invalid min Length");
             }
@@ -110,7 +95,7 @@ namespace SyvaTro
             {
                 throw new Exception("Min Length cannot be greater Maximum Length");
             }
-            if (maxLen > 128)
+            if (maxLen > AcpCryptoDefs.ACP_MAX_SALT_LEN)
             {
                 throw new Exception("Invalid max Length");
             }

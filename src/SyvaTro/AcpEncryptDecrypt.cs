@@ -21,8 +21,6 @@ namespace SyvaTro
                 throw new ArgumentNullException("Input data is a null reference.");
             }
             
-            byte[] encryptedData = null;
-
             MemoryStream ms = new MemoryStream();
 
             // Write Header.
@@ -34,13 +32,13 @@ namespace SyvaTro
             CryptoStream cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write);
 
             // Write a randomly generated salt.
-            byte[] salt = AcpRNGenerator.GenerateSalt(7, 128);
+            byte[] salt = AcpRNGenerator.GenerateSalt(7, AcpCryptoDefs.ACP_MAX_SALT_LEN);
 
             cs.Write(salt, 0, salt.Length);
             cs.Write(plainData, 0, plainData.Length);
             cs.FlushFinalBlock();
 
-            encryptedData = ((MemoryStream) ms).ToArray();
+            byte[] encryptedData = ms.ToArray();
             ms.Close();
             cs.Close();
             return encryptedData;

@@ -41,7 +41,7 @@ namespace SyvaTro
                     CryptoStream cryptoWriter = new CryptoStream(cryptStream, encryptor, CryptoStreamMode.Write);
 
                     // Write a randomly generated salt.
-                    byte[] salt = AcpRNGenerator.GenerateSalt(7, 128);
+                    byte[] salt = AcpRNGenerator.GenerateSalt(7, AcpCryptoDefs.ACP_MAX_SALT_LEN);
                     cryptoWriter.Write(salt, 0, salt.Length);
                     cryptoWriter.Write(inDataBytes, 0, inDataBytes.Length);
                     cryptoWriter.FlushFinalBlock();
@@ -95,7 +95,7 @@ namespace SyvaTro
                 CryptoStream cryptoWriter = new CryptoStream(cryptStream, encryptor, CryptoStreamMode.Write);
 
                 // Write a randomly generated salt.
-                byte[] salt = AcpRNGenerator.GenerateSalt(7, 128);
+                byte[] salt = AcpRNGenerator.GenerateSalt(7, AcpCryptoDefs.ACP_MAX_SALT_LEN);
                 cryptoWriter.Write(salt, 0, salt.Length);
                 cryptoWriter.Write(inDataBytes, 0, inDataBytes.Length);
                 cryptoWriter.FlushFinalBlock();

@@ -34,8 +34,8 @@ namespace SyvaTro
             // Attempt to acquire a handle to the default key container.
             if( !NativeCryptoAPI.CryptAcquireContext(out m_hCryptProv, 
                                   null, NativeCryptoDefs.MSFT_DEFAULT_PROVIDER, 
-                                  1,
-                                  0xF0000000) ) 
+                                  (uint)ProviderType.RSA_FULL,
+                                  (uint)dwFlagAcquireContext.VERIFY) ) 
             {
                 throw new System.SystemException("Failed to acquire cryptography handle.");
             }
