@@ -12,10 +12,7 @@ namespace Pritatro.Common.Communication
         {
             RequestMessage.Headers.Accept.Clear();
             RequestMessage.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue(HttpWrapperContentTypes.OctetStream));
-            string tempRelativePath = Uri.EscapeDataString(fileTag);
-            var paramPart = "?FileTag=" + tempRelativePath;
-            var fullParamPart = RequestMessage.RequestUri.OriginalString + paramPart;
-            RequestMessage.RequestUri = new Uri(fullParamPart, UriKind.RelativeOrAbsolute);
+            RequestMessage.RequestUri = new Uri(RequestMessage.RequestUri.OriginalString + "?FileTag=" + Uri.EscapeDataString(fileTag), UriKind.RelativeOrAbsolute);
         }
 
         public override void HandleResponse(HttpResponseMessage response)

@@ -1,4 +1,3 @@
-using Pritatro.Common.Communication;
 using System.Net.Http;
 
 namespace Pritatro.Common.Communication

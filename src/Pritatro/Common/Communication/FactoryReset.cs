@@ -2,7 +2,7 @@ using System.Runtime.Serialization;
 
 namespace Pritatro.Common.Communication
 {
-    public enum FactorResetReasonCode
+    public enum FactoryResetReasonCode
     {
         AdminFactoryReset = 10
     }

@@ -1,9 +1,5 @@
-using Pritatro.Common.Communication;
 using System.Collections.Generic;
 using System.Net.Http;
-using System.Net.Http.Headers;
-
-using Pritatro.Common.CustomException;
 
 namespace Pritatro.Common.Communication
 {

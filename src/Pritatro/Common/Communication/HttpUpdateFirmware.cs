@@ -1,4 +1,3 @@
-using Pritatro.Common.Communication;
 using System;
 using System.IO;
 using System.Net.Http;

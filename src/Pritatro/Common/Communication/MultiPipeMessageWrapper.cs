@@ -1,5 +1,3 @@
-using Pritatro.Common.CustomException;
-
 namespace Pritatro.Common.Communication
 {
     public class MultiPipeMessageWrapper : BaseMessage

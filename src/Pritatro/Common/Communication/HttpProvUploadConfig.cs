@@ -1,5 +1,4 @@
 using System.IO;
-using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Collections.Generic;
@@ -16,11 +15,9 @@ namespace Pritatro.Common.Communication
             var content = new MultipartFormDataContent();
             foreach (var item in configFiles)
             {
-                string fileName = item.Key;
-                Stream fileContents = item.Value;
-                var fileContent = new StreamContent(fileContents);
+                var fileContent = new StreamContent(item.Value);
                 fileContent.Headers.ContentType = new MediaTypeHeaderValue(HttpWrapperContentTypes.OctetStream);
-                string quotedFileName = "\"" + fileName + "\"";
+                string quotedFileName = "\"" + item.Key + "\"";
                 content.Add(fileContent, quotedFileName, quotedFileName);
             }
             RequestMessage.Content = content;
@@ -28,9 +25,7 @@ namespace Pritatro.Common.Communication
 
         protected override void HandleResponseStatusCode(HttpResponseMessage response)
         {
-            HttpStatusCode statusCode = response.StatusCode;
-
-            switch ((int)statusCode)
+            switch ((int)response.StatusCode)
             {
                 case 419:
                     throw new CommonException(CommonErrorCode.HttpProvConfigFileRejected, "Configuration failed. Config service rejected invalid files.");

@@ -1,4 +1,3 @@
-using Pritatro.Common.Communication;
 using System;
 using System.Net.Http;
 
