@@ -173,7 +173,7 @@ namespace Pritatro.Common.Communication
             {
                 try
                 {
-                    HttpFactoryReset factoryReset = new HttpFactoryReset(10, "Admin Factory Reset");
+                    HttpFactoryReset factoryReset = new HttpFactoryReset((int)FactoryResetReasonCode.AdminFactoryReset, "Admin Factory Reset");
                     m_HttpExecutor.SendAndReceiveMessage(factoryReset);
                     if (factoryReset.ResultCode != HttpStatusCode.OK)
                     {
@@ -186,7 +186,7 @@ namespace Pritatro.Common.Communication
                 }
                 try
                 {
-                    HttpTerminateSession terminateSession = new HttpTerminateSession(13, "Factory Reset");
+                    HttpTerminateSession terminateSession = new HttpTerminateSession((int)TerminationReasonCode.FactoryReset, "Factory Reset");
                     m_HttpExecutor.SendAndReceiveMessage(terminateSession);
                 }
                 catch (Exception)
@@ -404,10 +404,10 @@ namespace Pritatro.Common.Communication
             {
                     try
                     {
-                        HttpUninstallAllCert mRemoveAppMsg = new HttpUninstallAllCert();
-                        m_HttpExecutor.SendAndReceiveMessage(mRemoveAppMsg);
+                        HttpUninstallAllCert mUninstallAllCert = new HttpUninstallAllCert();
+                        m_HttpExecutor.SendAndReceiveMessage(mUninstallAllCert);
 
-                        if (mRemoveAppMsg.ResultCode != HttpStatusCode.OK)
+                        if (mUninstallAllCert.ResultCode != HttpStatusCode.OK)
                         {
                             throw new Exception("Failed to uninstall all certificate");
                         }
@@ -474,9 +474,9 @@ namespace Pritatro.Common.Communication
             {
                 try
                 {
-                    HttpEnableAllSysCert mDisableAllSysCert = new HttpEnableAllSysCert();
-                    m_HttpExecutor.SendAndReceiveMessage(mDisableAllSysCert);
-                    if (mDisableAllSysCert.ResultCode != HttpStatusCode.OK)
+                    HttpEnableAllSysCert mEnableAllSysCert = new HttpEnableAllSysCert();
+                    m_HttpExecutor.SendAndReceiveMessage(mEnableAllSysCert);
+                    if (mEnableAllSysCert.ResultCode != HttpStatusCode.OK)
                     {
                         throw new Exception("Failed to enable all system certificate");
                     }
@@ -849,8 +849,8 @@ namespace Pritatro.Common.Communication
 
         public void TerminateSession(int code, string reason)
         {
-            HttpTerminateSession httpTerminateSesion = new HttpTerminateSession(code,reason);
-            m_HttpExecutor.SendAndReceiveMessage(httpTerminateSesion);
+            HttpTerminateSession httpTerminateSession = new HttpTerminateSession(code,reason);
+            m_HttpExecutor.SendAndReceiveMessage(httpTerminateSession);
         }
 
         #endregion
