@@ -54,7 +54,7 @@ namespace Common.Communication.Simulator
             {
                 TraceLogger.Instance.WriteError("Get virtual folder failed, error message:", e);
                 string basePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                dirPath = System.IO.Path.Combine(basePath, "VirtualRadios");
+                dirPath = System.IO.Path.Combine(basePath, VRDefinitions.VirtualDeviceFolderName);
             }
             return dirPath;
         }
@@ -78,8 +78,7 @@ namespace Common.Communication.Simulator
                     return true;
                 }
                 InitEnv();
-                System.Func<List<DeviceInfo>> scanTask = new System.Func<List<DeviceInfo>>( () => { return ScanVirtualDevices(); } );
-                System.Threading.Tasks.Task.Run(scanTask).ContinueWith(scan => TraceLogger.Instance.WriteError("Virtual radio scan failed, message {0}", scan.Exception), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
+                Task.Run(() => ScanVirtualDevices()).ContinueWith(scan => TraceLogger.Instance.WriteError("Virtual radio scan failed, message {0}", scan.Exception), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception e)
             {
@@ -159,8 +158,6 @@ namespace Common.Communication.Simulator
             var value = File.ReadAllBytes(path);
             if (value != null && value.Length > 0)
             {
-                byte[] bcpHeader = new byte[4];
-                System.Array.Copy(value, bcpHeader, Math.Min(4, value.Length));
                 if (CombineTool.IsPbaPlus_enhanced(value))
                 {
                     var output = CombineTool.Decode(value);
@@ -202,14 +199,14 @@ namespace Common.Communication.Simulator
             radioProfile = new VirtualRadioProfile() { Device = device, RadioID = radioInfo.RadioID };
             if (radioInfo is PBBDeviceInfo)
             {
-                radioProfile.PID = "_PBB_VirtualDevice";
+                radioProfile.PID = VirtualDeviceManager.PID_PBB;
                 radioProfile.RadioType = RadioType.MOTOTRBO_DISPLAY_RADIO;
             } 
             else if (radioInfo is AstroDeviceInfo)
             {
                 if ( radioInfo.Family == ProductFamily.Pac ) // PBB device for ASTRO25
                 {
-                    radioProfile.PID = "_PBB_VirtualDevice";
+                    radioProfile.PID = VirtualDeviceManager.PID_PBB;
                     radioProfile.RadioType = RadioType.MOTOTRBO_DISPLAY_RADIO;
                     if (!forceAttach) // re-attached radios were decoded when first scanned
                     {
@@ -218,13 +215,13 @@ namespace Common.Communication.Simulator
                 }
                 else
                 {
-                    radioProfile.PID = "99999";
+                    radioProfile.PID = VirtualDeviceManager.PID_ASTRO;
                     radioProfile.RadioType = RadioType.ASTRO_DIGITAL_RADIO;
                 }
             }
             else if (radioInfo is PCRDeviceInfo)
             {
-                radioProfile.PID = "99998";
+                radioProfile.PID = VirtualDeviceManager.PID_PCR;
                 radioProfile.RadioType = RadioType.MTI_PCR_RADIO;
                 if ( radioInfo.Family == ProductFamily.Pcr496)
                 {

@@ -72,7 +72,7 @@ namespace Common.Communication.Simulator
             if (System.Reflection.Assembly.GetEntryAssembly() == null)
             {
                 //unit test running folder here is a temp one
-                filePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "VirtualRadios", "DeviceTypeList.xml");
+                filePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), VRDefinitions.VirtualDeviceFolderName, "DeviceTypeList.xml");
             }
             else
             {

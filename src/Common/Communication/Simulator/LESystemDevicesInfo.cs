@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Pritatro.Common.Communication.CommonUtil;
-using Common.Communication.Simulator;
 
 namespace Common.Communication.Simulator
 {
@@ -62,7 +61,7 @@ namespace Common.Communication.Simulator
             {
                 // executed in command line, e.g. PCRCmd.A
                 string basePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                strFilePath = System.IO.Path.Combine(basePath, "VirtualRadios", "LESystemList.xml");
+                strFilePath = System.IO.Path.Combine(basePath, VRDefinitions.VirtualDeviceFolderName, "LESystemList.xml");
             }
             else
             {
@@ -82,9 +81,9 @@ namespace Common.Communication.Simulator
             string filePath = GetFilePath();
             if (System.IO.File.Exists(filePath))
             {
-                using (System.Xml.XmlReader readSteam = System.Xml.XmlReader.Create(filePath))
+                using (System.Xml.XmlReader readStream = System.Xml.XmlReader.Create(filePath))
                 {
-                    using (System.Xml.XmlDictionaryReader xmlread = System.Xml.XmlDictionaryReader.CreateDictionaryReader(readSteam))
+                    using (System.Xml.XmlDictionaryReader xmlread = System.Xml.XmlDictionaryReader.CreateDictionaryReader(readStream))
                     {
                         loadResult = serializer.ReadObject(xmlread) as VirtualLEDevices;
                     }

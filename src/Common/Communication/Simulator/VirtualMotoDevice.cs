@@ -655,7 +655,7 @@ namespace Common.Communication.Simulator
             for (; timer > 0; timer--)
             {
                 System.Threading.Thread.Sleep(1000);
-                progressIndicator.UpdateProgress(((double)(total - timer)) / ((double)total));
+                progressIndicator.UpdateProgress((double)(total - timer) / total);
             }
 
             // recovery

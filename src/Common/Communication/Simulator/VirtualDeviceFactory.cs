@@ -9,9 +9,9 @@ namespace Common.Communication.Simulator
         public VirtualDeviceFactory()
         {
             PIDList = new string[] {
-                Simulator.VirtualDeviceManager.PID_ASTRO,
-                Simulator.VirtualDeviceManager.PID_PCR,
-                Simulator.VirtualDeviceManager.PID_PBB};
+                VirtualDeviceManager.PID_ASTRO,
+                VirtualDeviceManager.PID_PCR,
+                VirtualDeviceManager.PID_PBB};
         }
         /// <summary>
         /// Creates a virtual radio.
