@@ -1,5 +1,3 @@
-#region Using Directives
-#endregion
 namespace Pritatro.Common.Communication.TetraSecurity
 {
     interface ISecure

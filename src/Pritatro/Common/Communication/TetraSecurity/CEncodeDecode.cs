@@ -43,10 +43,10 @@ namespace Pritatro.Common.Communication.TetraSecurity
             }
             catch
             {
-                CSecureException secureException = new CSecureException(2385u,
+                CSecureException secureException = new CSecureException((uint)CSecureExceptionHRESULT.FAIL_TO_CONSTRUCT_SECURE,
                 CSecureConstants.SECURE,
                 this.GetType().ToString() + CSecureConstants.COMMA_SPACE + "CEncodeDecode",
-                Environment.StackTrace.ToString());
+                Environment.StackTrace);
                 throw secureException;
             }
         }

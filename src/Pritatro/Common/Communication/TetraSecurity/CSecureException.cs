@@ -121,7 +121,7 @@ Description("Specifies the count of updates done before the exception.")]
             this.message = _message;
             this.stackTrace = trace;
             this.alExceptions = new ArrayList();
-            this.Source = uErrorId + "|" + _source;
+            this.Source = uErrorId + CSecureConstants.PIPE + _source;
         }
 
         [SuppressMessage("Microsoft.Design", "CA1032:ImplementStandardExceptionConstructors",
@@ -144,7 +144,7 @@ Description("Specifies the count of updates done before the exception.")]
             if (ex.Source != null)
             {
                 string ss = ex.Source;
-                int pos = ss.IndexOf("|", 0, StringComparison.Ordinal);
+                int pos = ss.IndexOf(CSecureConstants.PIPE, 0, StringComparison.Ordinal);
 
                 if (pos != -1)
                 {
@@ -166,7 +166,7 @@ Description("Specifies the count of updates done before the exception.")]
             if (ex.Source != null)
             {
                 string ss = ex.Source;
-                int pos = ss.IndexOf("|", 0, StringComparison.Ordinal);
+                int pos = ss.IndexOf(CSecureConstants.PIPE, 0, StringComparison.Ordinal);
 
                 if (pos != -1)
                 {
@@ -193,7 +193,7 @@ Description("Specifies the count of updates done before the exception.")]
 
                 while (str.Length > 0)
                 {
-                    int i = str.IndexOf("|", 0, StringComparison.Ordinal);
+                    int i = str.IndexOf(CSecureConstants.PIPE, 0, StringComparison.Ordinal);
                     if (i == -1)
                         break;
                     s.Add(str.Substring(0, i));
@@ -218,8 +218,7 @@ Description("Specifies the count of updates done before the exception.")]
                 ArrayList arrTrace = new ArrayList();
                 for (Exception objEx = ex; objEx != null; objEx = objEx.InnerException)
                 {
-                    string stkTrace = objEx.StackTrace;
-                    arrTrace.Add(stkTrace);
+                    arrTrace.Add(objEx.StackTrace);
                 }
                 int ictr = arrTrace.Count;
                 //The trace should be in the reverse..
@@ -239,9 +238,7 @@ Description("Specifies the count of updates done before the exception.")]
 
         public static string MapErrorIdToString(int ErrorID)
         {
-            string strErrorString = null;
-            strErrorString = ((CSecureExceptionHRESULT)ErrorID).ToString();
-            return strErrorString;
+            return ((CSecureExceptionHRESULT)ErrorID).ToString();
         }
 
         #endregion
@@ -252,7 +249,7 @@ Description("Specifies the count of updates done before the exception.")]
             if (ex.Source != null)
             {
                 string ss = ex.Source;
-                int pos = ss.IndexOf("|", 0, StringComparison.Ordinal);
+                int pos = ss.IndexOf(CSecureConstants.PIPE, 0, StringComparison.Ordinal);
                 if (pos != -1)
                 {
                     return Convert.ToUInt32(ss.Substring(0, pos));

@@ -8,9 +8,9 @@ namespace Pritatro.Common.Communication.TetraSecurity
 
     public static class CryptAndZip
     {
-        private const int PlainTexBlockSize = 1024 * 512;
+        private const int PlainTextBlockSize = 1024 * 512;
         private const int CryptMoreThanPlainSize = 8;
-        private const int CryptTextBlockSize = CryptMoreThanPlainSize + PlainTexBlockSize;
+        private const int CryptTextBlockSize = CryptMoreThanPlainSize + PlainTextBlockSize;
         private const string TmpFileName = ".tmp";
 
         public static byte[] S19EncryptionHeader = Encoding.ASCII.GetBytes("RecordHeader");//12 bytes length
@@ -194,8 +194,7 @@ namespace Pritatro.Common.Communication.TetraSecurity
 
         private static bool MixBlock(byte[] bufferIn, ref byte[] bufferOut, byte[] key, byte[] IV)
         {
-            byte[] dataBinIn = bufferIn;//Reference the data for encryption into a MemoryStream
-            using (MemoryStream myStream = new MemoryStream(dataBinIn))
+            using (MemoryStream myStream = new MemoryStream(bufferIn))
             {
                 using (CEncodeDecode encodeObj = new CEncodeDecode())//Encrypt it using the key and the IV
                 {
@@ -255,54 +254,47 @@ namespace Pritatro.Common.Communication.TetraSecurity
         }
 
         //inputStream format:  tetra binary file length + tetra binary file + same length crypt
-        //mix the data in inputStream with PlainTexBlockSize, and CryptTextBlockSize for tmpBuffer space,
+        //mix the data in inputStream with PlainTextBlockSize, and CryptTextBlockSize for tmpBuffer space,
         //then write them into outputStream fragment by fragment.
-        private static bool MixFile<T>(T plainStream, T cryptyStream, byte[] key, byte[] IV)
+        private static bool MixFile<T>(T plainStream, T cryptStream, byte[] key, byte[] IV)
         {
             Stream tmpPlainStream = plainStream as Stream;
-            Stream tmpCryptyStream = cryptyStream as Stream;
-            if (tmpPlainStream == null || tmpCryptyStream == null)
+            Stream tmpCryptStream = cryptStream as Stream;
+            if (tmpPlainStream == null || tmpCryptStream == null)
             {
                 return false;
             }
 
             int currCryptedLength = 0;
-            byte[] plainTextBlock = new byte[PlainTexBlockSize];
+            byte[] plainTextBlock = new byte[PlainTextBlockSize];
             byte[] cryptTextBlock = new byte[CryptTextBlockSize];
-            try
-            {
-                bool isFirstTime = true;
+            bool isFirstTime = true;
 
-                int iReadLen = 0;
-                while (currCryptedLength < tmpPlainStream.Length + HeaderBytesLen)
+            int iReadLen = 0;
+            while (currCryptedLength < tmpPlainStream.Length + HeaderBytesLen)
+            {
+                if (isFirstTime)
                 {
-                    if (isFirstTime)
-                    {
-                        //insert file length
-                        Array.Copy(BitConverter.GetBytes(tmpPlainStream.Length), plainTextBlock, FileLengthBytesLen);
+                    //insert file length
+                    Array.Copy(BitConverter.GetBytes(tmpPlainStream.Length), plainTextBlock, FileLengthBytesLen);
 
-                        iReadLen = tmpPlainStream.Read(plainTextBlock, HeaderBytesLen, plainTextBlock.Length - HeaderBytesLen);
-                        iReadLen += HeaderBytesLen;
+                    iReadLen = tmpPlainStream.Read(plainTextBlock, HeaderBytesLen, plainTextBlock.Length - HeaderBytesLen);
+                    iReadLen += HeaderBytesLen;
 
-                        isFirstTime = false;
-                    }
-                    else
-                    {
-                        iReadLen = tmpPlainStream.Read(plainTextBlock, 0, plainTextBlock.Length);
-                    }
-                    if (iReadLen != plainTextBlock.Length)
-                    {
-                        Array.Resize(ref plainTextBlock, iReadLen);
-                    }
-                    MixBlock(plainTextBlock, ref cryptTextBlock, key, IV);
-                    tmpCryptyStream.Write(cryptTextBlock, 0, cryptTextBlock.Length);
-
-                    currCryptedLength += iReadLen;
+                    isFirstTime = false;
                 }
-            }
-            catch (Exception)
-            {
-                throw;
+                else
+                {
+                    iReadLen = tmpPlainStream.Read(plainTextBlock, 0, plainTextBlock.Length);
+                }
+                if (iReadLen != plainTextBlock.Length)
+                {
+                    Array.Resize(ref plainTextBlock, iReadLen);
+                }
+                MixBlock(plainTextBlock, ref cryptTextBlock, key, IV);
+                tmpCryptStream.Write(cryptTextBlock, 0, cryptTextBlock.Length);
+
+                currCryptedLength += iReadLen;
             }
 
             return true;
@@ -336,32 +328,24 @@ namespace Pritatro.Common.Communication.TetraSecurity
             int leftPlainLength = nFilePlainLength;
             if (isNewCryptFormat)
             {
-                try
-                {
-                    readLen = 0;
-                    int writeLength = Math.Min(PlainTexBlockSize - HeaderBytesLen, leftPlainLength);
-                    leftPlainLength -= writeLength;
-                    //remove the file-length info
-                    tmpPlainStream.Write(plainTextBlock, HeaderBytesLen, writeLength);
+                readLen = 0;
+                int writeLength = Math.Min(PlainTextBlockSize - HeaderBytesLen, leftPlainLength);
+                leftPlainLength -= writeLength;
+                //remove the file-length info
+                tmpPlainStream.Write(plainTextBlock, HeaderBytesLen, writeLength);
 
-                    while (leftPlainLength > 0)
+                while (leftPlainLength > 0)
+                {
+                    readLen = tmpCryptStream.Read(cryptTextBlock, 0, cryptTextBlock.Length);
+                    if (CryptTextBlockSize != readLen)
                     {
-                        readLen = tmpCryptStream.Read(cryptTextBlock, 0, cryptTextBlock.Length);
-                        if (CryptTextBlockSize != readLen)
-                        {
-                            Array.Resize(ref cryptTextBlock, readLen);
-                        }
-                        UnmixBlock(cryptTextBlock, ref plainTextBlock, key, IV);
-
-                        writeLength = Math.Min(PlainTexBlockSize, leftPlainLength);
-                        leftPlainLength -= writeLength;
-                        tmpPlainStream.Write(plainTextBlock, 0, writeLength);
+                        Array.Resize(ref cryptTextBlock, readLen);
                     }
+                    UnmixBlock(cryptTextBlock, ref plainTextBlock, key, IV);
 
-                }
-                catch
-                {
-                    throw;
+                    writeLength = Math.Min(PlainTextBlockSize, leftPlainLength);
+                    leftPlainLength -= writeLength;
+                    tmpPlainStream.Write(plainTextBlock, 0, writeLength);
                 }
             }
 
@@ -369,22 +353,15 @@ namespace Pritatro.Common.Communication.TetraSecurity
             {
                 tmpCryptStream.Seek(0, SeekOrigin.Begin);
                 tmpPlainStream.Seek(0, SeekOrigin.Begin);
-                try
+                cryptTextBlock = new byte[tmpCryptStream.Length];
+                if (cryptTextBlock.Length != tmpCryptStream.Read(cryptTextBlock, 0, cryptTextBlock.Length))
                 {
-                    cryptTextBlock = new byte[tmpCryptStream.Length];
-                    if (cryptTextBlock.Length != tmpCryptStream.Read(cryptTextBlock, 0, cryptTextBlock.Length))
-                    {
-                        throw new Exception("Error happened when read file!");
-                    }
+                    throw new Exception("Error happened when read file!");
+                }
 
-                    plainTextBlock = new byte[0];
-                    UnmixBlock_Old(cryptTextBlock, ref plainTextBlock, key, IV);
-                    tmpPlainStream.Write(plainTextBlock, 0, plainTextBlock.Length);
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                plainTextBlock = new byte[0];
+                UnmixBlock_Old(cryptTextBlock, ref plainTextBlock, key, IV);
+                tmpPlainStream.Write(plainTextBlock, 0, plainTextBlock.Length);
             }
 
             return true;
@@ -410,7 +387,7 @@ namespace Pritatro.Common.Communication.TetraSecurity
 
         //if the FileLength-filed and cryptedLength are match, then think it 's a new format 
         private static bool IsNewCryptFormat(int fileLength, byte[] firstBuffer, byte[] key, byte[] IV,
-            ref byte[] firstBlockBuffer, ref int readedBytesLength, ref int nFilePlainLength)
+            ref byte[] firstBlockBuffer, ref int readBytesLength, ref int nFilePlainLength)
         {
             try
             {
@@ -428,10 +405,10 @@ namespace Pritatro.Common.Communication.TetraSecurity
 
             int filePlainLength = BitConverter.ToInt32(fileLenInfo, 0);
 
-            readedBytesLength = firstBuffer.Length;
+            readBytesLength = firstBuffer.Length;
             nFilePlainLength = filePlainLength;
 
-            int checkCryptedLength = (filePlainLength + HeaderBytesLen) / PlainTexBlockSize * CryptMoreThanPlainSize;
+            int checkCryptedLength = (filePlainLength + HeaderBytesLen) / PlainTextBlockSize * CryptMoreThanPlainSize;
 
             if (filePlainLength + HeaderBytesLen + checkCryptedLength <= fileLength &&
                         filePlainLength + HeaderBytesLen + checkCryptedLength + CryptMoreThanPlainSize >= fileLength)
@@ -513,8 +490,8 @@ namespace Pritatro.Common.Communication.TetraSecurity
                 {
                     //Throw CSecureException - Bad Arguments
                     CSecureException se = new CSecureException((uint)CSecureExceptionHRESULT.CSECURE_BAD_ARGS,
-                        "Secure", "EncryptData",
-                        System.Environment.StackTrace.ToString());
+                        CSecureConstants.SECURE, "EncryptData",
+                        System.Environment.StackTrace);
                     throw se;
                 }
 
@@ -548,7 +525,7 @@ namespace Pritatro.Common.Communication.TetraSecurity
 
                 if (!CSecureException.CheckErrorIDExsists(e))
                 {
-                    e.Source = ((uint)CSecureExceptionHRESULT.CSECURE_ENCRYPTION_ERROR).ToString() + "|" + e.Source;
+                    e.Source = ((uint)CSecureExceptionHRESULT.CSECURE_ENCRYPTION_ERROR).ToString() + CSecureConstants.PIPE + e.Source;
                 }
 
                 CSecureException.Rethrow(e);
@@ -594,8 +571,8 @@ namespace Pritatro.Common.Communication.TetraSecurity
                 {
                     //Throw CSecureException - Bad Arguments
                     CSecureException se = new CSecureException((uint)CSecureExceptionHRESULT.CSECURE_BAD_ARGS,
-                        "Secure", "DecryptData",
-                        System.Environment.StackTrace.ToString());
+                        CSecureConstants.SECURE, "DecryptData",
+                        System.Environment.StackTrace);
                     throw se;
                 }
 
@@ -630,7 +607,7 @@ namespace Pritatro.Common.Communication.TetraSecurity
 
                 if (!CSecureException.CheckErrorIDExsists(e))
                 {
-                    e.Source = ((uint)CSecureExceptionHRESULT.CSECURE_DECRYPTION_ERROR).ToString() + "|" + e.Source;
+                    e.Source = ((uint)CSecureExceptionHRESULT.CSECURE_DECRYPTION_ERROR).ToString() + CSecureConstants.PIPE + e.Source;
                 }
 
                 CSecureException.Rethrow(e);

@@ -65,17 +65,17 @@ namespace Pritatro.Common.Communication.TetraSecurity
             }
             catch
             {
-                CSecureException secureException = new CSecureException(2386u,
+                CSecureException secureException = new CSecureException((uint)CSecureExceptionHRESULT.FAIL_TO_CONSTRUCT_ENCODE,
                 CSecureConstants.SECURE,
                 this.GetType().ToString() + CSecureConstants.COMMA_SPACE + "CEncode",
-                Environment.StackTrace.ToString());
+                Environment.StackTrace);
                 throw secureException;
             }
         }
 
         #endregion Constructor
 
-        public void EncryptFile(Byte[] bufferInputput,
+        public void EncryptFile(Byte[] bufferInput,
                                 ref Byte[] bufferOutput,
                                     TripleDESCryptoServiceProvider cryptoService,
                                         Byte[] key,
@@ -86,18 +86,18 @@ namespace Pritatro.Common.Communication.TetraSecurity
 
             try
             {
-                if (bufferInputput == null || bufferOutput == null || cryptoService == null || key == null || IV == null)
+                if (bufferInput == null || bufferOutput == null || cryptoService == null || key == null || IV == null)
                 {
-                    CSecureException secureException = new CSecureException(2388u,
+                    CSecureException secureException = new CSecureException((uint)CSecureExceptionHRESULT.NULL_REFERENCE_PASSED,
                     CSecureConstants.SECURE,
                     this.GetType().ToString() + CSecureConstants.COMMA_SPACE + "EncryptFile",
-                    Environment.StackTrace.ToString());
+                    Environment.StackTrace);
                     throw secureException;
                 }
 
 
                 rdlen = length = CSecureConstants.ZERO;
-                totalLen = bufferInputput.Length;
+                totalLen = bufferInput.Length;
 
 
                 #region Secure Key initialization
@@ -110,10 +110,10 @@ namespace Pritatro.Common.Communication.TetraSecurity
 
                 #region Memory Stream initialization
 
-                inputStream = new MemoryStream(bufferInputput);
+                inputStream = new MemoryStream(bufferInput);
                 outputStream = new MemoryStream();
 
-                outputStream.SetLength(bufferInputput.Length);
+                outputStream.SetLength(bufferInput.Length);
 
                 #endregion Memory Stream initialization
 
@@ -141,7 +141,7 @@ namespace Pritatro.Common.Communication.TetraSecurity
             {
                 if (CSecureException.CheckErrorIDExsists(generalException) == false)
                 {
-                    generalException.Source = 2389u.ToString() + CSecureConstants.PIPE + generalException.Source;
+                    generalException.Source = ((uint)CSecureExceptionHRESULT.FAIL_TO_ENCRYPT).ToString() + CSecureConstants.PIPE + generalException.Source;
                 }
 
                 CSecureException.Rethrow(generalException);
@@ -169,16 +169,16 @@ namespace Pritatro.Common.Communication.TetraSecurity
             {
                 if (bufferInput == null || bufferOutput == null || cryptoService == null || key == null || IV == null)
                 {
-                    CSecureException secureException = new CSecureException(2388u,
+                    CSecureException secureException = new CSecureException((uint)CSecureExceptionHRESULT.NULL_REFERENCE_PASSED,
                     CSecureConstants.SECURE,
                     this.GetType().ToString() + CSecureConstants.COMMA_SPACE + "EncryptFile",
-                    Environment.StackTrace.ToString());
+                    Environment.StackTrace);
                     throw secureException;
                 }
 
 
                 rdlen = length = CSecureConstants.ZERO;
-                totalLen = bufferInput.Length + 3;
+                totalLen = bufferInput.Length + CSecureConstants.UTF8_BOM_SIZE;
 
                 #region Secure Key initialization
 
@@ -190,11 +190,11 @@ namespace Pritatro.Common.Communication.TetraSecurity
                 #region Byte input initialization for adding BOM
 
                 byteIn = new Byte[totalLen];
-                byteIn[0] = (Byte)CSecureConstants.UTF8_BOM1;
-                byteIn[1] = (Byte)CSecureConstants.UTF8_BOM2;
-                byteIn[2] = (Byte)CSecureConstants.UTF8_BOM3;
+                byteIn[0] = CSecureConstants.UTF8_BOM1;
+                byteIn[1] = CSecureConstants.UTF8_BOM2;
+                byteIn[2] = CSecureConstants.UTF8_BOM3;
 
-                Array.Copy(bufferInput, 0, byteIn, 3, bufferInput.Length);
+                Array.Copy(bufferInput, 0, byteIn, CSecureConstants.UTF8_BOM_SIZE, bufferInput.Length);
 
                 #endregion Byte input initialization for adding BOM
 
@@ -231,7 +231,7 @@ namespace Pritatro.Common.Communication.TetraSecurity
             {
                 if (CSecureException.CheckErrorIDExsists(generalException) == false)
                 {
-                    generalException.Source = 2389u.ToString() + CSecureConstants.PIPE + generalException.Source;
+                    generalException.Source = ((uint)CSecureExceptionHRESULT.FAIL_TO_ENCRYPT).ToString() + CSecureConstants.PIPE + generalException.Source;
                 }
 
                 CSecureException.Rethrow(generalException);

@@ -39,14 +39,14 @@ namespace Pritatro.Common.Communication.TetraSecurity
             try
             {
                 //Create a new buffer of size 1024 bytes
-                this.bIn = new byte[1024];
+                this.bIn = new byte[CSecureConstants.READ_SIZE];
                 this.rdlen = 0;
             }
             catch
             {
                 CSecureException se = new CSecureException((uint)CSecureExceptionHRESULT.CSECURE_MEMORY_ALLOCATION_ERROR,
-                    "Secure", this.GetType().ToString() + ", CDecode",
-                    System.Environment.StackTrace.ToString());
+                    CSecureConstants.SECURE, this.GetType().ToString() + ", CDecode",
+                    System.Environment.StackTrace);
                 throw se;
             }
         }
@@ -90,8 +90,8 @@ namespace Pritatro.Common.Communication.TetraSecurity
                 {
                     //Throw CSecureException - Bad Arguments
                     CSecureException se = new CSecureException((uint)CSecureExceptionHRESULT.CSECURE_BAD_ARGS,
-                        "Secure", this.GetType().ToString() + ", DecryptFile",
-                        System.Environment.StackTrace.ToString());
+                        CSecureConstants.SECURE, this.GetType().ToString() + ", DecryptFile",
+                        System.Environment.StackTrace);
                     throw se;
                 }
                 if (byteOutput == null)
@@ -117,7 +117,7 @@ namespace Pritatro.Common.Communication.TetraSecurity
 
                 while (this.rdlen < totalLength)
                 {
-                    this.length = this.bufferIn.Read(this.bIn, 0, 1024); /*from input byteArray to internal buffer*/
+                    this.length = this.bufferIn.Read(this.bIn, 0, CSecureConstants.READ_SIZE); /*from input byteArray to internal buffer*/
                     this.cryptoStream.Write(this.bIn, 0, this.length);/*from internal buffer to the output stream*/
                     this.rdlen = this.rdlen + this.length;
                 }
@@ -127,51 +127,51 @@ namespace Pritatro.Common.Communication.TetraSecurity
 
                 switch (byteInput[0]) /*inserted for Unicode check since Encrypt Algo. supports only ANSI characters*/
                 {
-                    case 0xef: /*UTF-8 type*/
-                        if (byteInput[1] == 0xbb && byteInput[2] == 0xbf)
+                    case CSecureConstants.UTF8_BOM1: /*UTF-8 type*/
+                        if (byteInput[1] == CSecureConstants.UTF8_BOM2 && byteInput[2] == CSecureConstants.UTF8_BOM3)
                         {
                             //skip the 3 byte signature header for UTF-8 and return decrypted plaintext array
-                            if (byteOutput.Length != byteInput.Length - 3)
+                            if (byteOutput.Length != byteInput.Length - CSecureConstants.UTF8_BOM_SIZE)
                             {
-                                Array.Resize(ref byteOutput, byteInput.Length - 3);
+                                Array.Resize(ref byteOutput, byteInput.Length - CSecureConstants.UTF8_BOM_SIZE);
                             }
-                            Array.Copy(byteInput, 3, byteOutput, 0, byteInput.Length - 3);
+                            Array.Copy(byteInput, CSecureConstants.UTF8_BOM_SIZE, byteOutput, 0, byteInput.Length - CSecureConstants.UTF8_BOM_SIZE);
                         }
                         else
                         {
                             CSecureException se = new CSecureException((uint)CSecureExceptionHRESULT.CSECURE_BAD_FILE,
-                            "Secure", this.GetType().ToString() + ", DecryptFile",
-                            System.Environment.StackTrace.ToString());
+                            CSecureConstants.SECURE, this.GetType().ToString() + ", DecryptFile",
+                            System.Environment.StackTrace);
                             throw se;
                         }
                         break;
 
-                    case 0xff: /*Little Endian Unicode type*/
-                        if (byteInput[1] == 0xfe)
+                    case CSecureConstants.UTF16_LE_BOM1: /*Little Endian Unicode type*/
+                        if (byteInput[1] == CSecureConstants.UTF16_LE_BOM2)
                         {
-                            byteOutput = new byte[byteInput.Length - 2];
-                            Array.Copy(byteInput, 2, byteOutput, 0, byteInput.Length - 2);
+                            byteOutput = new byte[byteInput.Length - CSecureConstants.UTF16_BOM_SIZE];
+                            Array.Copy(byteInput, CSecureConstants.UTF16_BOM_SIZE, byteOutput, 0, byteInput.Length - CSecureConstants.UTF16_BOM_SIZE);
                         }
                         else
                         {
                             CSecureException se = new CSecureException((uint)CSecureExceptionHRESULT.CSECURE_BAD_FILE,
-                            "Secure", this.GetType().ToString() + ", DecryptFile",
-                            System.Environment.StackTrace.ToString());
+                            CSecureConstants.SECURE, this.GetType().ToString() + ", DecryptFile",
+                            System.Environment.StackTrace);
                             throw se;
                         }
                         break;
 
-                    case 0xfe: /*Big Endian Unicode type*/
-                        if (byteInput[1] == 0xff)
+                    case CSecureConstants.UTF16_BE_BOM1: /*Big Endian Unicode type*/
+                        if (byteInput[1] == CSecureConstants.UTF16_BE_BOM2)
                         {
-                            byteOutput = new byte[byteInput.Length - 2];
-                            Array.Copy(byteInput, 2, byteOutput, 0, byteInput.Length - 2);
+                            byteOutput = new byte[byteInput.Length - CSecureConstants.UTF16_BOM_SIZE];
+                            Array.Copy(byteInput, CSecureConstants.UTF16_BOM_SIZE, byteOutput, 0, byteInput.Length - CSecureConstants.UTF16_BOM_SIZE);
                         }
                         else
                         {
                             CSecureException se = new CSecureException((uint)CSecureExceptionHRESULT.CSECURE_BAD_FILE,
-                            "Secure", this.GetType().ToString() + ", DecryptFile",
-                            System.Environment.StackTrace.ToString());
+                            CSecureConstants.SECURE, this.GetType().ToString() + ", DecryptFile",
+                            System.Environment.StackTrace);
                             throw se;
                         }
                         break;
@@ -194,7 +194,7 @@ namespace Pritatro.Common.Communication.TetraSecurity
 
                 if (!CSecureException.CheckErrorIDExsists(e))
                 {
-                    e.Source = ((uint)CSecureExceptionHRESULT.CSECURE_DECRYPTION_ERROR).ToString() + "|" + e.Source;
+                    e.Source = ((uint)CSecureExceptionHRESULT.CSECURE_DECRYPTION_ERROR).ToString() + CSecureConstants.PIPE + e.Source;
                 }
 
                 CSecureException.Rethrow(e);
@@ -210,8 +210,8 @@ namespace Pritatro.Common.Communication.TetraSecurity
                 {
                     //Throw CSecureException - Bad Arguments
                     CSecureException se = new CSecureException((uint)CSecureExceptionHRESULT.CSECURE_BAD_ARGS,
-                        "Secure", this.GetType().ToString() + ", DecryptFile",
-                        System.Environment.StackTrace.ToString());
+                        CSecureConstants.SECURE, this.GetType().ToString() + ", DecryptFile",
+                        System.Environment.StackTrace);
                     throw se;
                 }
                 this.rdlen = this.length = 0;
@@ -232,7 +232,7 @@ namespace Pritatro.Common.Communication.TetraSecurity
 
                 while (this.rdlen < totalLength)
                 {
-                    this.length = this.bufferIn.Read(this.bIn, 0, 1024); /*from input byteArray to internal buffer*/
+                    this.length = this.bufferIn.Read(this.bIn, 0, CSecureConstants.READ_SIZE); /*from input byteArray to internal buffer*/
                     this.cryptoStream.Write(this.bIn, 0, this.length);/*from internal buffer to the output stream*/
                     this.rdlen = this.rdlen + this.length;
                 }
@@ -261,7 +261,7 @@ namespace Pritatro.Common.Communication.TetraSecurity
 
                 if (!CSecureException.CheckErrorIDExsists(e))
                 {
-                    e.Source = ((uint)CSecureExceptionHRESULT.CSECURE_DECRYPTION_ERROR).ToString() + "|" + e.Source;
+                    e.Source = ((uint)CSecureExceptionHRESULT.CSECURE_DECRYPTION_ERROR).ToString() + CSecureConstants.PIPE + e.Source;
                 }
 
                 CSecureException.Rethrow(e);
