@@ -191,10 +191,10 @@ namespace Pritatro.Common.CustomException
     public class CommonExceptionData
     {
         public CommonExceptionData(CommonErrorCode errorCode, 
-                                    string[] Paramters)
+                                    string[] parameters)
         {
             this.ErrorCode = errorCode;
-            this.Paramters = Paramters;
+            this.Paramters = parameters;
         }
 
         public CommonExceptionData(CommonErrorCode errorCode)

@@ -7,10 +7,10 @@ namespace IACustomException
     [DataContract]
     public class IACommonExceptionData
     {
-        public IACommonExceptionData(IACommonErrorCode errorCode, String[] Paramters)
+        public IACommonExceptionData(IACommonErrorCode errorCode, String[] parameters)
         {
             this.ErrorCode = errorCode;
-            this.Paramters = Paramters;
+            this.Paramters = parameters;
         }
         public IACommonExceptionData(IACommonErrorCode errorCode)
         {
