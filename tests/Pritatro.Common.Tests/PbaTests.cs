@@ -232,7 +232,7 @@ namespace Pritatro.Common.Tests
         public void ValidationDataRoundTripsThroughXml()
         {
             var field = new ValidationField(135, 4400, 2, 8, 16, new byte[] { 1, 2 }, true, CommonErrorCode.InvalidArgument);
-            ValidationField back = ValidationSpecialField.RetrieveValidationInfoFrinString(ValidationSpecialField.SerializeValidationInfoToString(field));
+            ValidationField back = ValidationSpecialField.RetrieveValidationInfoFromString(ValidationSpecialField.SerializeValidationInfoToString(field));
             Assert.Equal(4400, back.BlockType);
             Assert.Equal(new byte[] { 1, 2 }, back.Content);
             Assert.True(back.BypassMissing);

@@ -119,9 +119,9 @@ namespace Pritatro.Common.Communication
                 if (referencePba != null)
                 {
                     // upload UE log if requested
-                    if ( referencePba.FileSetList.Where(f => f.Name == "FileCollection").Count() > 0)
+                    if ( referencePba.FileSetList.Where(f => f.Name == PbaConstants.FileCollection).Count() > 0)
                     {   
-                        FileSet fileSet = referencePba.FileSetList.Where(f => f.Name == "FileCollection").First();
+                        FileSet fileSet = referencePba.FileSetList.Where(f => f.Name == PbaConstants.FileCollection).First();
                         foreach ( FileItem fileItem in fileSet.FileItemsList)
                         {
                             if (File.Exists(fileItem.URI)) {
@@ -200,9 +200,9 @@ namespace Pritatro.Common.Communication
             #region apply provisioning package
             try
             {
-                if (pbaObject.FileSetList.Where(f => f.Name == "PBBProvisioningPackage").Count() > 0)
+                if (pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBProvisioningPackage).Count() > 0)
                 {
-                    FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == "PBBProvisioningPackage").First();
+                    FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBProvisioningPackage).First();
                     foreach (FileItem fileItem in fileSet.FileItemsList)
                     {
                         if (File.Exists(fileItem.URI))
@@ -238,9 +238,9 @@ namespace Pritatro.Common.Communication
             #region apply configuration
             try
             {
-                if (pbaObject.FileSetList.Where(f => f.Name == "Configuration").Count() > 0)
+                if (pbaObject.FileSetList.Where(f => f.Name == PbaConstants.Configuration).Count() > 0)
                 {
-                    FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == "Configuration").First();
+                    FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == PbaConstants.Configuration).First();
                     foreach (FileItem fileItem in fileSet.FileItemsList)
                     {
                         if (File.Exists(fileItem.URI))
@@ -276,9 +276,9 @@ namespace Pritatro.Common.Communication
             #region apply home set
             try
             {
-                if (pbaObject.FileSetList.Where(f => f.Name == "PBBHomeSet").Count() > 0)
+                if (pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBHomeSetPackage).Count() > 0)
                 {
-                    FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == "PBBHomeSet").First();
+                    FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBHomeSetPackage).First();
                     foreach (FileItem fileItem in fileSet.FileItemsList)
                     {
                         if (File.Exists(fileItem.URI))
@@ -307,9 +307,9 @@ namespace Pritatro.Common.Communication
             #region apply simple touch
             try
             {
-                if (pbaObject.FileSetList.Where(f => f.Name == "SimpleTouch").Count() > 0)
+                if (pbaObject.FileSetList.Where(f => f.Name == PbaConstants.SimpleTouch).Count() > 0)
                 {
-                    FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == "SimpleTouch").First();
+                    FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == PbaConstants.SimpleTouch).First();
                     foreach (FileItem fileItem in fileSet.FileItemsList)
                     {
                         if (File.Exists(fileItem.URI))
@@ -343,9 +343,9 @@ namespace Pritatro.Common.Communication
             #endregion
 
             #region uninstall App
-            if (pbaObject.FileSetList.Where(f => f.Name == "PBBApplicationUninstall").Count() > 0)
+            if (pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBApplicationUninstall).Count() > 0)
             {
-                FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == "PBBApplicationUninstall").First();
+                FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBApplicationUninstall).First();
                 foreach (FileItem fileItem in fileSet.FileItemsList)
                 {
                     //filename needed for the web request is Name only
@@ -368,9 +368,9 @@ namespace Pritatro.Common.Communication
             #endregion
 
             #region  install App
-            if (pbaObject.FileSetList.Where(f => f.Name == "PBBApplicationInstall").Count() > 0)
+            if (pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBApplicationInstall).Count() > 0)
             {
-                FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == "PBBApplicationInstall").First();
+                FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBApplicationInstall).First();
                 foreach (FileItem fileItem in fileSet.FileItemsList)
                 {
                     try
@@ -400,7 +400,7 @@ namespace Pritatro.Common.Communication
             #endregion
 
             #region uninstall All Certificate
-            if (pbaObject.FileSetList.Where(f => f.Name == "PBBUninstallAllCertificate").Count() > 0)
+            if (pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBUninstallAllCertificate).Count() > 0)
             {
                     try
                     {
@@ -420,9 +420,9 @@ namespace Pritatro.Common.Communication
             #endregion
 
             #region  install Certificate
-            if (pbaObject.FileSetList.Where(f => f.Name == "PBBCertificate").Count() > 0)
+            if (pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBCertificate).Count() > 0)
             {
-                FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == "PBBCertificate").First();
+                FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBCertificate).First();
                 foreach (FileItem fileItem in fileSet.FileItemsList)
                 {
                     try
@@ -451,7 +451,7 @@ namespace Pritatro.Common.Communication
             #endregion
 
             #region Disable all system certifcate
-            if (pbaObject.FileSetList.Where(f => f.Name == "PBBDisableAllCertifcate").Count() > 0)
+            if (pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBDisableAllCertificate).Count() > 0)
             {
                 try
                 {
@@ -470,7 +470,7 @@ namespace Pritatro.Common.Communication
             #endregion
 
             #region Enable all system certifcate
-            if (pbaObject.FileSetList.Where(f => f.Name == "PBBEnableAllCertificate").Count() > 0)
+            if (pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBEnableAllCertificate).Count() > 0)
             {
                 try
                 {
@@ -490,13 +490,13 @@ namespace Pritatro.Common.Communication
 
 
             #region license write
-            if (pbaObject.FileSetList.Where(f => f.Name == "PBBLicense").Count() > 0)
+            if (pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBLicense).Count() > 0)
             {
                 try
                 {
-                    FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == "PBBLicense").First();
+                    FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == PbaConstants.PBBLicense).First();
 
-                    FileItem fileItem = fileSet.FileItemsList.Find(m => m.Name == "PBBLicense");
+                    FileItem fileItem = fileSet.FileItemsList.Find(m => m.Name == PbaConstants.PBBLicense);
 
                     if (File.Exists(fileItem.FilePath))
                     {
@@ -512,9 +512,9 @@ namespace Pritatro.Common.Communication
                         throw new Exception("License File Missing.\n");
                     }
 
-                    if (fileSet.FileItemsList.Where( m => m.Name == "PBBProvisioningPackage").Count() > 0)
+                    if (fileSet.FileItemsList.Where( m => m.Name == PbaConstants.PBBProvisioningPackage).Count() > 0)
                     {
-                        fileItem = fileSet.FileItemsList.Find(m => m.Name == "PBBProvisioningPackage");
+                        fileItem = fileSet.FileItemsList.Find(m => m.Name == PbaConstants.PBBProvisioningPackage);
                         if (File.Exists(fileItem.FilePath))
                         {
                             HttpPackageProvisioning packageProvisioning = new HttpPackageProvisioning(fileItem.FilePath, null);
@@ -569,9 +569,9 @@ namespace Pritatro.Common.Communication
             #region Fusion Reboot File
             try
             {
-                if (pbaObject.FileSetList.Where(f => f.Name == "FusionRebootPackage").Count() > 0)
+                if (pbaObject.FileSetList.Where(f => f.Name == PbaConstants.FusionRebootPackage).Count() > 0)
                 {
-                    FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == "FusionRebootPackage").First();
+                    FileSet fileSet = pbaObject.FileSetList.Where(f => f.Name == PbaConstants.FusionRebootPackage).First();
                     foreach (FileItem fileItem in fileSet.FileItemsList)
                     {
                         if (File.Exists(fileItem.URI))

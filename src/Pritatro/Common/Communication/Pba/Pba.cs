@@ -21,8 +21,7 @@ namespace Pritatro.Common.Communication.Pba
             }
             using (Stream fs = EnDecryptStreamHelper.Instance.CreateCryptoFlStream(filePath, System.IO.FileAccess.Read))
             {
-                byte[] buffer = EnDecryptStreamHelper.Instance.GetBytesFromStream(fs);
-                return buffer;
+                return EnDecryptStreamHelper.Instance.GetBytesFromStream(fs);
             }
         }
     }
@@ -195,7 +194,7 @@ namespace Pritatro.Common.Communication.Pba
             {
                 return true;
             }
-            if (Object.ReferenceEquals(x, (TypeLevelChangeDiscovery)null) || Object.ReferenceEquals(y, (TypeLevelChangeDiscovery)null))
+            if (Object.ReferenceEquals(x, null) || Object.ReferenceEquals(y, null))
             {
                 return false;
             }
@@ -217,7 +216,7 @@ namespace Pritatro.Common.Communication.Pba
             {
                 return true;
             }
-            if (Object.ReferenceEquals(x, (TypeLevelChangeDiscovery)null) || Object.ReferenceEquals(y, (TypeLevelChangeDiscovery)null))
+            if (Object.ReferenceEquals(x, null) || Object.ReferenceEquals(y, null))
             {
                 return false;
             }
@@ -423,7 +422,7 @@ namespace Pritatro.Common.Communication.Pba
         [XmlAttribute("ErrorToThrow")]
         public CommonErrorCode ErrorToThrow;
 
-        public static ValidationField RetrieveValidationInfoFrinString(string value)
+        public static ValidationField RetrieveValidationInfoFromString(string value)
         {
             ValidationField info = null;
             XmlSerializer deserializer = new XmlSerializer(typeof(ValidationField));
@@ -508,7 +507,7 @@ namespace Pritatro.Common.Communication.Pba
         public const string PBBHomeSetPackage = "PBBHomeSet";
         public const string PBBLicense = "PBBLicense";
         public const string BBF = "BBF";
-        public const string FileCollectioin = "FileCollection";
+        public const string FileCollection = "FileCollection";
         public const string ReadLMRCodeplugPackage = "ReadLMRCodeplugPackage";
         public const string FactoryReset = "FactoryReset";
         public const string Configuration = "Configuration";

@@ -540,13 +540,13 @@ namespace Pritatro.Common.Communication.Pba
             if (basePba == null || basePba.CodeplugData == null || this.CodeplugData == null)
                 throw new CommonException(CommonErrorCode.InvalidArgument);
 
-            IshItemCollection dwnloadCodeplugCollection = this.GetCodeplugInIshItemCollection();
+            IshItemCollection downloadCodeplugCollection = this.GetCodeplugInIshItemCollection();
             IshItemCollection baseCodeplugCollection = basePba.GetCodeplugInIshItemCollection();
             IshItemCollection differentialCpCollection = new IshItemCollection();
 
             HashSet<ushort> ishTypes = new HashSet<ushort>();
 
-            foreach (var itemKv in dwnloadCodeplugCollection)
+            foreach (var itemKv in downloadCodeplugCollection)
             {
                 ishTypes.Add(itemKv.Key.IshType);
 
@@ -634,13 +634,13 @@ namespace Pritatro.Common.Communication.Pba
                     {
                         if (!string.IsNullOrEmpty((item as PcrLanguagePackInfo).PackFilePath)
                             && !files.ContainsKey((item as PcrLanguagePackInfo).PackFilePath))
-                            files.Add((item as PcrLanguagePackInfo).PackFilePath, "LanguagePackSet");
+                            files.Add((item as PcrLanguagePackInfo).PackFilePath, PbaConstants.LanguagePackSet);
                     }
                     else
                     {
                         if (!string.IsNullOrEmpty(item.sourceFilePath)
                             && !files.ContainsKey(item.sourceFilePath))
-                            files.Add(item.sourceFilePath, "LanguagePackSet");
+                            files.Add(item.sourceFilePath, PbaConstants.LanguagePackSet);
                     }
                 }
             }
@@ -651,58 +651,58 @@ namespace Pritatro.Common.Communication.Pba
                 {
                     if (!string.IsNullOrEmpty(itemX.PackFilePath)
                         && !files.ContainsKey(itemX.PackFilePath))
-                        files.Add(itemX.PackFilePath, "TTSLanguagePackSet");
+                        files.Add(itemX.PackFilePath, PbaConstants.TTSLanguagePackSet);
                 }
             }
 
 
-            fileSet = FileSetList.Find(fs => fs.Name == "VoiceAnnouncement");
+            fileSet = FileSetList.Find(fs => fs.Name == PbaConstants.VoiceAnnouncementSet);
             if (fileSet != null)
             {
                 foreach (var item in fileSet.FileItemsList)
                 {
                     if (!string.IsNullOrEmpty(item.URI) && !files.ContainsKey(item.URI))
-                        files.Add(item.URI, "VoiceAnnouncement");
+                        files.Add(item.URI, PbaConstants.VoiceAnnouncementSet);
                 }
             }
 
-            fileSet = FileSetList.Find(fs => fs.Name == "PBBApplicationInstall");
+            fileSet = FileSetList.Find(fs => fs.Name == PbaConstants.PBBApplicationInstall);
             if (fileSet != null)
             {
                 foreach (var item in fileSet.FileItemsList)
                 {
                     if (!string.IsNullOrEmpty(item.URI) && !files.ContainsKey(item.URI))
-                        files.Add(item.URI, "PBBApplicationInstall");
+                        files.Add(item.URI, PbaConstants.PBBApplicationInstall);
                 }
             }
 
-            fileSet = FileSetList.Find(fs => fs.Name == "PBBCertificate");
+            fileSet = FileSetList.Find(fs => fs.Name == PbaConstants.PBBCertificate);
             if (fileSet != null)
             {
                 foreach (var item in fileSet.FileItemsList)
                 {
                     if (!string.IsNullOrEmpty(item.URI) && !files.ContainsKey(item.URI))
-                        files.Add(item.URI, "PBBCertificate");
+                        files.Add(item.URI, PbaConstants.PBBCertificate);
                 }
             }
 
-            fileSet = FileSetList.Find(fs => fs.Name == "PBBProvisioningPackage");
+            fileSet = FileSetList.Find(fs => fs.Name == PbaConstants.PBBProvisioningPackage);
             if (fileSet != null)
             {
                 foreach (var item in fileSet.FileItemsList)
                 {
                     if (!string.IsNullOrEmpty(item.URI) && !files.ContainsKey(item.URI))
-                        files.Add(item.URI, "PBBProvisioningPackage");
+                        files.Add(item.URI, PbaConstants.PBBProvisioningPackage);
                 }
             }
 
-            fileSet = FileSetList.Find(fs => fs.Name == "FactoryReset");
+            fileSet = FileSetList.Find(fs => fs.Name == PbaConstants.FactoryReset);
             if (fileSet != null)
             {
                 foreach (var item in fileSet.FileItemsList)
                 {
                     if (!string.IsNullOrEmpty(item.URI) && !files.ContainsKey(item.URI))
-                        files.Add(item.URI, "FactoryReset");
+                        files.Add(item.URI, PbaConstants.FactoryReset);
                 }
             }
 
@@ -762,7 +762,7 @@ namespace Pritatro.Common.Communication.Pba
                 }
             }
 
-            fileSet = FileSetList.Find(fs => fs.Name == "VoiceAnnouncement");
+            fileSet = FileSetList.Find(fs => fs.Name == PbaConstants.VoiceAnnouncementSet);
             if (fileSet != null)
             {
                 foreach (var item in fileSet.FileItemsList)
@@ -772,7 +772,7 @@ namespace Pritatro.Common.Communication.Pba
                 }
             }
 
-            fileSet = FileSetList.Find(fs => fs.Name == "PBBApplicationInstall");
+            fileSet = FileSetList.Find(fs => fs.Name == PbaConstants.PBBApplicationInstall);
             if (fileSet != null)
             {
                 foreach (var item in fileSet.FileItemsList)
@@ -782,7 +782,7 @@ namespace Pritatro.Common.Communication.Pba
                 }
             }
 
-            fileSet = FileSetList.Find(fs => fs.Name == "PBBCertificate");
+            fileSet = FileSetList.Find(fs => fs.Name == PbaConstants.PBBCertificate);
             if (fileSet != null)
             {
                 foreach (var item in fileSet.FileItemsList)
@@ -792,7 +792,7 @@ namespace Pritatro.Common.Communication.Pba
                 }
             }
 
-            fileSet = FileSetList.Find(fs => fs.Name == "PBBProvisioningPackage");
+            fileSet = FileSetList.Find(fs => fs.Name == PbaConstants.PBBProvisioningPackage);
             if (fileSet != null)
             {
                 foreach (var item in fileSet.FileItemsList)
@@ -802,7 +802,7 @@ namespace Pritatro.Common.Communication.Pba
                 }
             }
 
-            fileSet = FileSetList.Find(fs => fs.Name == "FactoryReset");
+            fileSet = FileSetList.Find(fs => fs.Name == PbaConstants.FactoryReset);
             if (fileSet != null)
             {
                 foreach (var item in fileSet.FileItemsList)
@@ -829,9 +829,8 @@ namespace Pritatro.Common.Communication.Pba
         {
             foreach (var file in files.Keys)
             {
-                string original = file;
-                UpdateData.MemoryImages.RemoveAll(x => x.FilePath == original);
-                var image = new AstroMemoryImage(RadioImage.UpdateFileType.FLASHTOFILESYSTEM, files[original]);
+                UpdateData.MemoryImages.RemoveAll(x => x.FilePath == file);
+                var image = new AstroMemoryImage(RadioImage.UpdateFileType.FLASHTOFILESYSTEM, files[file]);
                 UpdateData.MemoryImages.Add(image);
             }
         }
@@ -917,10 +916,10 @@ namespace Pritatro.Common.Communication.Pba
             {
                 if (this.UpdateData.MemoryImages.Count == 0)
                 {
-                    if (this.FileSetList.Count == this.FileSetList.Count(m => m.Name == "PBBProvisioningPackage")
-                        || this.FileSetList.Count == this.FileSetList.Count(m => m.Name == "SimpleTouch")
-                        || (this.FileSetList.Count == this.FileSetList.Count(m => m.Name == "Configuration")
-                        && this.FileSetList[0].FileItemsList.Count(m => m.Name == "WiFiList" || m.Name == "Si500") > 0))
+                    if (this.FileSetList.Count == this.FileSetList.Count(m => m.Name == PbaConstants.PBBProvisioningPackage)
+                        || this.FileSetList.Count == this.FileSetList.Count(m => m.Name == PbaConstants.SimpleTouch)
+                        || (this.FileSetList.Count == this.FileSetList.Count(m => m.Name == PbaConstants.Configuration)
+                        && this.FileSetList[0].FileItemsList.Count(m => m.Name == PbaConstants.WiFiList || m.Name == PbaConstants.Si500) > 0))
                     {
                         this.RebootCount = 0;
                     }

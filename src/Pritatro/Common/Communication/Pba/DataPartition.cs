@@ -176,7 +176,7 @@ namespace Pritatro.Common.Communication.Pba
             Offset = 0x00;
         }
 
-        public void Initialize(KeyValuePair<Pritatro.Common.Communication.CommonUtil.IshHeader, Pritatro.Common.Communication.CommonUtil.IshItem> block)
+        public void Initialize(KeyValuePair<IshHeader, IshItem> block)
         {
             BlockID = block.Key.IshID;
             BlockType = block.Key.IshType;
@@ -253,7 +253,7 @@ namespace Pritatro.Common.Communication.Pba
         /// </summary>
         public DataPartition()
         {
-            PartitionID = (byte)0x00;
+            PartitionID = 0x00;
             PartitionName = string.Empty;
             DataBlocks = new List<DataBlock>();
         }
@@ -266,7 +266,7 @@ namespace Pritatro.Common.Communication.Pba
                 block.Initialize(item);
                 DataBlocks.Add(block);
                 PartitionID = item.Key.PartitionNumber;
-                PartitionName = "NoDefined";
+                PartitionName = PbaConstants.PartitionNoDefined;
             }
         }
 
@@ -278,8 +278,8 @@ namespace Pritatro.Common.Communication.Pba
                 block.Initialize(fdiBlock);
                 DataBlocks.Add(block);
             }
-            PartitionID = (byte)0x00;
-            PartitionName = "NoDefined";
+            PartitionID = 0x00;
+            PartitionName = PbaConstants.PartitionNoDefined;
         }
 
         public void Initialize(Byte[] cpImage)
@@ -287,8 +287,8 @@ namespace Pritatro.Common.Communication.Pba
             DataBlock block = new DataBlock();
             block.Initialize(cpImage);
             DataBlocks.Add(block);
-            PartitionID = (byte)0x00;
-            PartitionName = "NoDefined";
+            PartitionID = 0x00;
+            PartitionName = PbaConstants.PartitionNoDefined;
         }
 
         public void UpdateWithSubPartition(DataPartition newSubPartition)
