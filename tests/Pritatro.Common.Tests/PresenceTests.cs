@@ -240,7 +240,7 @@ namespace Pritatro.Common.Tests
             Assert.Equal("Unreliable Notify Message", PacketFactory.GetPacket(body.Select((b, i) => i == 0 ? (byte)MessageType.NotifyUnreliable : b).ToArray(), 0).getPacketDescription());
 
             var keepAlive = (KeepAlive)PacketFactory.GetPacket(new byte[] { 11, 5, 1 }, 0);
-            Assert.Equal(KeepAliveType.Ack, keepAlive.T);
+            Assert.Equal(KeepAliveType.Ack, keepAlive.KeepAliveType);
             Assert.Equal(261, keepAlive.DialogID);
             Assert.Equal("KeepAlive Ack", keepAlive.getPacketDescription());
             Assert.Equal("Ack", keepAlive.GetAllParameters()[2, 1]);

@@ -92,12 +92,12 @@ namespace SSLMangrComp.Packets
 
         protected void EncodeTLV(MemoryStream msgBuffer, byte tag, string objValue)
         {
-            UnicodeEncoding eighteen = new UnicodeEncoding(false, true);
+            UnicodeEncoding utf16 = new UnicodeEncoding(false, true);
 
             msgBuffer.WriteByte(tag);
-            msgBuffer.WriteByte(Convert.ToByte(eighteen.GetByteCount(objValue)));
+            msgBuffer.WriteByte(Convert.ToByte(utf16.GetByteCount(objValue)));
 
-            byte[] myValue = eighteen.GetBytes(objValue);
+            byte[] myValue = utf16.GetBytes(objValue);
             msgBuffer.Write(myValue, 0, myValue.Length);
         }
 

@@ -105,8 +105,8 @@ namespace SSLMangrComp.ConnectionLayer
             }
             catch
             {
-                errorReport.ErrCat = 300;
-                errorReport.ErrorID = 1072;
+                errorReport.ErrCat = (uint)ErrorCategory.PROTOCOL;
+                errorReport.ErrorID = (uint)IACommonErrorCode.SSL_PE_UDPPackageError;
                 if (ErrorReceived != null)
                 {
                     ErrorReceived(errorReport);
@@ -167,8 +167,8 @@ namespace SSLMangrComp.ConnectionLayer
                 }
                 catch (IACommonException)
                 {
-                    errorReport.ErrCat = 300;
-                    errorReport.ErrorID = 1073;
+                    errorReport.ErrCat = (uint)ErrorCategory.PROTOCOL;
+                    errorReport.ErrorID = (uint)IACommonErrorCode.SSL_PE_PackageTimeout;
                     if (ErrorReceived != null)
                     {
                         ErrorReceived(errorReport);
@@ -176,8 +176,8 @@ namespace SSLMangrComp.ConnectionLayer
                 }
                 catch (Exception)
                 {
-                    errorReport.ErrCat = 300;
-                    errorReport.ErrorID = 1072;
+                    errorReport.ErrCat = (uint)ErrorCategory.PROTOCOL;
+                    errorReport.ErrorID = (uint)IACommonErrorCode.SSL_PE_UDPPackageError;
                     if (ErrorReceived != null)
                     {
                         ErrorReceived(errorReport);
@@ -205,8 +205,8 @@ namespace SSLMangrComp.ConnectionLayer
             }
             catch (ArgumentException)
             {
-                errorReport.ErrCat = 200;
-                errorReport.ErrorID = 1066;
+                errorReport.ErrCat = (uint)ErrorCategory.LINK;
+                errorReport.ErrorID = (uint)IACommonErrorCode.SSL_LE_UDPArgumentException;
                 if (ErrorReceived != null)
                 {
                     ErrorReceived(errorReport);
@@ -214,8 +214,8 @@ namespace SSLMangrComp.ConnectionLayer
             }
             catch (SocketException)
             {
-                errorReport.ErrCat = 200;
-                errorReport.ErrorID = 1065;
+                errorReport.ErrCat = (uint)ErrorCategory.LINK;
+                errorReport.ErrorID = (uint)IACommonErrorCode.SSL_LE_UnableToOpenSocket;
                 if (ErrorReceived != null)
                 {
                     ErrorReceived(errorReport);
@@ -245,8 +245,8 @@ namespace SSLMangrComp.ConnectionLayer
             }
             catch (ArgumentException)
             {
-                errorReport.ErrCat = 200;
-                errorReport.ErrorID = 1066;
+                errorReport.ErrCat = (uint)ErrorCategory.LINK;
+                errorReport.ErrorID = (uint)IACommonErrorCode.SSL_LE_UDPArgumentException;
                 if (ErrorReceived != null)
                 {
                     ErrorReceived(errorReport);
@@ -254,8 +254,8 @@ namespace SSLMangrComp.ConnectionLayer
             }
             catch (SocketException)
             {
-                errorReport.ErrCat = 200;
-                errorReport.ErrorID = 1065;
+                errorReport.ErrCat = (uint)ErrorCategory.LINK;
+                errorReport.ErrorID = (uint)IACommonErrorCode.SSL_LE_UnableToOpenSocket;
                 if (ErrorReceived != null)
                 {
                     ErrorReceived(errorReport);
@@ -275,8 +275,8 @@ namespace SSLMangrComp.ConnectionLayer
             }
             catch
             {
-                errorReport.ErrCat = 300;
-                errorReport.ErrorID = 1071;
+                errorReport.ErrCat = (uint)ErrorCategory.PROTOCOL;
+                errorReport.ErrorID = (uint)IACommonErrorCode.SSL_PE_UDPDataSendFail;
                 if (ErrorReceived != null)
                 {
                     ErrorReceived(errorReport);

@@ -57,7 +57,7 @@ namespace SSLMangrComp
         /// <summary>
         /// Subscribe for receiving unreliable presence state notification from Server
         /// </summary>
-        public void Subscribe(int expiry, EntitiesTypes entitiesType, string entitieValues, string events, SubscriptionType type, IPAddress ipAddress, int UDPPort)
+        public void Subscribe(int expiry, EntitiesTypes entitiesType, string entityValues, string events, SubscriptionType type, IPAddress ipAddress, int UDPPort)
         {
             SubscriptionPacket pk = null;
             switch (type)
@@ -66,7 +66,7 @@ namespace SSLMangrComp
                     // start an asynchronous listen to receive notifications on the Unreliable Channel
                     m_UDPConnector.StartListner(0);
 
-                    pk = new UnreliableSubscriptionPacket(CreateNewDialogID(), expiry, entitiesType, entitieValues, events);
+                    pk = new UnreliableSubscriptionPacket(CreateNewDialogID(), expiry, entitiesType, entityValues, events);
                     break;
             }
 
@@ -85,15 +85,15 @@ namespace SSLMangrComp
             }
             catch (ArgumentException x)
             {
-                throw new IACommonException(IACustomException.IACommonErrorCode.SSL_LE_UDPArgumentException, x);
+                throw new IACommonException(IACommonErrorCode.SSL_LE_UDPArgumentException, x);
             }
             catch (SocketException x)
             {
-                throw new IACommonException(IACustomException.IACommonErrorCode.SSL_LE_UnableToOpenSocket, x);
+                throw new IACommonException(IACommonErrorCode.SSL_LE_UnableToOpenSocket, x);
             }
             catch (Exception x)
             {
-                throw new IACommonException(IACustomException.IACommonErrorCode.SSL_UnhandledLinkMgrException, x);
+                throw new IACommonException(IACommonErrorCode.SSL_UnhandledLinkMgrException, x);
             }
         }
 
@@ -115,7 +115,7 @@ namespace SSLMangrComp
         /// </summary>
         /// <param name="expiry">The Expiry timeout for the subscription in seconds
         /// </param>
-        public void Subscribe(int expiry, EntitiesTypes entitiesType, string entitieValues, string events, SubscriptionType type, IPAddress ipAddress, int port, bool isDisconnectClient, SecureClientConfiguration secureClientConfig, SecureServerConfiguration secureServerConfig)
+        public void Subscribe(int expiry, EntitiesTypes entitiesType, string entityValues, string events, SubscriptionType type, IPAddress ipAddress, int port, bool isDisconnectClient, SecureClientConfiguration secureClientConfig, SecureServerConfiguration secureServerConfig)
         {
             string MethodName = this.GetType().ToString();
             MethodName = MethodName + ":Subscribe";
@@ -129,7 +129,7 @@ namespace SSLMangrComp
 
                     if (!this.m_TLSServerListener.IsServerRunning())
                         StartConnection(type, secureServerConfig);
-                    pk = new ReliableSubscriptionPacket(this.CreateNewDialogID(), m_securePortNumber, expiry, entitiesType, entitieValues, events);
+                    pk = new ReliableSubscriptionPacket(this.CreateNewDialogID(), m_securePortNumber, expiry, entitiesType, entityValues, events);
                     break;
             }
 

@@ -65,9 +65,6 @@ namespace SSLMangrComp
         // single subscription request to the PN
         public void Subscribe(String events)
         {
-            string FullName = GetType().ToString();
-            FullName += ":Subscribe";
-
             ErrorReport errorReport = new ErrorReport();
             /* Generate the subscription packet */
             SubscriptionPacket packet = CreateSubscription(serverInfo.PNConnectionConfig, events);
@@ -167,8 +164,6 @@ namespace SSLMangrComp
         /// <param name="PNport">TLS port at which the PN Model is listening.</param>
         private void SendSubscription(SubscriptionPacket packet, IPAddress PNip, int PNport)
         {
-            string FullName = GetType().ToString();
-            FullName += ":SendSubscription";
             try
             {
                 try
@@ -292,7 +287,7 @@ namespace SSLMangrComp
         {
             UInt16 possibleDialogID = 1;
             int i = 0;
-            for (; possibleDialogID < 65535; possibleDialogID++)
+            for (; possibleDialogID < UInt16.MaxValue; possibleDialogID++)
             {
                 for (i = 0; i < m_activeSubscriptionList.Count; i++)
                 {

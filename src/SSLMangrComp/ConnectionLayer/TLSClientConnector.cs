@@ -165,8 +165,8 @@ namespace SSLMangrComp.ConnectionLayer
                 case VerifyResult.X509_V_ERR_ERROR_IN_CERT_NOT_BEFORE_FIELD:
                     {
                         validated = false;
-                        IACustomException.IACommonException ex1 = new IACustomException.IACommonException(
-                            IACustomException.IACommonErrorCode.SSL_CE_CertificateNotYetActive);
+                        IACommonException ex1 = new IACommonException(
+                            IACommonErrorCode.SSL_CE_CertificateNotYetActive);
                         ex1.Source = sourceMethod;
                         throw ex1;
                     }
@@ -174,8 +174,8 @@ namespace SSLMangrComp.ConnectionLayer
                 case VerifyResult.X509_V_ERR_ERROR_IN_CERT_NOT_AFTER_FIELD:
                     {
                         validated = false;
-                        IACustomException.IACommonException ex1 = new IACustomException.IACommonException(
-                            IACustomException.IACommonErrorCode.SSL_CE_CertificateExpired);
+                        IACommonException ex1 = new IACommonException(
+                            IACommonErrorCode.SSL_CE_CertificateExpired);
                         ex1.Source = sourceMethod;
                         throw ex1;
                     }
@@ -184,8 +184,8 @@ namespace SSLMangrComp.ConnectionLayer
                         validated = CheckCert(cert, trustedChain);
                         if(!validated)
                         {
-                            IACustomException.IACommonException ex1 = new IACustomException.IACommonException(
-                            IACustomException.IACommonErrorCode.SSL_CE_CertificateNotSigned);
+                            IACommonException ex1 = new IACommonException(
+                            IACommonErrorCode.SSL_CE_CertificateNotSigned);
                             ex1.Source = sourceMethod;
                             throw ex1;
                         }

@@ -18,7 +18,7 @@ namespace SSLMangrComp.ConnectionLayer
     /// </summary>
     internal class TLSWorker : IServerWorker
     {
-        private const uint WorkerErrorCategory = 300;
+        private const uint WorkerErrorCategory = (uint)ErrorCategory.PROTOCOL;
         private const byte NotifySubscriptionType = 2;
 
         private SecureServerConfiguration serverConfiguration;
@@ -38,28 +38,28 @@ namespace SSLMangrComp.ConnectionLayer
         /// </summary>
         public event ErrorReceivedHandle ErrorReceived;
 
-        public byte[] errNotifyPacket = { (byte)28,   //packet length
-                                          (byte)0,    //reserved
-                                          (byte)4,    //Header length
-                                          (byte)1,    //Version
-                                          (byte)0,    //Flags
-	                                      (byte)3,    //SubscriptionCode
-	                                      (byte)1,    //Reserved
-	                                      (byte)2,    //PacketType
-	                                      (byte)1,    //RecordType1
-	                                      (byte)4,    //Record1Length
-	                                      (byte)0, (byte)174, (byte)209, (byte)127,//Heartbeat Msg
-	                                      (byte)10,   //Count 10 Records
-	                                      (byte)6,    //RecordType2 = 6
-	                                      (byte)49, (byte)0,
-	                                      (byte)49, (byte)0,
-	                                      (byte)49, (byte)0, //Some Arbituary GUID
-	                                      (byte)2,    //RecordType3 = 2
-	                                      (byte)2,    //Record3Length = 2
-	                                      (byte)48,(byte)0, //Count 0 records
-	                                      (byte)14,   //RecordType4 = 14
-	                                      (byte)2,    //Record4Length = 2
-	                                      (byte)48,(byte)0  //Count 0 RTI address
+        public byte[] errNotifyPacket = { 28,   //packet length
+                                          0,    //reserved
+                                          4,    //Header length
+                                          1,    //Version
+                                          0,    //Flags
+	                                      3,    //SubscriptionCode
+	                                      1,    //Reserved
+	                                      2,    //PacketType
+	                                      1,    //RecordType1
+	                                      4,    //Record1Length
+	                                      0, 174, 209, 127,//Heartbeat Msg
+	                                      10,   //Count 10 Records
+	                                      6,    //RecordType2 = 6
+	                                      49, 0,
+	                                      49, 0,
+	                                      49, 0, //Some Arbituary GUID
+	                                      2,    //RecordType3 = 2
+	                                      2,    //Record3Length = 2
+	                                      48,0, //Count 0 records
+	                                      14,   //RecordType4 = 14
+	                                      2,    //Record4Length = 2
+	                                      48,0  //Count 0 RTI address
                                     }; //Using Tester the custom error packet would look like this
 
         public TLSWorker(SecureServerConfiguration serverConfig, X509Certificate certificate, X509Chain certificateChain, DH dhparams, TcpClient client, RemoteCertificateValidationHandler validateRemoteCertificate)
@@ -76,8 +76,6 @@ namespace SSLMangrComp.ConnectionLayer
         public void Read()
         {
             ErrorReport err = new ErrorReport();
-            string className = this.GetType().ToString();
-            className += ":Read";
             byte[] buf = new byte[1024]; //This is the buffer for reading 
             MessageBuffer buffer = new MessageBuffer(2048);
             int count = 10000;
@@ -92,7 +90,7 @@ namespace SSLMangrComp.ConnectionLayer
             {
                 /*Unsuccessfull authentication, send notify with errorCategoryCode
                  flag the client to retry later */
-                    SSLMangrComp.Packets.Notify pkt = new Notify(errNotifyPacket, NotifySubscriptionType);
+                    Notify pkt = new Notify(errNotifyPacket, NotifySubscriptionType);
                     pkt.MessageID = 0xFF;
                     pkt.IsPacketRecived = true;
                     ReadPacketReceived(pkt);
@@ -179,8 +177,6 @@ namespace SSLMangrComp.ConnectionLayer
 
         private bool AuthenticateClient(SslStream sslStream)
         {
-            string className = this.GetType().ToString();
-            className += ":Listen";
             /*initialize the ssl stream in safe mode by checking peerCert before accepting*/
 
             try
@@ -208,8 +204,6 @@ namespace SSLMangrComp.ConnectionLayer
         private bool IsAuthenticated(SslStream sslStream)
         {
             ErrorReport errReport = new ErrorReport();
-            string className = this.GetType().ToString();
-            className += ":Listen";
             /*check all the security parameters that were negotiated*/
             if (serverConfiguration != null)
             {

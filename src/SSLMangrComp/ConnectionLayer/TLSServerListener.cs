@@ -28,7 +28,7 @@ namespace SSLMangrComp.ConnectionLayer
         private SecureServerConfiguration serverConfiguration;
 
         private System.Net.IPAddress m_pnIPAddress;
-        private SubscriptionType m_LMode = SSLMangrComp.Packets.SubscriptionType.SL_SERVER;
+        private SubscriptionType m_LMode = SubscriptionType.SL_SERVER;
 
 
         #endregion
@@ -64,24 +64,21 @@ namespace SSLMangrComp.ConnectionLayer
             // initilize some stuff
             X509Certificate cert = null;
             X509Chain chain = null;
-            DH DHParam = null;
+            DH dhParameters = null;
 
             ErrorReport errorReport = new ErrorReport();
-            // set message string:-
-            string message = this.GetType().ToString();
-            message += ":Listen";
             try
             {
                 lock (m_listenLock)
                 {
-                    X509List Cert = null;
+                    X509List certList = null;
 
                     this.m_stop = false;
 
                     this.m_listener = new System.Net.Sockets.TcpListener(IPAddress.Any, 0); // let system select available port
                     m_listener.Start(5);
 
-                    if (m_LMode == SSLMangrComp.Packets.SubscriptionType.SL_SERVER && serverConfiguration != null)
+                    if (m_LMode == SubscriptionType.SL_SERVER && serverConfiguration != null)
                     {
                         if (serverConfiguration.ClientCertificate != null &&
                             serverConfiguration.ClientKeyPassphrase != null &&
@@ -92,19 +89,19 @@ namespace SSLMangrComp.ConnectionLayer
                                 new BIO(Convert.FromBase64String(serverConfiguration.ClientCertificate)),
                                 serverConfiguration.ClientKeyPassphrase);
 
-                            Cert = new X509List();
-                            Cert.Add(cert);
+                            certList = new X509List();
+                            certList.Add(cert);
                         }
                         if (serverConfiguration.CACertificate != null &&
                             serverConfiguration.CACertificate != String.Empty)
                         {
-                            X509Certificate cert2 = X509Certificate.FromDER(
+                            X509Certificate caCert = X509Certificate.FromDER(
                                 new BIO(Convert.FromBase64String(serverConfiguration.CACertificate)));
-                            chain = new X509Chain(cert2.PEM);
+                            chain = new X509Chain(caCert.PEM);
                         }
                         if (serverConfiguration.DHParameters != null)
                         {
-                            DHParam = DH.FromParametersPEM(new BIO(serverConfiguration.DHParameters));
+                            dhParameters = DH.FromParametersPEM(new BIO(serverConfiguration.DHParameters));
                         }
                     }
 
@@ -121,7 +118,7 @@ namespace SSLMangrComp.ConnectionLayer
                             new RemoteCertificateValidationHandler(ValidateRemoteCert),
                             new LocalCertificateSelectionHandler(clientCertificateSelectionCallback));
 
-                        if (m_LMode == SSLMangrComp.Packets.SubscriptionType.SL_SERVER && serverConfiguration != null)
+                        if (m_LMode == SubscriptionType.SL_SERVER && serverConfiguration != null)
                         {
                             if (serverConfiguration.CipherSuites != String.Empty)
                             {
@@ -130,7 +127,7 @@ namespace SSLMangrComp.ConnectionLayer
                             if (chain != null && cert != null)
                             {
                                 m_sslStream.AuthenticateAsServer(cert, true, chain,
-                                    SslProtocols.Tls, SslStrength.High, false, DHParam);
+                                    SslProtocols.Tls, SslStrength.High, false, dhParameters);
                             }
                         }
                         #region Reading data
@@ -142,8 +139,8 @@ namespace SSLMangrComp.ConnectionLayer
                                 if (!m_sslStream.IsMutuallyAuthenticated)
                                 {
                                     // raise error
-                                    errorReport.ErrorID = 1074;
-                                    errorReport.ErrCat = 300;
+                                    errorReport.ErrorID = (uint)IACommonErrorCode.SSL_PE_MutualAuthenticationFail;
+                                    errorReport.ErrCat = (uint)ErrorCategory.PROTOCOL;
                                     if (ErrorReceived != null)
                                     {
                                         ErrorReceived(errorReport);
@@ -156,8 +153,8 @@ namespace SSLMangrComp.ConnectionLayer
                                 if (m_sslStream.SslProtocol != SslProtocols.Tls)
                                 {
                                     // raise error
-                                    errorReport.ErrorID = 1070;
-                                    errorReport.ErrCat = 300;
+                                    errorReport.ErrorID = (uint)IACommonErrorCode.SSL_PE_TLSProtocolFailed;
+                                    errorReport.ErrCat = (uint)ErrorCategory.PROTOCOL;
 
                                     if (ErrorReceived != null)
                                     {
@@ -173,8 +170,8 @@ namespace SSLMangrComp.ConnectionLayer
                                 if (m_sslStream.CipherStrength < 256)
                                 {
                                     // raise error
-                                    errorReport.ErrCat = 300;
-                                    errorReport.ErrorID = 1075;
+                                    errorReport.ErrCat = (uint)ErrorCategory.PROTOCOL;
+                                    errorReport.ErrorID = (uint)IACommonErrorCode.SSL_PE_CipherStrengthFail;
                                     if (ErrorReceived != null)
                                     {
                                         ErrorReceived(errorReport);
@@ -225,8 +222,8 @@ namespace SSLMangrComp.ConnectionLayer
 
                         catch (IACommonException)
                         {
-                            errorReport.ErrCat = 300;
-                            errorReport.ErrorID = 1070;
+                            errorReport.ErrCat = (uint)ErrorCategory.PROTOCOL;
+                            errorReport.ErrorID = (uint)IACommonErrorCode.SSL_PE_TLSProtocolFailed;
                             if (ErrorReceived != null)
                             {
                                 ErrorReceived(errorReport);
@@ -236,8 +233,8 @@ namespace SSLMangrComp.ConnectionLayer
 
                         catch (Exception)
                         {
-                            errorReport.ErrCat = 300;
-                            errorReport.ErrorID = 1070;
+                            errorReport.ErrCat = (uint)ErrorCategory.PROTOCOL;
+                            errorReport.ErrorID = (uint)IACommonErrorCode.SSL_PE_TLSProtocolFailed;
                             if (ErrorReceived != null)
                             {
                                 ErrorReceived(errorReport);
@@ -253,8 +250,8 @@ namespace SSLMangrComp.ConnectionLayer
 
             catch (Exception)
             {
-                errorReport.ErrCat = 200;
-                errorReport.ErrorID = 1069;
+                errorReport.ErrCat = (uint)ErrorCategory.LINK;
+                errorReport.ErrorID = (uint)IACommonErrorCode.SSL_LE_LinkShutdownFail;
                 if (ErrorReceived != null)
                 {
                     ErrorReceived(errorReport);
@@ -334,11 +331,11 @@ namespace SSLMangrComp.ConnectionLayer
             {
                 X509Name issuer = new X509Name(acceptableIssuers[i]);
 
-                foreach (X509Certificate cErt in localCerts)
+                foreach (X509Certificate localCert in localCerts)
                 {
-                    if (cErt.Issuer.CompareTo(issuer) == 0)
+                    if (localCert.Issuer.CompareTo(issuer) == 0)
                     {
-                        cert = cErt;
+                        cert = localCert;
                         break;
                     }
                 }
@@ -355,7 +352,6 @@ namespace SSLMangrComp.ConnectionLayer
         {
             bool retVal = false;
             ErrorReport errorReport = new ErrorReport();
-            TLSServerListener obj2 = this;
 
             switch (result)
             {
@@ -376,11 +372,11 @@ namespace SSLMangrComp.ConnectionLayer
                 case VerifyResult.X509_V_ERR_CERT_NOT_YET_VALID:
                 case VerifyResult.X509_V_ERR_ERROR_IN_CERT_NOT_BEFORE_FIELD:
                     {
-                        errorReport.ErrCat = 400;
-                        errorReport.ErrorID = 1081;
-                        if ((obj2.ErrorReceived != null))
+                        errorReport.ErrCat = (uint)ErrorCategory.CERTIFICATE;
+                        errorReport.ErrorID = (uint)IACommonErrorCode.SSL_CE_CertificateNotYetActive;
+                        if (ErrorReceived != null)
                         {
-                            obj2.ErrorReceived(errorReport);
+                            ErrorReceived(errorReport);
                         }
                         retVal = false;
                     }
@@ -388,11 +384,11 @@ namespace SSLMangrComp.ConnectionLayer
                 case VerifyResult.X509_V_ERR_CERT_HAS_EXPIRED:
                 case VerifyResult.X509_V_ERR_ERROR_IN_CERT_NOT_AFTER_FIELD:
                     {
-                        errorReport.ErrCat = 400;
-                        errorReport.ErrorID = 1080;
-                        if ((obj2.ErrorReceived != null))
+                        errorReport.ErrCat = (uint)ErrorCategory.CERTIFICATE;
+                        errorReport.ErrorID = (uint)IACommonErrorCode.SSL_CE_CertificateExpired;
+                        if (ErrorReceived != null)
                         {
-                            obj2.ErrorReceived(errorReport);
+                            ErrorReceived(errorReport);
                         }
                         retVal = false;
                     }
@@ -403,11 +399,11 @@ namespace SSLMangrComp.ConnectionLayer
 
                         if (!retVal)
                         {
-                            errorReport.ErrCat = 400;
-                            errorReport.ErrorID = 1087;
-                            if (obj2.ErrorReceived != null)
+                            errorReport.ErrCat = (uint)ErrorCategory.CERTIFICATE;
+                            errorReport.ErrorID = (uint)IACommonErrorCode.SSL_CE_CertificateNotSigned;
+                            if (ErrorReceived != null)
                             {
-                                obj2.ErrorReceived(errorReport);
+                                ErrorReceived(errorReport);
                             }
                         }
                     }

@@ -13,7 +13,7 @@ namespace SSLMangrComp.Packets
         internal const byte RequestMessageID = 10;
         internal const byte AckMessageID = 11;
 
-        public KeepAliveType T {
+        public KeepAliveType KeepAliveType {
             get {
                 return m_messageID == RequestMessageID ? 
                     KeepAliveType.Request : KeepAliveType.Ack;
@@ -36,7 +36,7 @@ namespace SSLMangrComp.Packets
 
         public override string getPacketDescription()
         {
-            return "KeepAlive " + T.ToString();
+            return "KeepAlive " + KeepAliveType.ToString();
         }
 
         public override String[,] GetAllParameters()
@@ -48,7 +48,7 @@ namespace SSLMangrComp.Packets
             Parameters[i, 0] = "Dialog ID";
             Parameters[i++, 1] = this.m_dialogID.ToString();
             Parameters[i, 0] = "Type";
-            Parameters[i++, 1] = T.ToString();
+            Parameters[i++, 1] = KeepAliveType.ToString();
             return Parameters;
         }
     }

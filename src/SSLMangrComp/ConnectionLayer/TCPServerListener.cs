@@ -42,9 +42,6 @@ namespace SSLMangrComp.ConnectionLayer
         {
             ErrorReport errorReport = new ErrorReport();
 
-            // set message string:-
-            string message = this.GetType().ToString();
-            message += ":Listen";
 
             TcpClient client = null;
             TCPWorker tcpWorker;
@@ -82,14 +79,14 @@ namespace SSLMangrComp.ConnectionLayer
                 if(ex is System.Net.Sockets.SocketException)
                 {
                     System.Net.Sockets.SocketException sockEx = (System.Net.Sockets.SocketException)ex;
-                    if(sockEx.ErrorCode == 10004)
+                    if(sockEx.ErrorCode == (int)SocketError.Interrupted)
                     {
                         return;
                     }
                 }
                 
             
-                errorReport.ErrCat = 200;
+                errorReport.ErrCat = (uint)ErrorCategory.LINK;
                 if (ErrorReceived != null)
                 {
                     ErrorReceived(errorReport);

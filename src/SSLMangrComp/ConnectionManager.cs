@@ -11,7 +11,6 @@ namespace SSLMangrComp
 {
     public class ConnectionManager
     {
-        #region NEW
         public event PacketRecivedHandle PacketReceived;
         public event ErrorReceivedHandle HandleError;
         private PresenceInfo m_PI = PresenceInfo.Instance;
@@ -130,14 +129,13 @@ namespace SSLMangrComp
         public string strSubState = string.Empty;
         public string strDeviceId = string.Empty;
         public string strEntityType = string.Empty;
-        public UInt32 reEventValue = 2;
+        public UInt32 reEventValue = (UInt32)RequestEvent.Unknown;
 
         #endregion
 
 
 
 
-        #region NEW
         public ConnectionConfig ConnConfig
         {
             get { return PnConnectionConfig; }
@@ -207,9 +205,7 @@ namespace SSLMangrComp
                     {
                         PresenceInfo piObject = PresenceInfo.Instance;
 
-                        PresenceNotification presNoti = new PresenceNotification();
-
-                        presNoti = piObject.SendPresenceNotification(packet);
+                        PresenceNotification presNoti = piObject.SendPresenceNotification(packet);
                         //Notify the event here for client to sub and chekc 
                         //for the notifications
                         if (PacketReceived != null)
@@ -229,9 +225,7 @@ namespace SSLMangrComp
                     {
                         PresenceInfo piObject = PresenceInfo.Instance;
 
-                        PresenceNotification presNot = new PresenceNotification();
-
-                        presNot = piObject.SendPresenceNotification(packet);
+                        PresenceNotification presNot = piObject.SendPresenceNotification(packet);
 
                         //Notify the event here for client to sub and chekc 
                         //for the notifications
@@ -283,8 +277,8 @@ namespace SSLMangrComp
             strSubState = string.Empty;
             strDeviceId = string.Empty;
             strEntityType = string.Empty;
-            reEventValue = 2;
-            psPresenceState = 0;
+            reEventValue = (UInt32)RequestEvent.Unknown;
+            psPresenceState = (UInt32)PresenceState.Unknown;
             nErrorCategory = 0;
             nErrorId = 0;
         }
@@ -303,14 +297,14 @@ namespace SSLMangrComp
                 //Prepare for connection
                 PrepareForConnection();
             }
-            catch (IACustomException.IACommonException iaex)
+            catch (IACommonException iaex)
             {
                 throw iaex;
             }
             catch (Exception)
             {
                 exit = true;
-                throw new IACustomException.IACommonException(IACustomException.IACommonErrorCode.SSL_Unknown);
+                throw new IACommonException(IACommonErrorCode.SSL_Unknown);
             }
             if (!exit)
             {
@@ -412,20 +406,20 @@ namespace SSLMangrComp
                                                     ref ErrorReport myReturnErr)
         {
             Int32 retValue = (Int32)PresenceState.MAX_PS;
-            Int32 TO = retValue;// initialize with max val such that we know Timeout
-            Int32.TryParse(mTimeout, out TO);
+            Int32 timeoutSeconds = retValue;// initialize with max val such that we know Timeout
+            Int32.TryParse(mTimeout, out timeoutSeconds);
             
             //to wait for VERY small time till Everything is ok
             //release any waiting threads
-            if (TO >= 2)
+            if (timeoutSeconds >= 2)
             {
-                TO = TO - 2;
+                timeoutSeconds = timeoutSeconds - 2;
             }
 
             //Now we will wait for the result to callback
             //this will be Asynchronous because we will be waiting until a timeout and
             //then only return back to caller -using the CallBackMechanism
-            signalPacket.WaitOne(TO * 1000);
+            signalPacket.WaitOne(timeoutSeconds * 1000);
             //Incase of Error we dont need to wait
             //only proceed when we have the callback data
 
@@ -472,10 +466,6 @@ namespace SSLMangrComp
             return retValue;
         }
 
-        #endregion
-
-
-        #endregion
         #endregion
     }
 }

@@ -31,9 +31,6 @@ namespace SSLMangrComp.ConnectionLayer
         public void Read()
         {
             ErrorReport errorReport = new ErrorReport();
-            // set message string:-
-            string message = this.GetType().ToString();
-            message += ":Read";
 
             Byte[] bytes = new Byte[1024];
             MessageBuffer incomingBuff = new MessageBuffer(2048);
@@ -85,8 +82,8 @@ namespace SSLMangrComp.ConnectionLayer
 
             catch (IACommonException)
             {
-                errorReport.ErrCat = 300;
-                errorReport.ErrorID = 1070;
+                errorReport.ErrCat = (uint)ErrorCategory.PROTOCOL;
+                errorReport.ErrorID = (uint)IACommonErrorCode.SSL_PE_TLSProtocolFailed;
                 if (ErrorReceived != null)
                 {
                     ErrorReceived(errorReport);
@@ -98,8 +95,8 @@ namespace SSLMangrComp.ConnectionLayer
 
             catch (Exception)
             {
-                errorReport.ErrCat = 300;
-                errorReport.ErrorID = 1070;
+                errorReport.ErrCat = (uint)ErrorCategory.PROTOCOL;
+                errorReport.ErrorID = (uint)IACommonErrorCode.SSL_PE_TLSProtocolFailed;
                 if (ErrorReceived != null)
                 {
                     ErrorReceived(errorReport);

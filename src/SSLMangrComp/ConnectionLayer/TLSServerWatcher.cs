@@ -19,7 +19,7 @@ namespace SSLMangrComp.ConnectionLayer
     /// </summary>
     internal class TLSServerWatcher : ServerBase, IServerWatcher
     {
-        private const uint CertificateErrorCategory = 400;
+        private const uint CertificateErrorCategory = (uint)ErrorCategory.CERTIFICATE;
 
         //OpenSSL data
         private X509Certificate cert = null;        
@@ -52,8 +52,6 @@ namespace SSLMangrComp.ConnectionLayer
         private void Listen()
         {
             ErrorReport err = new ErrorReport();
-            string className = this.GetType().ToString();
-            className += ":Listen";
             TcpClient connection = null;
 
 
@@ -118,8 +116,6 @@ namespace SSLMangrComp.ConnectionLayer
 
         private void SetupSecureServer()
         {
-            string className = this.GetType().ToString();
-            className += ":Listen";
             if (m_LMode == SubscriptionType.Secure)
             {
                 //load the server certificates (when the SecurityConfiguration is 'Secure'
@@ -130,14 +126,12 @@ namespace SSLMangrComp.ConnectionLayer
                     {
                         bioClient = new BIO(Convert.FromBase64String(this.serverConfiguration.ClientCertificate));
                         cert = X509Certificate.FromPKCS12(bioClient, serverConfiguration.ClientKeyPassphrase);
-                        X509List cliChain = new X509List();
-                        cliChain.Add(cert);
                 }
                     if (serverConfiguration.CACertificate != null && serverConfiguration.CACertificate != String.Empty)
                     {
                         BIO bioCert = new BIO(Convert.FromBase64String(serverConfiguration.CACertificate));
-                        X509Certificate certca = X509Certificate.FromDER(bioCert);
-                        caChain = new X509Chain(certca.PEM);
+                        X509Certificate caCert = X509Certificate.FromDER(bioCert);
+                        caChain = new X509Chain(caCert.PEM);
                     }
 
                     if (serverConfiguration.DHParameters != null)
@@ -199,7 +193,6 @@ namespace SSLMangrComp.ConnectionLayer
         {
             Boolean certCheckResult = false;
             ErrorReport errReport = new ErrorReport();
-            TLSServerWatcher tls = this;
             switch (result)
             {
                 case VerifyResult.X509_V_OK:
@@ -208,20 +201,20 @@ namespace SSLMangrComp.ConnectionLayer
                 case VerifyResult.X509_V_ERR_CERT_NOT_YET_VALID:
                 case VerifyResult.X509_V_ERR_ERROR_IN_CERT_NOT_BEFORE_FIELD:
                     errReport.ErrCat = CertificateErrorCategory;
-                    errReport.ErrorID = (uint)(IACommonErrorCode.SSL_CE_CertificateNotYetActive);
-                    if (tls.ErrorReceived != null)
+                    errReport.ErrorID = (uint)IACommonErrorCode.SSL_CE_CertificateNotYetActive;
+                    if (ErrorReceived != null)
                     {
-                        tls.ErrorReceived(errReport);
+                        ErrorReceived(errReport);
                     }
                     certCheckResult = false;
                     break;
                 case VerifyResult.X509_V_ERR_CERT_HAS_EXPIRED:
                 case VerifyResult.X509_V_ERR_ERROR_IN_CERT_NOT_AFTER_FIELD:
                     errReport.ErrCat = CertificateErrorCategory;
-                    errReport.ErrorID = (uint)(IACommonErrorCode.SSL_CE_CertificateExpired);
-                    if (tls.ErrorReceived != null)
+                    errReport.ErrorID = (uint)IACommonErrorCode.SSL_CE_CertificateExpired;
+                    if (ErrorReceived != null)
                     {
-                        tls.ErrorReceived(errReport);
+                        ErrorReceived(errReport);
                     }
                     certCheckResult = false;
                     break;
@@ -230,10 +223,10 @@ namespace SSLMangrComp.ConnectionLayer
                     if (!certCheckResult)
                     {
                         errReport.ErrCat = CertificateErrorCategory;
-                        errReport.ErrorID = (uint)(IACommonErrorCode.SSL_CE_CertificateNotSigned);
-                        if (tls.ErrorReceived != null)
+                        errReport.ErrorID = (uint)IACommonErrorCode.SSL_CE_CertificateNotSigned;
+                        if (ErrorReceived != null)
                         {
-                            tls.ErrorReceived(errReport);
+                            ErrorReceived(errReport);
                         }
                     }
                     break;

@@ -174,8 +174,8 @@ namespace SSLMangrComp.ConnectionLayer
                 case VerifyResult.X509_V_ERR_CERT_HAS_EXPIRED:
                 case VerifyResult.X509_V_ERR_ERROR_IN_CERT_NOT_AFTER_FIELD:
                     certCheckResult = false;
-                    IACommonException invalidCRL = new IACommonException(IACommonErrorCode.SSL_CE_CertificateExpired);
-                    throw invalidCRL;
+                    IACommonException expired = new IACommonException(IACommonErrorCode.SSL_CE_CertificateExpired);
+                    throw expired;
                 case VerifyResult.X509_V_ERR_DEPTH_ZERO_SELF_SIGNED_CERT:
                     certCheckResult = CheckCert(cert, _trustedChain);
                     if (!certCheckResult)

@@ -120,7 +120,7 @@ namespace SSLMangrComp
             add
             {
                 radioFound = null;
-                System.Runtime.CompilerServices.RuntimeHelpers.PrepareDelegate((System.Delegate)value);
+                System.Runtime.CompilerServices.RuntimeHelpers.PrepareDelegate(value);
                 radioFound += value;
             }
 
@@ -200,17 +200,12 @@ namespace SSLMangrComp
             }
             else
             {
-                string Time = packet.PacketDataTime.ToLongTimeString();
-                string D_ID = packet.DialogID.ToString();
-                string desc = packet.getPacketDescription();
                 string description = packet.getPacketDescription();
                 if (description == "Reliable Notify Message" || description == "Unreliable Notify Message" || description.Contains("Cancel"))
                 {
                     PresenceInfo presence = PresenceInfo.Instance;
 
-                    PresenceNotification pn = new PresenceNotification();
-
-                    pn = presence.SendPresenceNotification(packet);
+                    PresenceNotification pn = presence.SendPresenceNotification(packet);
 
                     if (PacketReceived != null)
                         PacketReceived(packet);
