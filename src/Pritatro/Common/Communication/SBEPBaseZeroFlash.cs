@@ -4,7 +4,6 @@ using Pritatro.Common.Communication.CommunicationPipe;
 using Pritatro.Common.LogUtility;
 using Pritatro.Common.SBEPProtocol;
 using Pritatro.Common.Communication.TetraUtility;
-using Pritatro.Common.Communication;
 
 namespace Pritatro.Common.Communication
 {
@@ -29,8 +28,8 @@ namespace Pritatro.Common.Communication
             }
             if (loop)
             {
-                Byte[] lfuBuf = new Byte[1];
-                op = this.Executor.SendRequest(true, this.MyCommandBuffer, this.hasReply, out lfuBuf);
+                Byte[] buf = new Byte[1];
+                op = this.Executor.SendRequest(true, this.MyCommandBuffer, this.hasReply, out buf);
             }
 
             OperationResult = op;
@@ -42,10 +41,10 @@ namespace Pritatro.Common.Communication
 
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
 
-            ushort lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.ZeroFlash;
+            ushort opCode = (ushort)Mpm.TetraConsts.OpCode.ZeroFlash;
             if ((this.OperationFlag & SBEPCommon.RequestExtendedAddress) > 0)
             {
-                lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.ZeroFlashEx;
+                opCode = (ushort)Mpm.TetraConsts.OpCode.ZeroFlashEx;
             }
 
             if (this.AddCheckSum)
@@ -53,8 +52,8 @@ namespace Pritatro.Common.Communication
             else
                 this.MyCommandBuffer = new Byte[2];
 
-            Byte[] lfuU16Helper = System.BitConverter.GetBytes(lfuOpCode);
-            op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 0, lfuU16Helper, 0, 2);
+            Byte[] fieldBytes = System.BitConverter.GetBytes(opCode);
+            op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 0, fieldBytes, 0, 2);
             if (op != TetraMsgOpResult.Success)
             {
                 loop = false;

@@ -1,5 +1,4 @@
 using System;
-
 using Pritatro.Common.Communication.CommunicationPipe;
 using Pritatro.Common.LogUtility;
 using Pritatro.Common.SBEPProtocol;
@@ -8,23 +7,23 @@ using Pritatro.Common.Communication.TetraUtility;
 
 namespace Pritatro.Common.Communication
 {
-    public abstract class SBEPBaseErase : SBEPBaseMessage
+    public abstract class SBEPBaseConfig : SBEPBaseMessage
     {
-        private uint _myAddressInfo;
+        private ushort _myBufferSize;
+        private byte _myReservedParam;
 
-        protected SBEPBaseErase()
+        protected SBEPBaseConfig()
             : base()
         {
-            _myAddressInfo = 0;
+            _myBufferSize = 0;
         }
 
         public override void ExecuteMessage()
         {
             Boolean loop = true;
-
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
 
-            ushort lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.Undefined;
+            ushort opCode = (ushort)Mpm.TetraConsts.OpCode.Undefined;
 
             op = BaseBuildCommandMessage();
             if (op != TetraMsgOpResult.Success)
@@ -46,7 +45,7 @@ namespace Pritatro.Common.Communication
             }
             if (loop)
             {
-                op = SBEPCommon.Get_uOpCode(this._myReplyMessageBuffer, out lfuOpCode);
+                op = SBEPCommon.Get_uOpCode(this._myReplyMessageBuffer, out opCode);
                 if (op != TetraMsgOpResult.Success)
                 {
                     loop = false;
@@ -54,34 +53,37 @@ namespace Pritatro.Common.Communication
             }
             if (loop)
             {
-                op = this.ParseReplyMessage(this._myReplyMessageBuffer, lfuOpCode);
+                op = this.ParseReplyMessage(this._myReplyMessageBuffer, opCode);
             }
-            OperationResult = op;
 
+            this.OperationResult = op;
         }
 
-        protected uint InternalAddressInfo
+        protected ushort InternalBufferSize
         {
-            get { return _myAddressInfo; }
+            get { return _myBufferSize; }
+        }
+
+        protected byte InternalReservedParam
+        {
+            get { return _myReservedParam; }
         }
 
         protected override TetraMsgOpResult BaseBuildCommandMessage()
         {
             Boolean loop = true;
+
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
 
-            ushort lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.QueryEraseFlash;
-            if ((this.OperationFlag & SBEPCommon.RequestExtendedAddress) > 0)
-            {
-                lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.QueryEraseFlashEx;
-            }
+            ushort opCode = (ushort)Mpm.TetraConsts.OpCode.ConfigDevice;
+
             if (this.AddCheckSum)
                 this.MyCommandBuffer = new Byte[3];
             else
                 this.MyCommandBuffer = new Byte[2];
 
-            Byte[] lfuU16Helper = System.BitConverter.GetBytes(lfuOpCode);
-            op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 0, lfuU16Helper, 0, 2);
+            Byte[] fieldBytes = System.BitConverter.GetBytes(opCode);
+            op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 0, fieldBytes, 0, 2);
             if (op != TetraMsgOpResult.Success)
             {
                 loop = false;
@@ -95,14 +97,14 @@ namespace Pritatro.Common.Communication
             OperationResult = op;
 
             return op;
-
         }
 
         protected override TetraMsgOpResult ParseReplyMessage(byte[] buffer, ushort uOpCode)
         {
-            Boolean loop = true;
+            bool loop = true;
+
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
-            int uOptADDRLength = 3;
+
             bool logFlag = true;
 
             if ((buffer == null) || (buffer.Length <= 2))
@@ -110,47 +112,24 @@ namespace Pritatro.Common.Communication
                 loop = false;
                 op = TetraMsgOpResult.InvalidParameterTypeOrRange;
             }
+
             if (loop)
             {
                 switch (uOpCode)
                 {
-                    case (ushort)Mpm.TetraConsts.OpCode.EraseOk:
-                    case (ushort)Mpm.TetraConsts.OpCode.EraseError:
-                    case (ushort)Mpm.TetraConsts.OpCode.EraseOkEx:
-                    case (ushort)Mpm.TetraConsts.OpCode.EraseErrorEx:
+                    case (ushort)Mpm.TetraConsts.OpCode.DeviceVersionReply:
                         {
-                            if (uOpCode == (ushort)Mpm.TetraConsts.OpCode.EraseOkEx ||
-                                uOpCode == (ushort)Mpm.TetraConsts.OpCode.EraseErrorEx)
-                                uOptADDRLength++;
-
-                            if (uOpCode == (ushort)Mpm.TetraConsts.OpCode.EraseOkEx ||
-                                uOpCode == (ushort)Mpm.TetraConsts.OpCode.EraseOk)
-                                op = TetraMsgOpResult.Success;
-                            else if (uOpCode == (ushort)Mpm.TetraConsts.OpCode.EraseErrorEx ||
-                                uOpCode == (ushort)Mpm.TetraConsts.OpCode.EraseError)
+                            Byte[] bytes = System.BitConverter.GetBytes(this._myBufferSize);
+                            op = SBEPCommon.ReverseBytesAndCopy(bytes, 0, buffer, 2, 2);
+                            if (op == TetraMsgOpResult.Success)
                             {
-                                op = TetraMsgOpResult.ReceivedEraseErrorMessage;
-                                // this is negative response, we don't want to check it.
-                                loop = false;
+                                this._myBufferSize = System.BitConverter.ToUInt16(bytes, 0);
+
+                                this._myReservedParam = buffer[4];
                             }
                             else
                             {
-                                op = TetraMsgOpResult.ReceivedWriteErrorMessage;
-                                // this is negative response, we don't want to check it.
-                                loop = false;
-                            }
-                            if (loop)
-                            {
-                                Byte[] lfuTmp = System.BitConverter.GetBytes(this._myAddressInfo);
-                                op = SBEPCommon.ReverseBytesAndCopy(lfuTmp, 0, buffer, 2, uOptADDRLength);
-                                if (op == TetraMsgOpResult.Success)
-                                {
-                                    _myAddressInfo = System.BitConverter.ToUInt32(lfuTmp, 0);
-                                }
-                                else
-                                {
-                                    logFlag = false;
-                                }
+                                logFlag = false;
                             }
                             break;
                         }
@@ -168,9 +147,8 @@ namespace Pritatro.Common.Communication
                 {
                     if (logFlag)
                     {
-                        base.LogStatusInformation("SBEPBaseErase");
+                        base.LogStatusInformation("SBEPBaseConfig");
                     }
-
                 }
 
                 OperationResult = op;
@@ -178,5 +156,6 @@ namespace Pritatro.Common.Communication
 
             return op;
         }
+
     }
 }

@@ -100,12 +100,12 @@ namespace Pritatro.Common.Communication
         public static void AddCheckSum(byte[] buffer)
         {
             // generate checksum
-            int MySum = 0;
+            int sum = 0;
             for (int i = 0; i < buffer.Length - 1; i++)
             {
-                MySum += buffer[i];
+                sum += buffer[i];
             }
-            buffer[buffer.Length - 1] = (byte)(0xff - (byte)((Byte)MySum & 0xff));
+            buffer[buffer.Length - 1] = (byte)(0xff - (sum & 0xff));
         }
     }
 }

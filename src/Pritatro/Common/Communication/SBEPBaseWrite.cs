@@ -20,7 +20,7 @@ namespace Pritatro.Common.Communication
 
             Boolean loop = true;
 
-            ushort lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.Undefined;
+            ushort opCode = (ushort)Mpm.TetraConsts.OpCode.Undefined;
 
 
             if (this.InternalDataToWrite == null)
@@ -52,7 +52,7 @@ namespace Pritatro.Common.Communication
             }
             if (loop)
             {
-                op = SBEPCommon.Get_uOpCode(this._myReplyMessageBuffer, out lfuOpCode);
+                op = SBEPCommon.Get_uOpCode(this._myReplyMessageBuffer, out opCode);
                 if (op != TetraMsgOpResult.Success)
                 {
                     loop = false;
@@ -60,7 +60,7 @@ namespace Pritatro.Common.Communication
             }
             if (loop)
             {
-                op = this.ParseReplyMessage(this._myReplyMessageBuffer, lfuOpCode);
+                op = this.ParseReplyMessage(this._myReplyMessageBuffer, opCode);
             }
             OperationResult = op;
         }
@@ -73,7 +73,7 @@ namespace Pritatro.Common.Communication
 
         protected override TetraMsgOpResult BaseBuildCommandMessage()
         {
-            Byte[] lfuTmp;
+            Byte[] bytes;
             Boolean loop = true;
 
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
@@ -88,7 +88,7 @@ namespace Pritatro.Common.Communication
             {
                 if (this.AddCheckSum)
                 {
-                    if ((this.OperationFlag & 0x00000001) > 0)
+                    if ((this.OperationFlag & SBEPCommon.RequestExtendedAddress) > 0)
                     {
                         if (this.InternalDataToWrite.Length > (65536 - 9 - 1))
                         {
@@ -107,7 +107,7 @@ namespace Pritatro.Common.Communication
                 }
                 else
                 {
-                    if ((this.OperationFlag & 0x00000001) > 0)
+                    if ((this.OperationFlag & SBEPCommon.RequestExtendedAddress) > 0)
                     {
                         if (this.InternalDataToWrite.Length > (65536 - 9))
                         {
@@ -128,53 +128,53 @@ namespace Pritatro.Common.Communication
             if (loop)
             {
 
-                ushort lfuCommandLength = (ushort)(this.InternalDataToWrite.Length + 2 + 2 + 3);
-                ushort lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.WriteMemory;
-                int lfuOptLength = 3;
-                ushort lfuLength = 0;
+                ushort commandLength = (ushort)(this.InternalDataToWrite.Length + 2 + 2 + 3);
+                ushort opCode = (ushort)Mpm.TetraConsts.OpCode.WriteMemory;
+                int optLength = 3;
+                ushort length = 0;
 
                 if ((this.OperationFlag & SBEPCommon.RequestExtendedAddress) > 0)
                 {
-                    lfuCommandLength++;
-                    lfuOptLength++;
-                    lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.WriteMemoryEx;
+                    commandLength++;
+                    optLength++;
+                    opCode = (ushort)Mpm.TetraConsts.OpCode.WriteMemoryEx;
                 }
 
                 if (this.AddCheckSum)
                 {
-                    lfuLength = (ushort)(this.InternalDataToWrite.Length + lfuOptLength + 1);
-                    this.MyCommandBuffer = new Byte[lfuCommandLength + 1];
+                    length = (ushort)(this.InternalDataToWrite.Length + optLength + 1);
+                    this.MyCommandBuffer = new Byte[commandLength + 1];
                 }
                 else
                 {
-                    lfuLength = (ushort)(this.InternalDataToWrite.Length + lfuOptLength);
-                    this.MyCommandBuffer = new Byte[lfuCommandLength];
+                    length = (ushort)(this.InternalDataToWrite.Length + optLength);
+                    this.MyCommandBuffer = new Byte[commandLength];
                 }
 
-                lfuTmp = System.BitConverter.GetBytes(lfuOpCode);
-                op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 0, lfuTmp, 0, 2);
+                bytes = System.BitConverter.GetBytes(opCode);
+                op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 0, bytes, 0, 2);
                 if (op != TetraMsgOpResult.Success)
                     loop = false;
 
                 if (loop)
                 {
-                    lfuTmp = System.BitConverter.GetBytes(lfuLength);
-                    op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 2, lfuTmp, 0, 2);
+                    bytes = System.BitConverter.GetBytes(length);
+                    op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 2, bytes, 0, 2);
                     if (op != TetraMsgOpResult.Success)
                         loop = false;
                 }
                 if (loop)
                 {
-                    lfuTmp = System.BitConverter.GetBytes(this._myStartAddress);
-                    op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 2 + 2, lfuTmp, 0, lfuOptLength);
+                    bytes = System.BitConverter.GetBytes(this._myStartAddress);
+                    op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 2 + 2, bytes, 0, optLength);
                     if (op != TetraMsgOpResult.Success)
                         loop = false;
                 }
                 if (loop)
                 {
                     // + 2 message size + 2 opcode + 3 option address 
-                    int lfuBytesDataOffset = 2 + 2 + lfuOptLength;
-                    System.Array.Copy(this.InternalDataToWrite, 0, this.MyCommandBuffer, lfuBytesDataOffset, this.InternalDataToWrite.Length);
+                    int bytesDataOffset = 2 + 2 + optLength;
+                    System.Array.Copy(this.InternalDataToWrite, 0, this.MyCommandBuffer, bytesDataOffset, this.InternalDataToWrite.Length);
                     if (this.AddCheckSum)
                     {
                         SBEPCommon.AddCheckSum(this.MyCommandBuffer);
@@ -190,7 +190,7 @@ namespace Pritatro.Common.Communication
 
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
 
-            int lfuOptLength = 3;
+            int optLength = 3;
 
             if ((buffer == null) || (buffer.Length <= 2))
             {
@@ -208,7 +208,7 @@ namespace Pritatro.Common.Communication
                         {
                             if (uOpCode == (ushort)Mpm.TetraConsts.OpCode.WriteOkEx ||
                                 uOpCode == (ushort)Mpm.TetraConsts.OpCode.WriteErrorEx)
-                                lfuOptLength++;
+                                optLength++;
 
                             if (uOpCode == (ushort)Mpm.TetraConsts.OpCode.WriteOkEx ||
                                 uOpCode == (ushort)Mpm.TetraConsts.OpCode.WriteOk)
@@ -229,11 +229,11 @@ namespace Pritatro.Common.Communication
 
                             if (loop)
                             {
-                                Byte[] lfuTmp = System.BitConverter.GetBytes(this._myStartAddress);
-                                op = SBEPCommon.ReverseBytesAndCopy(lfuTmp, 0, buffer, 2, lfuOptLength);
+                                Byte[] bytes = System.BitConverter.GetBytes(this._myStartAddress);
+                                op = SBEPCommon.ReverseBytesAndCopy(bytes, 0, buffer, 2, optLength);
                                 if (op == TetraMsgOpResult.Success)
                                 {
-                                    _myStartAddress = System.BitConverter.ToUInt32(lfuTmp, 0);
+                                    _myStartAddress = System.BitConverter.ToUInt32(bytes, 0);
                                 }
                             }
                             break;

@@ -1,30 +1,30 @@
 using System;
+
 using Pritatro.Common.Communication.CommunicationPipe;
 using Pritatro.Common.LogUtility;
 using Pritatro.Common.SBEPProtocol;
 
 using Pritatro.Common.Communication.TetraUtility;
-using Pritatro.Common.Communication;
 
 namespace Pritatro.Common.Communication
 {
-    public abstract class SBEPBaseConfig : SBEPBaseMessage
+    public abstract class SBEPBaseErase : SBEPBaseMessage
     {
-        private ushort _myBufferSize;
-        private byte _myReservedParam;
+        private uint _myAddressInfo;
 
-        protected SBEPBaseConfig()
+        protected SBEPBaseErase()
             : base()
         {
-            _myBufferSize = 0;
+            _myAddressInfo = 0;
         }
 
         public override void ExecuteMessage()
         {
             Boolean loop = true;
+
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
 
-            ushort lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.Undefined;
+            ushort opCode = (ushort)Mpm.TetraConsts.OpCode.Undefined;
 
             op = BaseBuildCommandMessage();
             if (op != TetraMsgOpResult.Success)
@@ -46,7 +46,7 @@ namespace Pritatro.Common.Communication
             }
             if (loop)
             {
-                op = SBEPCommon.Get_uOpCode(this._myReplyMessageBuffer, out lfuOpCode);
+                op = SBEPCommon.Get_uOpCode(this._myReplyMessageBuffer, out opCode);
                 if (op != TetraMsgOpResult.Success)
                 {
                     loop = false;
@@ -54,37 +54,34 @@ namespace Pritatro.Common.Communication
             }
             if (loop)
             {
-                op = this.ParseReplyMessage(this._myReplyMessageBuffer, lfuOpCode);
+                op = this.ParseReplyMessage(this._myReplyMessageBuffer, opCode);
             }
+            OperationResult = op;
 
-            this.OperationResult = op;
         }
 
-        protected ushort InternalBufferSize
+        protected uint InternalAddressInfo
         {
-            get { return _myBufferSize; }
-        }
-
-        protected byte InternalReservedParam
-        {
-            get { return _myReservedParam; }
+            get { return _myAddressInfo; }
         }
 
         protected override TetraMsgOpResult BaseBuildCommandMessage()
         {
             Boolean loop = true;
-
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
 
-            ushort lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.ConfigDevice;
-
+            ushort opCode = (ushort)Mpm.TetraConsts.OpCode.QueryEraseFlash;
+            if ((this.OperationFlag & SBEPCommon.RequestExtendedAddress) > 0)
+            {
+                opCode = (ushort)Mpm.TetraConsts.OpCode.QueryEraseFlashEx;
+            }
             if (this.AddCheckSum)
                 this.MyCommandBuffer = new Byte[3];
             else
                 this.MyCommandBuffer = new Byte[2];
 
-            Byte[] lfuU16Helper = System.BitConverter.GetBytes(lfuOpCode);
-            op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 0, lfuU16Helper, 0, 2);
+            Byte[] fieldBytes = System.BitConverter.GetBytes(opCode);
+            op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 0, fieldBytes, 0, 2);
             if (op != TetraMsgOpResult.Success)
             {
                 loop = false;
@@ -98,14 +95,14 @@ namespace Pritatro.Common.Communication
             OperationResult = op;
 
             return op;
+
         }
 
         protected override TetraMsgOpResult ParseReplyMessage(byte[] buffer, ushort uOpCode)
         {
-            bool loop = true;
-
+            Boolean loop = true;
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
-
+            int uOptADDRLength = 3;
             bool logFlag = true;
 
             if ((buffer == null) || (buffer.Length <= 2))
@@ -113,24 +110,47 @@ namespace Pritatro.Common.Communication
                 loop = false;
                 op = TetraMsgOpResult.InvalidParameterTypeOrRange;
             }
-
             if (loop)
             {
                 switch (uOpCode)
                 {
-                    case (ushort)Mpm.TetraConsts.OpCode.DeviceVersionReply:
+                    case (ushort)Mpm.TetraConsts.OpCode.EraseOk:
+                    case (ushort)Mpm.TetraConsts.OpCode.EraseError:
+                    case (ushort)Mpm.TetraConsts.OpCode.EraseOkEx:
+                    case (ushort)Mpm.TetraConsts.OpCode.EraseErrorEx:
                         {
-                            Byte[] lfuTmp = System.BitConverter.GetBytes(this._myBufferSize);
-                            op = SBEPCommon.ReverseBytesAndCopy(lfuTmp, 0, buffer, 2, 2);
-                            if (op == TetraMsgOpResult.Success)
-                            {
-                                this._myBufferSize = System.BitConverter.ToUInt16(lfuTmp, 0);
+                            if (uOpCode == (ushort)Mpm.TetraConsts.OpCode.EraseOkEx ||
+                                uOpCode == (ushort)Mpm.TetraConsts.OpCode.EraseErrorEx)
+                                uOptADDRLength++;
 
-                                this._myReservedParam = buffer[4];
+                            if (uOpCode == (ushort)Mpm.TetraConsts.OpCode.EraseOkEx ||
+                                uOpCode == (ushort)Mpm.TetraConsts.OpCode.EraseOk)
+                                op = TetraMsgOpResult.Success;
+                            else if (uOpCode == (ushort)Mpm.TetraConsts.OpCode.EraseErrorEx ||
+                                uOpCode == (ushort)Mpm.TetraConsts.OpCode.EraseError)
+                            {
+                                op = TetraMsgOpResult.ReceivedEraseErrorMessage;
+                                // this is negative response, we don't want to check it.
+                                loop = false;
                             }
                             else
                             {
-                                logFlag = false;
+                                op = TetraMsgOpResult.ReceivedWriteErrorMessage;
+                                // this is negative response, we don't want to check it.
+                                loop = false;
+                            }
+                            if (loop)
+                            {
+                                Byte[] bytes = System.BitConverter.GetBytes(this._myAddressInfo);
+                                op = SBEPCommon.ReverseBytesAndCopy(bytes, 0, buffer, 2, uOptADDRLength);
+                                if (op == TetraMsgOpResult.Success)
+                                {
+                                    _myAddressInfo = System.BitConverter.ToUInt32(bytes, 0);
+                                }
+                                else
+                                {
+                                    logFlag = false;
+                                }
                             }
                             break;
                         }
@@ -148,8 +168,9 @@ namespace Pritatro.Common.Communication
                 {
                     if (logFlag)
                     {
-                        base.LogStatusInformation("SBEPBaseConfig");
+                        base.LogStatusInformation("SBEPBaseErase");
                     }
+
                 }
 
                 OperationResult = op;
@@ -157,6 +178,5 @@ namespace Pritatro.Common.Communication
 
             return op;
         }
-
     }
 }

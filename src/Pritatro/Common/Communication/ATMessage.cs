@@ -31,7 +31,7 @@ namespace Pritatro.Common.Communication
             }
         }
 
-		#region IMessage Members to be implemented
+		#region IMessage Members
 		public override void ExecuteMessage()
         {
             LoggerUtil.SetTimeStampLabel("ATProtocol.ATGetRadioInfo");
@@ -173,7 +173,7 @@ namespace Pritatro.Common.Communication
             {
                 msgList.Add((byte)c);
             }
-            msgList.Add((byte)0x0D);
+            msgList.Add(0x0D);
 
             commandMsg = msgList.ToArray();
         }
@@ -186,7 +186,7 @@ namespace Pritatro.Common.Communication
             }
         }
 
-        #region IMessage Members to be implemented
+        #region IMessage Members
         public override void ExecuteMessage()
         {
             LoggerUtil.SetTimeStampLabel("ATProtocol.ATGetDMS");
@@ -253,12 +253,12 @@ namespace Pritatro.Common.Communication
             {
                 msgList.Add((byte)c);
             }
-            msgList.Add((byte)0x0D);
+            msgList.Add(0x0D);
 
             commandMsg = msgList.ToArray();
         }
 
-        #region IMessage Members to be implemented
+        #region IMessage Members
         public override void ExecuteMessage()
         {
             LoggerUtil.SetTimeStampLabel("ATProtocol.ATEraseDMS");
@@ -320,17 +320,17 @@ namespace Pritatro.Common.Communication
             {
                 msgList.Add((byte)c);
             }
-            msgList.Add((byte)0x2C);
+            msgList.Add(0x2C);
             foreach (char c in accessCode)
             {
                 msgList.Add((byte)c);
             }
-            msgList.Add((byte)0x0D);
+            msgList.Add(0x0D);
 
             commandMsg = msgList.ToArray();
         }
 
-        #region IMessage Members to be implemented
+        #region IMessage Members
         public override void ExecuteMessage()
         {
             LoggerUtil.SetTimeStampLabel("ATProtocol.ATChangeDMSAccessCode");
@@ -393,7 +393,7 @@ namespace Pritatro.Common.Communication
             TransportPipe = transPipe;
         }
 
-        #region IMessage Members to be implemented
+        #region IMessage Members
         public override void ExecuteMessage()
         {
             LoggerUtil.SetTimeStampLabel("ATProtocol.ATResetRadioToMassStoreage");
@@ -492,7 +492,7 @@ namespace Pritatro.Common.Communication
             _rpProg = rpProg;
         }
 
-        #region IMessage Members to be implemented
+        #region IMessage Members
         public override void ExecuteMessage()
         {
             LoggerUtil.SetTimeStampLabel("ATProtocol.ATResetToProgMode");
@@ -639,7 +639,7 @@ namespace Pritatro.Common.Communication
             }
         }
 
-        #region IMessage Members to be implemented
+        #region IMessage Members
         public override void ExecuteMessage()
         {
             LoggerUtil.SetTimeStampLabel("ATProtocol.ATSetRPState");

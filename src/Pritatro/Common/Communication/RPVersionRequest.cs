@@ -17,7 +17,7 @@ namespace Pritatro.Common.Communication
         private ushort _portableFwVer;
         private ushort _mobileCHFwVer;
         private ushort _mobileTransFwVer;
-        private byte[] _falshPacket;
+        private byte[] _flashPacket;
         private int _flashPacketNum;
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace Pritatro.Common.Communication
         {
             get
             {
-                return _falshPacket;
+                return _flashPacket;
             }
         }
 
@@ -167,7 +167,7 @@ namespace Pritatro.Common.Communication
         /// </summary>
         public override void ExecuteMessage()
         {
-            Pritatro.Common.LogUtility.LoggerUtil.SetTimeStampLabel("RPProtocol.RPVersionRequest");
+            LoggerUtil.SetTimeStampLabel("RPProtocol.RPVersionRequest");
             bool bResult = true;
             TetraMsgOpResult enumResult = TetraMsgOpResult.ERROR_MAX;
 
@@ -191,7 +191,7 @@ namespace Pritatro.Common.Communication
             TetraMsgOpResult enumResult = TetraMsgOpResult.OP_SUCCESS;
             MyCommandBuffer = new byte[4];
             // RPMessageID: RP_PARAMETER_VERSION_REPORT_REQUEST
-            MyCommandBuffer[0] = 0;
+            MyCommandBuffer[0] = RPConstants.RP_MESSAGE_TYPE;
             // SBEP data, two bytes, write 0 0
             MyCommandBuffer[1] = 0;
             MyCommandBuffer[2] = 1;
@@ -224,7 +224,7 @@ namespace Pritatro.Common.Communication
             Array.Copy(buffer, myBuffer, buffer.Length);
 
             //index of message ID
-            int nMsgIDIdx = 3;
+            int nMsgIDIdx = RPConstants.RP_MSG_ID_LOCATION;
             if (myBuffer[nMsgIDIdx] != RPMessageID.RP_PARAMETER_VERSION_REPORT_CONFIRM)
             {
                 bResult = false;
@@ -287,7 +287,7 @@ namespace Pritatro.Common.Communication
 
             if (bResult)
             {
-                enumResult = GetFlashPacket(myBuffer, out _falshPacket, out _flashPacketNum);
+                enumResult = GetFlashPacket(myBuffer, out _flashPacket, out _flashPacketNum);
             }      
 
             return enumResult;
@@ -302,7 +302,6 @@ namespace Pritatro.Common.Communication
 
             // index of protocol version
             int nStartIndex = 12;
-            protocolVer = RPProtocolVersion.RP_PROTOCOL_VERSION_INVALID;
             protocolVer = RPProtocolVersion.RP_PROTOCOL_VERSION_INVALID;
 
             // Validate parameter
@@ -344,7 +343,6 @@ namespace Pritatro.Common.Communication
 
             // index of terminal type
             int nStartIndex = 12;
-            terminalType = RPTerminalType.RP_TERMINAL_TYPE_INVALID;
             terminalType = RPTerminalType.RP_TERMINAL_TYPE_INVALID;
 
             // Validate parameter
@@ -426,11 +424,11 @@ namespace Pritatro.Common.Communication
                 if (version == RPProtocolVersion.RP_PROTOCOL_VERSION_II)
                 {
                     ushort shortFlag = BitConverter.ToUInt16(data, nStartIndex);
-                    bCPChanged = (shortFlag == 0x00 ? false : true);
+                    bCPChanged = shortFlag != 0x00;
                 }
                 else
                 {
-                    bCPChanged = (data[nStartIndex] == 0x00 ? false : true);
+                    bCPChanged = data[nStartIndex] != 0x00;
                 }
 
                 enumResult = TetraMsgOpResult.OP_SUCCESS;
@@ -490,16 +488,16 @@ namespace Pritatro.Common.Communication
                 if (version == RPProtocolVersion.RP_PROTOCOL_VERSION_II)
                 {
                     ushort shortFlag = BitConverter.ToUInt16(data, nStartIndex);
-                    bTransChanged = (shortFlag == 0x00 ? false : true);
+                    bTransChanged = shortFlag != 0x00;
                     nStartIndex += 2;
                     shortFlag = BitConverter.ToUInt16(data, nStartIndex);
-                    bCHCPChanged = (shortFlag == 0x00 ? false : true);
+                    bCHCPChanged = shortFlag != 0x00;
                 }
                 else
                 {
-                    bTransChanged = (data[nStartIndex] == 0x00 ? false : true);
+                    bTransChanged = data[nStartIndex] != 0x00;
                     nStartIndex += 1;
-                    bCHCPChanged = (data[nStartIndex] == 0x00 ? false : true);
+                    bCHCPChanged = data[nStartIndex] != 0x00;
                 }
 
                 enumResult = TetraMsgOpResult.OP_SUCCESS;

@@ -43,10 +43,6 @@ namespace Pritatro.Common.Communication
             {
                 base.ExecuteMessage();
             }
-            catch (Exception)
-            {
-                throw;
-            }            
             finally
             {
                 pipe.ReadTimeout = originalReadTimeout;

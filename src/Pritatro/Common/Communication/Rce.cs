@@ -90,13 +90,13 @@ namespace Pritatro.Common.Communication
             
             tetraPipe.PurgeInputBuffer();
             tetraPipe.PurgeOutputBuffer();
-            tetraPipe.WriteTimeout = (int)TetraCommConstants.DEFAULT_TIMEOUT;
-            tetraPipe.ReadTimeout = (int)TetraCommConstants.DEFAULT_TIMEOUT;
+            tetraPipe.WriteTimeout = TetraCommConstants.DEFAULT_TIMEOUT;
+            tetraPipe.ReadTimeout = TetraCommConstants.DEFAULT_TIMEOUT;
 
-            uint baseAddr = Convert.ToUInt32(image[0].Address);
-            uint endAddr = Convert.ToUInt32(image[image.Count - 1].Address) + image[image.Count - 1].Size - 1;
+            uint baseAddr = image[0].Address;
+            uint endAddr = image[image.Count - 1].Address + image[image.Count - 1].Size - 1;
             uint bodyLen = endAddr - baseAddr + 1;
-            bool longLengthFormat = bodyLen > 0xFFFF ? true : false;
+            bool longLengthFormat = bodyLen > 0xFFFF;
             uint headerLen = (uint)(longLengthFormat ? 14 : 12);
 
             ///
@@ -148,7 +148,7 @@ namespace Pritatro.Common.Communication
             for (int i = 0; i < image.Count; i++)
             {
                 IMemoryUnit u = image[i];
-                uint offset = Convert.ToUInt32(u.Address) - baseAddr;
+                uint offset = u.Address - baseAddr;
 
                 Array.Copy(u.Data, 0, body, offset, u.Size);
             }
@@ -283,7 +283,7 @@ namespace Pritatro.Common.Communication
             refBytes[1] = 0x41;
 
             int tryCount = 30;
-            tetraPipe.WriteTimeout = 3000;
+            tetraPipe.WriteTimeout = TetraCommConstants.DEFAULT_TIMEOUT;
             tetraPipe.ReadTimeout = 500;
             while (tryCount >= 0)
             {
@@ -297,7 +297,7 @@ namespace Pritatro.Common.Communication
                 {
                     tetraPipe.ReceiveData(dataRead, 0, dataRead.Length);
 
-                    if ((byte)dataRead[0] == 0x5A)
+                    if (dataRead[0] == 0x5A)
                     {
                         baudLock = true;
                         break;

@@ -26,7 +26,7 @@ namespace Pritatro.Common.Communication
         /// </summary>
         public override void ExecuteMessage()
         {
-            Pritatro.Common.LogUtility.LoggerUtil.SetTimeStampLabel("RPProtocol.RPVerReqReply");
+            LoggerUtil.SetTimeStampLabel("RPProtocol.RPVerReqReply");
             TetraMsgOpResult enumResult = TetraMsgOpResult.ERROR_MAX;
 
             BuildCommandMessageInternal();
@@ -41,7 +41,7 @@ namespace Pritatro.Common.Communication
         {
             TetraMsgOpResult enumResult = TetraMsgOpResult.OP_SUCCESS;
             MyCommandBuffer = new byte[5];
-            MyCommandBuffer[0] = 0;
+            MyCommandBuffer[0] = RPConstants.RP_MESSAGE_TYPE;
             MyCommandBuffer[1] = 0;
             MyCommandBuffer[2] = 2;
             // message type and command

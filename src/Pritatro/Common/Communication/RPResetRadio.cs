@@ -64,7 +64,7 @@ namespace Pritatro.Common.Communication
 
         public override void ExecuteMessage()
         {
-            Pritatro.Common.LogUtility.LoggerUtil.SetTimeStampLabel("RPProtocol.ResetRadio");
+            LoggerUtil.SetTimeStampLabel("RPProtocol.ResetRadio");
             bool bResult = true;
             TetraMsgOpResult enumResult = TetraMsgOpResult.ERROR_MAX;
 
@@ -90,7 +90,7 @@ namespace Pritatro.Common.Communication
 
             MyCommandBuffer = new byte[5];
 
-            MyCommandBuffer[0] = 0;
+            MyCommandBuffer[0] = RPConstants.RP_MESSAGE_TYPE;
             // SBEP data, two bytes, write 0 0
             MyCommandBuffer[1] = 0;
             MyCommandBuffer[2] = 2;

@@ -6,7 +6,7 @@ namespace Pritatro.Common.Communication
 {
     public class SBEPGetPlatformInfo : SBEPBaseRead
     {
-        private readonly ushort DATA_LENTH = 2000;
+        private readonly ushort DATA_LENGTH = 2000;
         private readonly uint GET_PLATFORM_INFO_ADDRESS = 0xFFFFFF20;
 
         public SBEPGetPlatformInfo(ICommunicationPipe transPipe)
@@ -23,7 +23,7 @@ namespace Pritatro.Common.Communication
         {
             LoggerUtil.SetTimeStampLabel("SBEPProtocol.SBEPGetPlatformInfo");
             InternalStartAddress = GET_PLATFORM_INFO_ADDRESS;
-            ExpectedReadLength = DATA_LENTH;
+            ExpectedReadLength = DATA_LENGTH;
             base.ExecuteMessage();
 
             LogManager.GetLogger(TetraCommConstants.SBEP_PERFORMANCE_LOGGER_NAME).Performance("SBEPProtocol.SBEPGetPlatformInfo", "");

@@ -98,7 +98,7 @@ namespace Pritatro.Common.Communication
 
             int iret = msg.BuildCommandMessage(buffersend);
 
-            bool bHaveCommand = iret > 0 ? true : false;
+            bool bHaveCommand = iret > 0;
 
             SendRequest(bHaveCommand,buffersend, msg.hasReply, out bufferreceive);
         }
@@ -328,13 +328,13 @@ namespace Pritatro.Common.Communication
                         }
 
                         //we got an ack, proceed ahead
-                        else if (buffer[0] == 0x50)
+                        else if (buffer[0] == SBEPSTReplyCode.SBEPST_ACK)
                         {
                             retVal = TetraMsgOpResult.SBEP_RETURN_OK;
                         }
 
                         //we got a busy response, back off and retry again
-                        else if (buffer[0] == 0x60)
+                        else if (buffer[0] == SBEPSTReplyCode.SBEPST_NACK)
                         {
                             retVal = TetraMsgOpResult.SBEP_ERROR_DEVICE_BUSY;
                         }

@@ -72,7 +72,7 @@ namespace Pritatro.Common.Communication
             TetraMsgOpResult result = TetraMsgOpResult.TETRA_MSG_SUCCESS;
             MyCommandBuffer = new byte[MESSAGE_LENGTH];
             MyCommandBuffer[0] = 0x06;
-            MyCommandBuffer[1] = (byte)(bNeedVerify ? (byte)0x01 : (byte)0x00);
+            MyCommandBuffer[1] = (byte)(bNeedVerify ? 0x01 : 0x00);
 
             return result;
         }

@@ -122,7 +122,7 @@ namespace Pritatro.Common.Communication
             if (bSuccess)
             {
                 //   Check the validility of the ID
-                result = IsVaildID(buffer, 4, out isValidID);
+                result = IsValidID(buffer, 4, out isValidID);
                 if (result != TetraMsgOpResult.TETRA_MSG_RP_SUCCESS)
                 {
                     bSuccess = false;

@@ -9,7 +9,7 @@ namespace Pritatro.Common.Communication
         private ushort _myFlashVID;
         private ushort _myFlashPID;
 
-        private readonly uint FLAH_TYPE_START_ADDRESS = 0xFFFFFF02;
+        private readonly uint FLASH_TYPE_START_ADDRESS = 0xFFFFFF02;
 
 
 
@@ -18,7 +18,7 @@ namespace Pritatro.Common.Communication
         {
             _myFlashVID = 0;
             _myFlashPID = 0;
-            InternalStartAddress = FLAH_TYPE_START_ADDRESS;
+            InternalStartAddress = FLASH_TYPE_START_ADDRESS;
             ExpectedReadLength = 4;
         }
 
@@ -26,7 +26,7 @@ namespace Pritatro.Common.Communication
         {
             _myFlashVID = 0;
             _myFlashPID = 0;
-            InternalStartAddress = FLAH_TYPE_START_ADDRESS;
+            InternalStartAddress = FLASH_TYPE_START_ADDRESS;
             ExpectedReadLength = 4;
             TransportPipe = transPipe;
         }

@@ -15,7 +15,7 @@ namespace Pritatro.Common.Communication
         }
 
         /// <summary>An id of all 0xFF bytes is not valid.</summary>
-        protected TetraMsgOpResult IsVaildID(byte[] buffer, int offset, out bool valid)
+        protected TetraMsgOpResult IsValidID(byte[] buffer, int offset, out bool valid)
         {
             valid = false;
             if (buffer == null || buffer.Length < offset + IdLength)

@@ -25,7 +25,7 @@ namespace Pritatro.Common.Communication
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
             Boolean loop = true;
 
-            ushort lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.Undefined;
+            ushort opCode = (ushort)Mpm.TetraConsts.OpCode.Undefined;
 
             op = BaseBuildCommandMessage();
             if (op != TetraMsgOpResult.Success)
@@ -47,7 +47,7 @@ namespace Pritatro.Common.Communication
             }
             if (loop)
             {
-                op = SBEPCommon.Get_uOpCode(this._myReplyMessageBuffer, out lfuOpCode);
+                op = SBEPCommon.Get_uOpCode(this._myReplyMessageBuffer, out opCode);
                 if (op != TetraMsgOpResult.Success)
                 {
                     loop = false;
@@ -55,7 +55,7 @@ namespace Pritatro.Common.Communication
             }
             if (loop)
             {
-                op = this.ParseReplyMessage(this._myReplyMessageBuffer, lfuOpCode);
+                op = this.ParseReplyMessage(this._myReplyMessageBuffer, opCode);
             }
 
             this.OperationResult = op;
@@ -65,11 +65,11 @@ namespace Pritatro.Common.Communication
         {
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
 
-            ushort lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.ReadMemory;
-            int lfuOptLength = 3;
-            int lfuDataLengthLength = 1;
+            ushort opCode = (ushort)Mpm.TetraConsts.OpCode.ReadMemory;
+            int optLength = 3;
+            int dataLengthLength = 1;
             Boolean loop = true;
-            int lfuCommandLength = 0;
+            int commandLength = 0;
 
             if (_myExpectedReadLength <= 0)
             {
@@ -79,27 +79,27 @@ namespace Pritatro.Common.Communication
 
             if (loop && (this.OperationFlag & SBEPCommon.RequestExtendedAddress) > 0)
             {
-                lfuOptLength = 4;
-                lfuDataLengthLength = 2;
-                lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.ReadMemoryEx;
+                optLength = 4;
+                dataLengthLength = 2;
+                opCode = (ushort)Mpm.TetraConsts.OpCode.ReadMemoryEx;
             }
 
-            if (loop && ((0x00000002 & this.OperationFlag) > 0))
+            if (loop && ((SBEPOpFlag.SBEP_READ_LENGTH_0 & this.OperationFlag) > 0))
             {
                 this._myExpectedReadLength = 0;
             }
 
-            lfuCommandLength = 2 + lfuDataLengthLength + lfuOptLength;
+            commandLength = 2 + dataLengthLength + optLength;
 
             if (this.AddCheckSum)
-                this.MyCommandBuffer = new Byte[lfuCommandLength + 1];
+                this.MyCommandBuffer = new Byte[commandLength + 1];
             else
-                this.MyCommandBuffer = new Byte[lfuCommandLength];
+                this.MyCommandBuffer = new Byte[commandLength];
 
             if (loop)
             {
-                Byte[] lfuU16Helper = System.BitConverter.GetBytes(lfuOpCode);
-                op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 0, lfuU16Helper, 0, 2);
+                Byte[] fieldBytes = System.BitConverter.GetBytes(opCode);
+                op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 0, fieldBytes, 0, 2);
                 if (op != TetraMsgOpResult.Success)
                 {
                     loop = false;
@@ -108,8 +108,8 @@ namespace Pritatro.Common.Communication
                 if (loop)
                 {
                     // expected length to read
-                    lfuU16Helper = System.BitConverter.GetBytes(this._myExpectedReadLength);
-                    op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 2, lfuU16Helper, 0, lfuDataLengthLength);
+                    fieldBytes = System.BitConverter.GetBytes(this._myExpectedReadLength);
+                    op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 2, fieldBytes, 0, dataLengthLength);
                     if (op != TetraMsgOpResult.Success)
                     {
                         loop = false;
@@ -118,8 +118,8 @@ namespace Pritatro.Common.Communication
                 if (loop)
                 {
                     // now add the 3-byte or 4-byte address
-                    lfuU16Helper = System.BitConverter.GetBytes(this._myStartAddress);
-                    op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 2 + lfuDataLengthLength, lfuU16Helper, 0, lfuOptLength);
+                    fieldBytes = System.BitConverter.GetBytes(this._myStartAddress);
+                    op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 2 + dataLengthLength, fieldBytes, 0, optLength);
                     if (op != TetraMsgOpResult.Success)
                     {
                         loop = false;
@@ -142,9 +142,9 @@ namespace Pritatro.Common.Communication
 
             Boolean loop = true;
 
-            int lfuOptLength = 3;
+            int optLength = 3;
 
-            int lfuBytesDataOffset = 0;
+            int bytesDataOffset = 0;
             bool logFlag = true;
 
             if ((buffer == null) || (buffer.Length <= 2))
@@ -161,15 +161,15 @@ namespace Pritatro.Common.Communication
                     case (ushort)Mpm.TetraConsts.OpCode.ReadMemoryBlockEx:
                         {
                             if (uOpCode == (ushort)Mpm.TetraConsts.OpCode.ReadMemoryBlockEx)
-                                lfuOptLength++;
+                                optLength++;
 
-                            Byte[] lfuTmp = System.BitConverter.GetBytes(this._myActualReadLength);
-                            op = SBEPCommon.ReverseBytesAndCopy(lfuTmp, 0, buffer, 2, 2);
+                            Byte[] bytes = System.BitConverter.GetBytes(this._myActualReadLength);
+                            op = SBEPCommon.ReverseBytesAndCopy(bytes, 0, buffer, 2, 2);
                             if (op == TetraMsgOpResult.Success)
                             {
 
-                                this._myActualReadLength = System.BitConverter.ToUInt16(lfuTmp, 0);
-                                this._myActualReadLength -= (ushort)(lfuOptLength + 1);
+                                this._myActualReadLength = System.BitConverter.ToUInt16(bytes, 0);
+                                this._myActualReadLength -= (ushort)(optLength + 1);
                                 this._myStartAddress = 0;
                             }
                             else
@@ -180,11 +180,11 @@ namespace Pritatro.Common.Communication
 
                             if (loop)
                             {
-                                lfuTmp = System.BitConverter.GetBytes(this._myStartAddress);
-                                op = SBEPCommon.ReverseBytesAndCopy(lfuTmp, 0, buffer, 4, lfuOptLength);
+                                bytes = System.BitConverter.GetBytes(this._myStartAddress);
+                                op = SBEPCommon.ReverseBytesAndCopy(bytes, 0, buffer, 4, optLength);
                                 if (op == TetraMsgOpResult.Success)
                                 {
-                                    this._myStartAddress = System.BitConverter.ToUInt32(lfuTmp, 0);
+                                    this._myStartAddress = System.BitConverter.ToUInt32(bytes, 0);
                                 }
                                 else
                                 {
@@ -211,22 +211,22 @@ namespace Pritatro.Common.Communication
                 {
                     if (uOpCode == (ushort)Mpm.TetraConsts.OpCode.ReadMemoryBlockEx)
                     {
-                        lfuBytesDataOffset = 8;
+                        bytesDataOffset = 8;
                     }
                     else
                     {
-                        lfuBytesDataOffset = 7;
+                        bytesDataOffset = 7;
                     }
-                    if (this._myReplyMessageBuffer.Length < lfuBytesDataOffset + this._myActualReadLength)
+                    if (this._myReplyMessageBuffer.Length < bytesDataOffset + this._myActualReadLength)
                     {
                         loop = false;
                         op = TetraMsgOpResult.ReplyMessageOutOfSpace;
                     }
                     if (loop)
                     {
-                        byte[] lfuBuffer = new byte[this._myActualReadLength];
-                        System.Array.Copy(buffer, lfuBytesDataOffset, lfuBuffer, 0, this._myActualReadLength);
-                        this._myReplyMessageBuffer = lfuBuffer;
+                        byte[] data = new byte[this._myActualReadLength];
+                        System.Array.Copy(buffer, bytesDataOffset, data, 0, this._myActualReadLength);
+                        this._myReplyMessageBuffer = data;
                     }
                 }
 

@@ -3,7 +3,6 @@ using Pritatro.Common.Communication.CommunicationPipe;
 using Pritatro.Common.LogUtility;
 using Pritatro.Common.SBEPProtocol;
 using Pritatro.Common.Communication.TetraUtility;
-using Pritatro.Common.Communication;
 
 namespace Pritatro.Common.Communication
 {
@@ -25,7 +24,7 @@ namespace Pritatro.Common.Communication
 
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
 
-            ushort lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.Undefined;
+            ushort opCode = (ushort)Mpm.TetraConsts.OpCode.Undefined;
 
             #region Turn off USB Analyzer Trigger
             (Executor.CommPipe as TetraCommPipe).SupressTriggerUSBAnalyzer = true;
@@ -44,13 +43,13 @@ namespace Pritatro.Common.Communication
             }
             // the comm pipe must be a TetraCommPipe; if it is in reliable mode,
             // synchronize with the boot code first
-            TetraCommPipe lfuPipe = this.Executor.CommPipe as TetraCommPipe;
-            if (lfuPipe == null)
+            TetraCommPipe commPipe = this.Executor.CommPipe as TetraCommPipe;
+            if (commPipe == null)
             {
                 loop = false;
                 op = TetraMsgOpResult.UnexpectedCommPipeError;
             }
-            if (loop && lfuPipe.Reliable)
+            if (loop && commPipe.Reliable)
             {
                 SetCommunicationType();
             }
@@ -65,7 +64,7 @@ namespace Pritatro.Common.Communication
             }
             if (loop)
             {
-                op = SBEPCommon.Get_uOpCode(this._myReplyMessageBuffer, out lfuOpCode);
+                op = SBEPCommon.Get_uOpCode(this._myReplyMessageBuffer, out opCode);
                 if (op != TetraMsgOpResult.Success)
                 {
                     loop = false;
@@ -73,7 +72,7 @@ namespace Pritatro.Common.Communication
             }
             if (loop)
             {
-                op = this.ParseReplyMessage(this._myReplyMessageBuffer, lfuOpCode);
+                op = this.ParseReplyMessage(this._myReplyMessageBuffer, opCode);
             }
 
             #region Restore USB Analyzer Trigger
@@ -99,10 +98,10 @@ namespace Pritatro.Common.Communication
 
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
 
-            ushort lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.QueryStatusFlash;
+            ushort opCode = (ushort)Mpm.TetraConsts.OpCode.QueryStatusFlash;
             if ((this.OperationFlag & SBEPCommon.RequestExtendedAddress) > 0)
             {
-                lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.QueryStatusFlashEx;
+                opCode = (ushort)Mpm.TetraConsts.OpCode.QueryStatusFlashEx;
             }
 
             if (this.AddCheckSum)
@@ -110,8 +109,8 @@ namespace Pritatro.Common.Communication
             else
                 this.MyCommandBuffer = new Byte[2];
 
-            Byte[] lfuU16Helper = System.BitConverter.GetBytes(lfuOpCode);
-            op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 0, lfuU16Helper, 0, 2);
+            Byte[] fieldBytes = System.BitConverter.GetBytes(opCode);
+            op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 0, fieldBytes, 0, 2);
             if (op != TetraMsgOpResult.Success)
             {
                 loop = false;
@@ -133,7 +132,7 @@ namespace Pritatro.Common.Communication
 
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
 
-            int lfuOptADDRLength = 3;
+            int optAddrLength = 3;
 
             if ((buffer == null) || (buffer.Length <= 2))
             {
@@ -148,19 +147,19 @@ namespace Pritatro.Common.Communication
                     case (ushort)Mpm.TetraConsts.OpCode.ReportStatusFlashEx:
                         {
                             if (uOpCode == (ushort)Mpm.TetraConsts.OpCode.ReportStatusFlashEx)
-                                lfuOptADDRLength++;
+                                optAddrLength++;
 
                             this._myStatus = buffer[2];
 
-                            Byte[] lfuTmp = System.BitConverter.GetBytes(this._myStartAddress);
-                            op = SBEPCommon.ReverseBytesAndCopy(lfuTmp, 0, buffer, 3, lfuOptADDRLength);
+                            Byte[] bytes = System.BitConverter.GetBytes(this._myStartAddress);
+                            op = SBEPCommon.ReverseBytesAndCopy(bytes, 0, buffer, 3, optAddrLength);
                             if (op != TetraMsgOpResult.Success)
                             {
                                 loop = false;
                             }
                             if (loop)
                             {
-                                this._myStartAddress = System.BitConverter.ToUInt32(lfuTmp, 0);
+                                this._myStartAddress = System.BitConverter.ToUInt32(bytes, 0);
                                 op = TetraMsgOpResult.Success;
                             }
                             break;
@@ -203,7 +202,7 @@ namespace Pritatro.Common.Communication
 
             if (loop)
             {
-                int lfuRetryCount = 3;
+                int retryCount = 3;
 
                 Boolean locLoop = false;
 
@@ -211,28 +210,28 @@ namespace Pritatro.Common.Communication
                 // might need to re-clock the message
                 do
                 {
-                    Byte[] lfuBuf = new Byte[1];
+                    Byte[] buf = new Byte[1];
 
-                    int lfuCount = this.Executor.CommPipe.ReceiveData(lfuBuf, 0, 1);
+                    int count = this.Executor.CommPipe.ReceiveData(buf, 0, 1);
 
-                    if (lfuCount == 0)
+                    if (count == 0)
                     {
                         op = TetraMsgOpResult.FailedToReceiveReply;
                     }
                     // boot code in Hex
-                    else if (lfuBuf[0] == (byte)SBEPCommon.BootRevision.Boot_R2_50)
+                    else if (buf[0] == (byte)SBEPCommon.BootRevision.Boot_R2_50)
                     {
                         // now set the ACK status and bail
                         op = TetraMsgOpResult.Success;
                         locLoop = true;
                     }
-                    else if (lfuBuf[0] == (byte)SBEPCommon.BootRevision.Boot_R1_00)
+                    else if (buf[0] == (byte)SBEPCommon.BootRevision.Boot_R1_00)
                     {
                         // we have collided with the 100-ms expired, we will boot code,
                         // we need to re-clock
                         op = TetraMsgOpResult.ReceivedMessageInProgress;
                     }
-                    else if (lfuBuf[0] == (byte)SBEPCommon.BootRevision.Boot_Stm)
+                    else if (buf[0] == (byte)SBEPCommon.BootRevision.Boot_Stm)
                     {
                         // for whatever reason, we have received some device already in
                         // started mode, we will ignore it
@@ -242,8 +241,8 @@ namespace Pritatro.Common.Communication
                     {
                         op = TetraMsgOpResult.FailedToReceiveReply;
                     }
-                    lfuRetryCount--;
-                } while ((lfuRetryCount >= 0) && (op == TetraMsgOpResult.ReceivedMessageInProgress));
+                    retryCount--;
+                } while ((retryCount >= 0) && (op == TetraMsgOpResult.ReceivedMessageInProgress));
 
                 if (locLoop)
                 {

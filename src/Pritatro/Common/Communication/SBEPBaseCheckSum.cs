@@ -11,7 +11,7 @@ namespace Pritatro.Common.Communication
 	public abstract class SBEPBaseCheckSum : SBEPBaseMessage
 	{
 		private uint _myStartAddress;
-		private uint _myCalcutateLength;
+		private uint _myCalculateLength;
 		private ushort _myCheckSumValue;
 
         public override void ExecuteMessage()
@@ -19,7 +19,7 @@ namespace Pritatro.Common.Communication
             TetraMsgOpResult op = TetraMsgOpResult.Undefined;
             bool loop = true;
 
-            ushort lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.Undefined;
+            ushort opCode = (ushort)Mpm.TetraConsts.OpCode.Undefined;
 
             op = BaseBuildCommandMessage();
             if (op != TetraMsgOpResult.Success)
@@ -41,7 +41,7 @@ namespace Pritatro.Common.Communication
             }
             if (loop)
             {
-                op = SBEPCommon.Get_uOpCode(this._myReplyMessageBuffer, out lfuOpCode);
+                op = SBEPCommon.Get_uOpCode(this._myReplyMessageBuffer, out opCode);
                 if (op != TetraMsgOpResult.Success)
                 {
                     loop = false;
@@ -49,7 +49,7 @@ namespace Pritatro.Common.Communication
             }
             if (loop)
             {
-                op = this.ParseReplyMessage(this._myReplyMessageBuffer, lfuOpCode);
+                op = this.ParseReplyMessage(this._myReplyMessageBuffer, opCode);
             }
 
             this.OperationResult = op;
@@ -63,8 +63,8 @@ namespace Pritatro.Common.Communication
 
 		protected uint InternalCalculateLength
 		{
-			get { return _myCalcutateLength ; }
-			set {this._myCalcutateLength = value; }
+			get { return _myCalculateLength ; }
+			set {this._myCalculateLength = value; }
 		}
 
 		protected ushort InternalCheckSum
@@ -78,26 +78,26 @@ namespace Pritatro.Common.Communication
 
 			TetraMsgOpResult op = TetraMsgOpResult.Undefined;
 
-            ushort lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.DoCheckSum;
-			int lfuOptLength = 3;
-			ushort lfuLength = 2;
+            ushort opCode = (ushort)Mpm.TetraConsts.OpCode.DoCheckSum;
+			int optLength = 3;
+			ushort lengthFieldSize = 2;
 
 			if ((this.OperationFlag & SBEPCommon.RequestExtendedAddress) > 0)
 			{
-				lfuOptLength = 4;
-				lfuLength = 4;
-				lfuOpCode = (ushort)Mpm.TetraConsts.OpCode.DoChecksumEx;
+				optLength = 4;
+				lengthFieldSize = 4;
+				opCode = (ushort)Mpm.TetraConsts.OpCode.DoChecksumEx;
 			}
 
-			int lfuCommandSize = 2 + lfuLength + lfuOptLength;
+			int commandSize = 2 + lengthFieldSize + optLength;
 
 			if (this.AddCheckSum)
-				this.MyCommandBuffer = new Byte[lfuCommandSize + 1];
+				this.MyCommandBuffer = new Byte[commandSize + 1];
 			else
-				this.MyCommandBuffer = new Byte[lfuCommandSize];
+				this.MyCommandBuffer = new Byte[commandSize];
 
-			Byte[] lfuU16Helper = System.BitConverter.GetBytes(lfuOpCode);
-            op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 0, lfuU16Helper, 0, 2);
+			Byte[] fieldBytes = System.BitConverter.GetBytes(opCode);
+            op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 0, fieldBytes, 0, 2);
 
 			if (op != TetraMsgOpResult.Success)
 			{
@@ -107,8 +107,8 @@ namespace Pritatro.Common.Communication
 			if (loop)
 			{
 				// U16 length
-				lfuU16Helper = System.BitConverter.GetBytes(this._myCalcutateLength);
-                op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 2, lfuU16Helper, 0, lfuLength);
+				fieldBytes = System.BitConverter.GetBytes(this._myCalculateLength);
+                op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 2, fieldBytes, 0, lengthFieldSize);
 
 				if (op != TetraMsgOpResult.Success)
 				{
@@ -119,8 +119,8 @@ namespace Pritatro.Common.Communication
 			if (loop)
 			{
 				// U32,3-byte or 4-byte start address
-				lfuU16Helper = System.BitConverter.GetBytes(this._myStartAddress);
-                op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 2 + lfuLength, lfuU16Helper, 0, lfuOptLength);
+				fieldBytes = System.BitConverter.GetBytes(this._myStartAddress);
+                op = SBEPCommon.ReverseBytesAndCopy(this.MyCommandBuffer, 2 + lengthFieldSize, fieldBytes, 0, optLength);
 
 				if (op != TetraMsgOpResult.Success)
 				{
@@ -160,11 +160,11 @@ namespace Pritatro.Common.Communication
 					case (ushort)Mpm.TetraConsts.OpCode.CheckSumCalcInFlash:
 					case (ushort)Mpm.TetraConsts.OpCode.CalcCheckSum:
 						{
-							Byte[] lfuTmp = System.BitConverter.GetBytes(this._myCheckSumValue);
-                            op = SBEPCommon.ReverseBytesAndCopy(lfuTmp, 0, buffer, 2, 2);
+							Byte[] bytes = System.BitConverter.GetBytes(this._myCheckSumValue);
+                            op = SBEPCommon.ReverseBytesAndCopy(bytes, 0, buffer, 2, 2);
 							if (op == TetraMsgOpResult.Success)
 							{
-								this._myCheckSumValue = System.BitConverter.ToUInt16(lfuTmp, 0);
+								this._myCheckSumValue = System.BitConverter.ToUInt16(bytes, 0);
 							}
 							else
 							{

@@ -1,4 +1,5 @@
 using Pritatro.Common.Communication.CommunicationPipe;
+using Pritatro.Common.LogUtility;
 using Pritatro.Common.SBEPProtocol;
 
 using Pritatro.Common.Communication.TetraUtility;
@@ -40,9 +41,9 @@ namespace Pritatro.Common.Communication
         public override void ExecuteMessage()
         {
             // set timestamp label
-            Pritatro.Common.LogUtility.LoggerUtil.SetTimeStampLabel("SBEPProtocol.CheckSum");
+            LoggerUtil.SetTimeStampLabel("SBEPProtocol.CheckSum");
             base.ExecuteMessage();
-            Pritatro.Common.LogUtility.LogManager.GetLogger(TetraCommConstants.SBEP_PERFORMANCE_LOGGER_NAME).Performance("SBEPProtocol.CheckSum", "");
+            LogManager.GetLogger(TetraCommConstants.SBEP_PERFORMANCE_LOGGER_NAME).Performance("SBEPProtocol.CheckSum", "");
         }
     }
 }

@@ -81,7 +81,7 @@ namespace Pritatro.Common.Communication
         /// </summary>
         public override void ExecuteMessage()
         {
-            Pritatro.Common.LogUtility.LoggerUtil.SetTimeStampLabel("RPProtocol.TerminalIDRequest");
+            LoggerUtil.SetTimeStampLabel("RPProtocol.TerminalIDRequest");
             bool bResult = true;
             TetraMsgOpResult enumResult = TetraMsgOpResult.ERROR_MAX;
 
@@ -105,7 +105,7 @@ namespace Pritatro.Common.Communication
         {
             TetraMsgOpResult enumResult = TetraMsgOpResult.OP_SUCCESS;
             MyCommandBuffer = new byte[4];
-            MyCommandBuffer[0] = 0;
+            MyCommandBuffer[0] = RPConstants.RP_MESSAGE_TYPE;
             // SBEP data, two bytes, write 0 0
             MyCommandBuffer[1] = 0;
             MyCommandBuffer[2] = 1;
@@ -128,7 +128,7 @@ namespace Pritatro.Common.Communication
             if (bResult)
             {
                 // index of RPMessageID
-                int nMsgIDIdx = 3;
+                int nMsgIDIdx = RPConstants.RP_MSG_ID_LOCATION;
                 if (buffer[nMsgIDIdx] != RPMessageID.RP_TERMINAL_ID_CONFIRM)
                 {
                     bResult = false;
@@ -232,7 +232,7 @@ namespace Pritatro.Common.Communication
             //Initialize out parameters
             chSN = string.Empty;
 
-            enumResult = IsVaildID(data, offset, out isValid);
+            enumResult = IsValidID(data, offset, out isValid);
             if (enumResult != TetraMsgOpResult.OP_SUCCESS)
             {
                 bResult = false;
